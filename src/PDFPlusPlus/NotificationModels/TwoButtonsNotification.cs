@@ -1,0 +1,28 @@
+namespace PDFPlusPlus.NotificationModels
+{
+    /// <summary>
+    /// Model for popups with a title, description, and two separate buttons
+    /// </summary>
+    internal class TwoButtonsNotification
+    {
+        /// <summary>
+        /// Title for the popup, shown in bold text
+        /// </summary>
+        public string Title { get; set; }
+
+        /// <summary>
+        /// Description for the popup, shown below the title
+        /// </summary>
+        public string Description { get; set; }
+
+        /// <summary>
+        /// Text on the first button, displayed to the bottom right
+        /// </summary>
+        public string Button1 { get; set; }
+
+        /// <summary>
+        /// Text on the second button, displayed to the bottom left
+        /// </summary>
+        public string Button2 { get; set; }
+    }
+}
