@@ -19,8 +19,9 @@ namespace beAEasyBinder
             // the stem.
             if (result.Length > 84 - extension.Length)
             {
-                result = result.Substring(0, 84 - extension.Length) + Path.GetExtension(filename);
+                result = result.Substring(0, 84 - extension.Length);
             }
+            result += extension;
             if (Path.GetDirectoryName(filename).Length > 0)
             {
                 result = Path.Combine(Path.GetDirectoryName(filename), result);
