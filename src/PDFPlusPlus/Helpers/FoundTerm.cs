@@ -1,7 +1,5 @@
 using PDFPlusPlus.Helpers.Helpers.ExtensionMethods;
 using PDFPlusPlus.Resources;
-using Swordfish.NET.Collections;
-using Swordfish.NET.Collections.Auxiliary;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

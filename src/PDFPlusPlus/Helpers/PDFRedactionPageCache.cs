@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Syncfusion.Data.Extensions;
 using Syncfusion.Pdf;
 using System;
 using System.Collections.Generic;

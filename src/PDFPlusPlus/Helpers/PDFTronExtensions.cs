@@ -6,7 +6,6 @@ using pdftron.PDF.Annots;
 using pdftron.SDF;
 using Newtonsoft.Json;
 using Sentry;
-using Swordfish.NET.Collections;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -313,7 +312,7 @@ namespace PDFPlusPlus.Helpers
 			doc.Unlock();
 
 			square.SetColor(new ColorPt(1, 0, 0));
-			square.SetInteriorColor(new pdftron.PDF.ColorPt(searchResult.OverlayColor.R, searchResult.OverlayColor.G, searchResult.OverlayColor.B), 3);
+			square.SetInteriorColor(new pdftron.PDF.ColorPt(searchResult.OverlayColor.R / 255.0, searchResult.OverlayColor.G / 255.0, searchResult.OverlayColor.B / 255.0), 3);
 			square.SetOpacity(0.8);
 
 			doc.Lock();

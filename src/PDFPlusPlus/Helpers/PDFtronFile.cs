@@ -289,7 +289,7 @@ namespace PDFPlusPlus.Helpers
                 square.SetColor(new ColorPt(1, 0, 0));
                 // The second argument, 3, is the number of colour components, meaning RGB.
                 square.SetInteriorColor(
-                    new ColorPt(item.OverlayColor.R, item.OverlayColor.G, item.OverlayColor.B),
+                    new ColorPt(item.OverlayColor.R / 255.0, item.OverlayColor.G / 255.0, item.OverlayColor.B / 255.0),
                     3);
                 square.SetOpacity(0.8);
                 square.RefreshAppearance();
@@ -340,7 +340,7 @@ namespace PDFPlusPlus.Helpers
                 Redaction redaction = Redaction.Create(doc, rectangle);
                 redaction.SetColor(new ColorPt(1, 0, 0));
                 redaction.SetInteriorColor(
-                    new ColorPt(item.OverlayColor.R, item.OverlayColor.G, item.OverlayColor.B),
+                    new ColorPt(item.OverlayColor.R / 255.0, item.OverlayColor.G / 255.0, item.OverlayColor.B / 255.0),
                     3);
                 redaction.SetOverlayText(item.OverlayString);
                 redaction.RefreshAppearance();
@@ -1063,6 +1063,54 @@ namespace PDFPlusPlus.Helpers
             {
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Writes one PDF per entry of the file's split list, holding the pages of its page list, into
+        /// the destination folder under the entry's ResultingFilename (by default the file's name and
+        /// the page list). An existing file is overwritten only when asked.
+        /// </summary>
+        /// <returns>The paths of the files written.</returns>
+        internal static List<string> SplitPDF(PDFfile pdfFile, string destinationDirectory, bool overrideExisting = false,
+            DelegateCancellationPending cancelPending = null)
+        {
+            var written = new List<string>();
+            if (pdfFile?.SplitCollection == null) return written;
+
+            PDFNetLoader.Instance().PDFNetInitialise();
+            using (PDFDoc source = new PDFDoc(pdfFile.OriginalFullPathName))
+            {
+                source.InitSecurityHandler();
+                foreach (SplitData split in pdfFile.SplitCollection)
+                {
+                    if (cancelPending != null && cancelPending()) break;
+
+                    List<int> pages = PDFfile.ParsePagelist(split.Pagelist, source.GetPageCount());
+                    if (pages == null)
+                    {
+                        split.StatusString = Resources.Resources.StatusError;
+                        continue;
+                    }
+                    if (string.IsNullOrWhiteSpace(split.ResultingFilename))
+                        split.ResultingFilename = Path.GetFileNameWithoutExtension(pdfFile.OriginalFullPathName) + " " + split.Pagelist + ".pdf";
+                    string path = Path.Combine(destinationDirectory, split.ResultingFilename);
+                    if (Path.GetExtension(path).ToLower() != ".pdf") path += ".pdf";
+                    if (File.Exists(path) && !overrideExisting)
+                    {
+                        split.StatusString = Resources.Resources.ErrorFileInUse;
+                        continue;
+                    }
+
+                    using (PDFDoc part = new PDFDoc())
+                    {
+                        foreach (int page in pages) part.PagePushBack(source.GetPage(page));
+                        part.Save(path, SDFDoc.SaveOptions.e_remove_unused);
+                    }
+                    split.StatusString = Resources.Resources.StatusDone;
+                    written.Add(path);
+                }
+            }
+            return written;
         }
 
         /// <summary>

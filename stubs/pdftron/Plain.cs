@@ -1,0 +1,111 @@
+// Plain stand-ins for the parts of PDFTron that need a renderer or a converter which no served
+// package has: PDFDraw gives a blank white bitmap of the page's size, HTML2PDF converts nothing,
+// PDFACompliance writes the document unchanged, and PDFViewWPF holds its document and draws nothing.
+using System;
+using System.Drawing;
+using System.IO;
+
+namespace pdftron.PDF
+{
+    public class PDFDraw : IDisposable
+    {
+        private double dpi = 92;
+
+        public void SetDPI(double dpi)
+        {
+            this.dpi = dpi;
+        }
+
+        public Bitmap GetBitmap(Page page)
+        {
+            var bitmap = new Bitmap(Math.Max(1, (int)(page.GetPageWidth() * dpi / 72)), Math.Max(1, (int)(page.GetPageHeight() * dpi / 72)));
+            bitmap.SetResolution((float)dpi, (float)dpi);
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                graphics.Clear(Color.White);
+            }
+            return bitmap;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class PrinterMode
+    {
+        public enum PaperSize
+        {
+            e_a4
+        }
+    }
+
+    public class HTML2PDF
+    {
+        public void SetPaperSize(PrinterMode.PaperSize size)
+        {
+        }
+
+        public void SetPDFCompression(bool compress)
+        {
+        }
+
+        public void InsertFromURL(string url)
+        {
+        }
+
+        /// <summary>
+        /// There is no HTML renderer: nothing is converted.
+        /// </summary>
+        public bool Convert(PDFDoc doc) => false;
+
+        public string GetLog() => "No HTML renderer is available.";
+    }
+
+    public class PDFViewWPF : System.Windows.Controls.Control
+    {
+        private PDFDoc doc;
+
+        public PDFDoc GetDoc() => doc;
+
+        public void SetDoc(PDFDoc doc)
+        {
+            this.doc = doc;
+        }
+    }
+}
+
+namespace pdftron.PDF.PDFA
+{
+    public class PDFACompliance : IDisposable
+    {
+        private readonly string path;
+
+        public enum Conformance
+        {
+            e_Level3B
+        }
+
+        public enum ErrorCode
+        {
+            e_PDFA0_1_0
+        }
+
+        public PDFACompliance(bool convert, string path, string password, Conformance conf, ErrorCode[] exceptions, int maxRefObjs, bool firstStop)
+        {
+            this.path = path;
+        }
+
+        /// <summary>
+        /// No served package makes PDF/A: the document is written unchanged.
+        /// </summary>
+        public void SaveAs(string outputPath, bool linearized)
+        {
+            File.Copy(path, outputPath, true);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}

@@ -1,0 +1,68 @@
+// Stand-in for PDFTron's pdftron.SDF: save options and the undo manager, whose snapshots are saved
+// copies of the document.
+using pdftron.PDF;
+using System;
+using System.Collections.Generic;
+
+namespace pdftron.SDF
+{
+    public class SDFDoc
+    {
+        [Flags]
+        public enum SaveOptions
+        {
+            e_incremental = 1,
+            e_remove_unused = 2,
+            e_linearized = 4
+        }
+    }
+
+    public class UndoManager : IDisposable
+    {
+        private readonly PDFDoc doc;
+        private readonly Stack<byte[]> snapshots = new Stack<byte[]>();
+
+        internal UndoManager(PDFDoc doc)
+        {
+            this.doc = doc;
+        }
+
+        public void TakeSnapshot()
+        {
+            snapshots.Push(doc.ToBytes());
+        }
+
+        public bool CanUndo()
+        {
+            return snapshots.Count > 0;
+        }
+
+        public void Undo()
+        {
+            if (snapshots.Count > 0)
+            {
+                doc.Reload(snapshots.Pop());
+            }
+        }
+
+        public void DiscardAllSnapshots()
+        {
+            snapshots.Clear();
+        }
+
+        public void Dispose()
+        {
+            snapshots.Clear();
+        }
+    }
+}
+
+namespace pdftron.Common
+{
+    public class PDFNetException : Exception
+    {
+        public PDFNetException(string message, Exception inner = null) : base(message, inner)
+        {
+        }
+    }
+}

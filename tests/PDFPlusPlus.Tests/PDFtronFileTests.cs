@@ -1,0 +1,112 @@
+using EasyPDF;
+using PDFPlusPlus.Helpers;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace PDFPlusPlus.Tests
+{
+    public class PDFtronFileTests
+    {
+        [Fact]
+        public void MergeGivesAllPagesInOrderWithBlankPagesForDoubleSidedAndAFileNameBookmarkEach()
+        {
+            var files = new PDFfiles { new PDFfile(TestPdf.Create("A1")), new PDFfile(TestPdf.Create("B1", "B2")) };
+            string merged = TestPdf.NewPath();
+
+            PDFtronFile.MergePDFs(files, merged, doubleSided: true, importBookmarks: true, insertFilenamesAsNewBookmarks: true);
+
+            Assert.Equal(new[] { "A1", "", "B1", "B2" }, TestPdf.PageTexts(merged));
+            using (var document = UglyToad.PdfPig.PdfDocument.Open(merged))
+            {
+                Assert.True(document.TryGetBookmarks(out var bookmarks));
+                var pages = bookmarks.Roots.Cast<UglyToad.PdfPig.Outline.DocumentBookmarkNode>().Select(b => (b.Title, b.PageNumber));
+                Assert.Equal(new[] { (files[0].OriginalFileName, 1), (files[1].OriginalFileName, 3) }, pages);
+            }
+        }
+
+        private static SearchResults SearchCpr(PDFtronFile pdf)
+        {
+            var results = new SearchResults();
+            pdf.Search(new SearchRequest { Needle = SearchRequest.cprRegex, RegExSearch = true }, results);
+            return results;
+        }
+
+        [Fact]
+        public void ACprPatternIsFoundOnItsPageWithABoxAroundItAndABlankNeedleFindsNothing()
+        {
+            using (var pdf = new PDFtronFile(TestPdf.Create("Nothing here", "Client 010190-1234 signed")))
+            {
+                SearchResult hit = Assert.Single(SearchCpr(pdf));
+                Assert.Equal("010190-1234", hit.TermResult);
+                Assert.Equal(2, hit.Page);
+                Assert.True(hit.BoundsRect.x1 > 72 && hit.BoundsRect.Width() > 20 && hit.BoundsRect.y1 >= 755 && hit.BoundsRect.y2 > hit.BoundsRect.y1 && hit.BoundsRect.y2 < 775);
+
+                var none = new SearchResults();
+                pdf.Search("   ", none);
+                Assert.Empty(none);
+            }
+        }
+
+        [Fact]
+        public void MarkingsSavedInTheFileAreReadBackAsTheSameResults()
+        {
+            string path = TestPdf.Create("Client 010190-1234 signed");
+            SearchResults marked;
+            using (var pdf = new PDFtronFile(path))
+            {
+                marked = SearchCpr(pdf);
+                pdf.MarkWithAnnotations(marked);
+                pdf.Save();
+            }
+
+            var read = new SearchResults();
+            using (var pdf = new PDFtronFile(path))
+            {
+                pdf.ConvertAnnotations2SearchResults(read);
+            }
+
+            SearchResult result = Assert.Single(read);
+            Assert.Equal(marked[0].TermResult, result.TermResult);
+            Assert.True(marked[0].BoundsRect.IsApproxEqual(result.BoundsRect));
+        }
+
+        [Fact]
+        public void RedactionDrawsFilledBoxesWhereTheHitsWere()
+        {
+            string output = TestPdf.NewPath();
+            SearchResult hit;
+            using (var pdf = new PDFtronFile(TestPdf.Create("Client 010190-1234 signed")))
+            {
+                var results = SearchCpr(pdf);
+                hit = results[0];
+                pdf.MarkForRedaction(results);
+                pdf.Save(output);
+            }
+
+            using (var document = UglyToad.PdfPig.PdfDocument.Open(output))
+            {
+                var boxes = document.GetPage(1).Paths.Where(p => p.IsFilled).Select(p => p.GetBoundingRectangle().Value);
+                Assert.Contains(boxes, b => System.Math.Abs(b.Left - hit.BoundsRect.x1) < 1 && System.Math.Abs(b.Top - hit.BoundsRect.y2) < 1);
+            }
+        }
+
+        [Fact]
+        public void SplitWritesOneFileForEachPageList()
+        {
+            var file = new PDFfile(TestPdf.Create("P1", "P2", "P3"))
+            {
+                SplitCollection = new ObservableCollection<SplitData> { new SplitData { Pagelist = "1,3" }, new SplitData { Pagelist = "2" } }
+            };
+            string folder = Directory.CreateDirectory(TestPdf.NewPath("")).FullName;
+
+            List<string> written = PDFtronFile.SplitPDF(file, folder, overrideExisting: true);
+
+            Assert.Equal(2, written.Count);
+            Assert.Equal(new[] { "P1", "P3" }, TestPdf.PageTexts(written[0]));
+            Assert.Equal(new[] { "P2" }, TestPdf.PageTexts(written[1]));
+        }
+    }
+}
