@@ -13,5 +13,18 @@ namespace EasyPDF
         {
             ErrorReportEvent?.Invoke(null, ex);
         }
+
+        /// <summary>
+        /// Reports the error with the file it happened on and, when given, where in the code.
+        /// </summary>
+        public static void submitErrorReport(Exception ex, PDFfile file, string where = null, int line = 0)
+        {
+            ex.Data["file"] = file?.OriginalFileName;
+            if (where != null)
+            {
+                ex.Data["where"] = where + ":" + line;
+            }
+            submitErrorReport(ex);
+        }
     }
 }

@@ -24,11 +24,20 @@ namespace EasyPDF
 
         public static string UIVersion { get; set; }
 
+        private static readonly string ownTempFolder = Path.Combine(tempRoot, Process.GetCurrentProcess().Id.ToString());
+
         /// <summary>
         /// Each process has its own temp folder, so a run beside an open window never deletes the
-        /// window's files.
+        /// window's files. It is there whenever it is asked for.
         /// </summary>
-        public static string appTempFolder { get; } = Path.Combine(tempRoot, Process.GetCurrentProcess().Id.ToString());
+        public static string appTempFolder
+        {
+            get
+            {
+                Directory.CreateDirectory(ownTempFolder);
+                return ownTempFolder;
+            }
+        }
 
         public static Configuration Instance
         {
@@ -139,7 +148,6 @@ namespace EasyPDF
         /// </summary>
         public static string GetUniqTempFilename(string ext = "")
         {
-            Directory.CreateDirectory(appTempFolder);
             string name = Guid.NewGuid().ToString("N");
             if (!string.IsNullOrEmpty(ext))
             {
@@ -169,7 +177,7 @@ namespace EasyPDF
         /// </summary>
         public static void ClearTempFolder(bool onlyOwnFiles)
         {
-            var folders = new List<string> { appTempFolder };
+            var folders = new List<string> { ownTempFolder };
             if (!onlyOwnFiles && Directory.Exists(tempRoot))
             {
                 foreach (string folder in Directory.GetDirectories(tempRoot))

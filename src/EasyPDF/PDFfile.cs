@@ -1,3 +1,6 @@
+using EasyPDF.Reporting;
+using pdftron.PDF;
+using pdftron.SDF;
 using PDFPlusPlus.Helpers;
 using System;
 using System.Collections.Generic;
@@ -70,8 +73,6 @@ namespace EasyPDF
 
         public bool ConvertToPDFA { get; set; }
 
-        public bool MustOCRScan { get; set; }
-
         public string OCRLanguage { get; set; }
 
         public string StatusString
@@ -81,6 +82,216 @@ namespace EasyPDF
         }
 
         public ObservableCollection<SplitData> SplitCollection { get; set; }
+
+        public string SaveAsFilename { get; set; }
+
+        /// <summary>
+        /// The pages stamped; 0 or less means from the first or to the last page.
+        /// </summary>
+        public int PageRangeStart { get; set; }
+        public int PageRangeEnd { get; set; }
+
+        public string AnnexLine { get; set; }
+        public string AnnexNumber { get; set; }
+        public string SecondLine { get; set; }
+
+        /// <summary>
+        /// The stamp's distance from the right and top edges, in millimetres.
+        /// </summary>
+        public float StampMarginRight { get; set; } = float.Parse(PDFPlusPlus.Properties.Resources.dsStampMarginRight, System.Globalization.CultureInfo.InvariantCulture);
+        public float StampMarginTop { get; set; } = float.Parse(PDFPlusPlus.Properties.Resources.dsStampMarginTop, System.Globalization.CultureInfo.InvariantCulture);
+
+        public bool PermanentStamps { get; set; }
+        public string Template { get; set; }
+        public bool? AutoPlaceStampsToPrint { get; set; }
+        public bool? MustTrytoRecompress { get; set; }
+        public bool? Optimize { get; set; }
+        public bool? IsLegalBinder { get; set; }
+        public bool MustAnalyseForRedaction { get; set; }
+        public bool MustResizeFirstPageToA4 { get; set; }
+        public bool EnableMemoryOptimization { get; set; }
+
+        /// <summary>
+        /// The page where numbering starts, and the number it gets.
+        /// </summary>
+        public int PageNumberOffset { get; set; } = 1;
+        public int PageNumberFirst { get; set; } = 1;
+        public bool PageNumberVerticalAlignBottom { get; set; } = true;
+        public bool? PageNumberCentered { get; set; }
+        public bool DoublePage { get; set; }
+
+        /// <summary>
+        /// Called by the Multi tool's flag setters with the new value and the file.
+        /// </summary>
+        public Action<bool, PDFfile> OnStampSelectionChanged { get; set; }
+        public Action<bool, PDFfile> OnPagenumberSelectionChanged { get; set; }
+        public Action<bool, PDFfile> OnOcrSelectionChanged { get; set; }
+
+        private bool mustApplyStamp;
+        private bool mustApplyPageNumbers;
+        private bool mustOCRScan;
+
+        public bool MustApplyStamp
+        {
+            get => mustApplyStamp;
+            set { mustApplyStamp = value; OnPropertyChanged(); OnStampSelectionChanged?.Invoke(value, this); }
+        }
+
+        public bool MustApplyPageNumbers
+        {
+            get => mustApplyPageNumbers;
+            set { mustApplyPageNumbers = value; OnPropertyChanged(); OnPagenumberSelectionChanged?.Invoke(value, this); }
+        }
+
+        public bool MustOCRScan
+        {
+            get => mustOCRScan;
+            set { mustOCRScan = value; OnPropertyChanged(); OnOcrSelectionChanged?.Invoke(value, this); }
+        }
+
+        public delegate bool DelegateCancellationPending();
+
+        public DelegateCancellationPending delegateCancelPending;
+
+        public event EasyProgressEvent SplitProgressUpdate;
+
+        private bool IsCancellationPending() => delegateCancelPending != null && delegateCancelPending();
+
+        public bool ValidatePagelist(string pagelist) => ParsePagelist(pagelist, PageCount) != null;
+
+        /// <summary>
+        /// Turns the pages of the list by the angle (90, 180, 270 or -90); false when the list is invalid.
+        /// </summary>
+        public bool RotatePages(string pagelist, int angle)
+        {
+            List<int> pages = ParsePagelist(pagelist, PageCount);
+            if (pages == null)
+            {
+                return false;
+            }
+            foreach (int page in pages.Distinct())
+            {
+                Pdf.Doc.GetPage(page).RotatePage(angle);
+            }
+            return true;
+        }
+
+        public string GetPortraitPagelist() => Pagelist(page => page.GetPageWidth() <= page.GetPageHeight());
+
+        public string GetLandscapePagelist() => Pagelist(page => page.GetPageWidth() > page.GetPageHeight());
+
+        /// <summary>
+        /// The pages that fit, as a page list such as "1,3-5".
+        /// </summary>
+        private string Pagelist(Func<Page, bool> fits)
+        {
+            var ranges = new List<string>();
+            for (int page = 1; page <= PageCount; page++)
+            {
+                if (!fits(Pdf.Doc.GetPage(page))) continue;
+                int last = page;
+                while (last < PageCount && fits(Pdf.Doc.GetPage(last + 1))) last++;
+                ranges.Add(last == page ? page.ToString() : page + "-" + last);
+                page = last;
+            }
+            return string.Join(",", ranges);
+        }
+
+        private List<Tuple<string, int>> bookmarks = new List<Tuple<string, int>>();
+
+        /// <summary>
+        /// Reads the top-level bookmarks and the pages they go to.
+        /// </summary>
+        public void AnalyseBookmarks()
+        {
+            bookmarks = new List<Tuple<string, int>>();
+            for (Bookmark bookmark = Pdf.Doc.GetFirstBookmark(); bookmark.IsValid(); bookmark = bookmark.GetNext())
+            {
+                Page page = bookmark.GetAction().GetDest().GetPage();
+                if (page != null)
+                {
+                    bookmarks.Add(Tuple.Create(bookmark.GetTitle(), page.GetIndex()));
+                }
+            }
+        }
+
+        /// <summary>
+        /// One split entry per top-level bookmark: from its page to the page before the next one's,
+        /// named by its title.
+        /// </summary>
+        public void GenerateSplitListfromBookmarks()
+        {
+            SplitCollection = SplitCollection ?? new ObservableCollection<SplitData>();
+            var starts = bookmarks.OrderBy(b => b.Item2).ToList();
+            for (int i = 0; i < starts.Count; i++)
+            {
+                int last = i + 1 < starts.Count ? Math.Max(starts[i].Item2, starts[i + 1].Item2 - 1) : PageCount;
+                SplitCollection.Add(new SplitData
+                {
+                    Pagelist = starts[i].Item2 == last ? last.ToString() : starts[i].Item2 + "-" + last,
+                    ResultingFilename = string.Join("_", starts[i].Item1.Split(Path.GetInvalidFileNameChars())) + ".pdf"
+                });
+            }
+        }
+
+        /// <summary>
+        /// Writes the pages, in order, into parts of at most maxBytes each (a page larger than that
+        /// goes alone), named after basePath with "_1", "_2", ...
+        /// </summary>
+        public List<string> SplitByFilesize(int maxBytes, string basePath)
+        {
+            basePath = basePath ?? Path.Combine(Configuration.appTempFolder, OriginalFileName ?? "split.pdf");
+            Directory.CreateDirectory(Path.GetDirectoryName(basePath));
+            var parts = new List<string>();
+            int first = 1;
+            while (first <= PageCount && !IsCancellationPending())
+            {
+                int last = first;
+                while (last < PageCount && SizeOf(first, last + 1) <= maxBytes) last++;
+                string path = Path.Combine(Path.GetDirectoryName(basePath), Path.GetFileNameWithoutExtension(basePath) + "_" + (parts.Count + 1) + ".pdf");
+                using (PDFDoc part = Part(first, last))
+                {
+                    part.Save(path, SDFDoc.SaveOptions.e_remove_unused);
+                }
+                parts.Add(path);
+                SplitProgressUpdate?.Invoke(EasyProgressReport.Of(EasyProcessType.Split, EasyPDFStatusMessage.InProgress, last, PageCount));
+                first = last + 1;
+            }
+            return parts;
+        }
+
+        private int SizeOf(int first, int last)
+        {
+            using (PDFDoc part = Part(first, last))
+            using (var stream = new MemoryStream())
+            {
+                part.Save(stream, SDFDoc.SaveOptions.e_remove_unused);
+                return (int)stream.Length;
+            }
+        }
+
+        private PDFDoc Part(int first, int last)
+        {
+            var part = new PDFDoc();
+            for (int page = first; page <= last; page++)
+            {
+                part.PagePushBack(Pdf.Doc.GetPage(page));
+            }
+            return part;
+        }
+
+        /// <summary>
+        /// Numbers the pages from the first on, starting at the given number.
+        /// </summary>
+        public void SetPageLabel(int startAt)
+        {
+            Pdf.Doc.SetPageLabel(1, PageLabel.Create(Pdf.Doc, PageLabel.Style.e_decimal, "", startAt));
+        }
+
+        public void AddAttachment(string path)
+        {
+            Pdf.Doc.AddFileAttachment(path);
+        }
 
         /// <summary>
         /// The pages of a page list such as "1-3,6,10-15" in the order written, or null when the list

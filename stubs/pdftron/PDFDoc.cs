@@ -92,12 +92,13 @@ namespace pdftron.PDF
             }
         }
 
-        internal void Reload(byte[] bytes)
+        internal void Reload(byte[] bytes, bool wasModified)
         {
             lock (sync)
             {
                 Document = PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Modify);
                 Changed();
+                modified = wasModified;
             }
         }
 
@@ -217,6 +218,37 @@ namespace pdftron.PDF
         public void AddRootBookmark(Bookmark bookmark)
         {
             Document.Outlines.Add(bookmark.Title, bookmark.Action?.Destination?.Page?.PdfPage);
+            Changed();
+        }
+
+        public Bookmark GetFirstBookmark() => Bookmark.At(this, Document.Outlines, 0);
+
+        /// <summary>
+        /// Numbers the pages from the given page on as the label says.
+        /// </summary>
+        public void SetPageLabel(int pageNumber, PageLabel label)
+        {
+            var numbering = new PdfDictionary(Document);
+            numbering.Elements["/S"] = new PdfName("/D");
+            numbering.Elements["/St"] = new PdfInteger(label.Start);
+            var nums = new PdfArray(Document);
+            nums.Elements.Add(new PdfInteger(pageNumber - 1));
+            nums.Elements.Add(numbering);
+            var labels = new PdfDictionary(Document);
+            labels.Elements["/Nums"] = nums;
+            Document.Internals.Catalog.Elements["/PageLabels"] = labels;
+            Changed();
+        }
+
+        /// <summary>
+        /// Embeds the file in the document.
+        /// </summary>
+        public void AddFileAttachment(string path)
+        {
+            using (var stream = File.OpenRead(path))
+            {
+                Document.AddEmbeddedFile(Path.GetFileName(path), stream);
+            }
             Changed();
         }
 
@@ -431,12 +463,39 @@ namespace pdftron.PDF
         public Point p4 = new Point();
     }
 
+    /// <summary>
+    /// A bookmark: one made by Create, or one of the document's outline read at its place among its siblings.
+    /// </summary>
     public class Bookmark
     {
         internal string Title { get; private set; }
         internal Action Action { get; private set; }
+        private PDFDoc doc;
+        private PdfOutlineCollection siblings;
+        private int index;
 
         public static Bookmark Create(PDFDoc doc, string title) => new Bookmark { Title = title };
+
+        internal static Bookmark At(PDFDoc doc, PdfOutlineCollection siblings, int index)
+        {
+            var bookmark = new Bookmark { doc = doc, siblings = siblings, index = index };
+            if (index < siblings.Count)
+            {
+                PdfOutline outline = siblings[index];
+                bookmark.Title = outline.Title;
+                int page = Enumerable.Range(0, doc.Document.PageCount).FirstOrDefault(i => ReferenceEquals(doc.Document.Pages[i], outline.DestinationPage)) + 1;
+                bookmark.Action = Action.CreateGoto(Destination.CreateFit(outline.DestinationPage == null ? null : doc.GetPage(page)));
+            }
+            return bookmark;
+        }
+
+        public bool IsValid() => Title != null;
+
+        public string GetTitle() => Title;
+
+        public Bookmark GetNext() => siblings == null ? new Bookmark() : At(doc, siblings, index + 1);
+
+        public Action GetAction() => Action ?? new Action();
 
         public void SetAction(Action action)
         {
@@ -449,6 +508,8 @@ namespace pdftron.PDF
         internal Page Page { get; private set; }
 
         public static Destination CreateFit(Page page) => new Destination { Page = page };
+
+        public Page GetPage() => Page;
     }
 
     public class Action
@@ -456,5 +517,7 @@ namespace pdftron.PDF
         internal Destination Destination { get; private set; }
 
         public static Action CreateGoto(Destination destination) => new Action { Destination = destination };
+
+        public Destination GetDest() => Destination ?? new Destination();
     }
 }

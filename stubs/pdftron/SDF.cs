@@ -1,5 +1,5 @@
 // Stand-in for PDFTron's pdftron.SDF: save options and the undo manager, whose snapshots are saved
-// copies of the document.
+// copies of the document with its modified flag.
 using pdftron.PDF;
 using System;
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ namespace pdftron.SDF
     public class UndoManager : IDisposable
     {
         private readonly PDFDoc doc;
-        private readonly Stack<byte[]> snapshots = new Stack<byte[]>();
+        private readonly Stack<(byte[] bytes, bool modified)> snapshots = new Stack<(byte[], bool)>();
 
         internal UndoManager(PDFDoc doc)
         {
@@ -29,7 +29,7 @@ namespace pdftron.SDF
 
         public void TakeSnapshot()
         {
-            snapshots.Push(doc.ToBytes());
+            snapshots.Push((doc.ToBytes(), doc.IsModified()));
         }
 
         public bool CanUndo()
@@ -41,7 +41,8 @@ namespace pdftron.SDF
         {
             if (snapshots.Count > 0)
             {
-                doc.Reload(snapshots.Pop());
+                var snapshot = snapshots.Pop();
+                doc.Reload(snapshot.bytes, snapshot.modified);
             }
         }
 
