@@ -109,8 +109,15 @@ namespace PDFPlusPlus
                         if (args[i].ToLower() == "/actionfile")
                         {
                             // The index moves onto the file path. If that file does not exist, the
-                            // same argument is then checked against /version.
-                            if (++i < args.Length)
+                            // same argument is then checked against /version. With no file after
+                            // it the run ends with exit code 1.
+                            if (++i >= args.Length)
+                            {
+                                Console.WriteLine("/actionfile needs the path of an action file");
+                                Shutdown(1);
+                                return true;
+                            }
+                            else
                             {
                                 string jsonstr;
                                 if (File.Exists(args[i]))
@@ -121,6 +128,7 @@ namespace PDFPlusPlus
                                     jsonstr = System.IO.File.ReadAllText(args[i]).Replace("\\\\", "\\");
                                     jsonstr = Regex.Replace(jsonstr, @"\\", @"\\");
 
+                                    EasyPDF.Helpers.FileToPDF.qtbins = Path.Combine(Path.GetDirectoryName(new Uri(typeof(MainWindow).Assembly.CodeBase).LocalPath), "QtBinaries");
                                     var digester = new EasyPDF.PDFActionsDigester();
                                     try
                                     {
@@ -144,9 +152,10 @@ namespace PDFPlusPlus
                                     }
                                     catch
                                     {
-                                        // A thrown action still returns true, so no window or
-                                        // single-instance check follows.
+                                        // A thrown action ends the run with exit code 1, so no
+                                        // window or single-instance check follows.
                                         Console.WriteLine("Unexpected error occurred while processing actions");
+                                        Shutdown(1);
                                     }
                                     return true;
                                 }
