@@ -161,11 +161,9 @@ namespace PDFPlusPlus.InterProcessCommunication
         /// </summary>
         public static bool SaveToBritetro(string fullpath, string defaultName, string britetroReference = "")
         {
-            // Discovery runs, but the send targets MainWindowHandle, so a handle preferred from a
-            // ping is not used here.
-            if (!IsBritetroAvailable()) return false;
-
-            var handleToBritetro = MainWindowHandle;
+            // The send goes to the handle that discovery finds, which may be one preferred from a
+            // ping.
+            var handleToBritetro = GetHandleToBritetro();
             if (handleToBritetro != IntPtr.Zero)
             {
                 if (defaultName == null)

@@ -170,11 +170,9 @@ namespace PDFPlusPlus.InterProcessCommunication
         /// </summary>
         public static bool SaveToEasyPDFExample(string fullpath, string defaultName, string EasyPDFExampleReference = "")
         {
-            // Runs discovery, but the send goes to MainWindowHandle, not to the returned handle. A
-            // handle preferred from a ping is therefore not the target here.
-            if (!IsEasyPDFExampleAvailable()) return false;
-
-            var handleToEasyPDFExample = MainWindowHandle;
+            // The send goes to the handle that discovery finds, which may be one preferred from a
+            // ping.
+            var handleToEasyPDFExample = GetHandleToEasyPDFExample();
             if (handleToEasyPDFExample != IntPtr.Zero)
             {
                 if (defaultName == null)

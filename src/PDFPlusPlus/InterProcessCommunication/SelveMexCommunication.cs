@@ -161,11 +161,9 @@ namespace PDFPlusPlus.InterProcessCommunication
         /// </summary>
         public static bool SaveToSelveMex(string fullpath, string defaultName, string selveMexReference = "")
         {
-            // Discovery runs, but the send targets MainWindowHandle, so a handle preferred from a
-            // ping is not used here.
-            if (!IsSelveMexAvailable()) return false;
-
-            var handleToSelveMex = MainWindowHandle;
+            // The send goes to the handle that discovery finds, which may be one preferred from a
+            // ping.
+            var handleToSelveMex = GetHandleToSelveMex();
             if (handleToSelveMex != IntPtr.Zero)
             {
                 if (defaultName == null)
