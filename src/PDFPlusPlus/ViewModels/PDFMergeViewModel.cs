@@ -16,7 +16,7 @@ using GongSolutions.Wpf.DragDrop;
 using PDFPlusPlus.BusinessLogic;
 using PDFPlusPlus.Helpers;
 using PDFPlusPlus.InterProcessCommunication;
-using PDFPlusPlus.Views.PDFMultiView;
+using static PDFPlusPlus.Views.PDFMultiView;
 
 namespace PDFPlusPlus.ViewModels
 {
@@ -642,19 +642,18 @@ namespace PDFPlusPlus.ViewModels
             else if (e.Error != null)
             {
                 var errormessage = "";
-                // IsAssignableFrom is called on the error's own type, so a branch matches only
-                // when the error is exactly that type or one of its base types. Derived exception
-                // types fall through and leave errormessage empty.
-                if (e.Error.GetType().IsAssignableFrom(typeof(EasyPDFException)))
+                // Each branch matches the error's type or any type derived from it; other errors
+                // leave errormessage empty.
+                if (e.Error is EasyPDFException)
                 {
                     var pdf = e.Error as EasyPDFException;
                     errormessage = pdf.ErrorMsg;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(OutOfMemoryException)))
+                else if (e.Error is OutOfMemoryException)
                 {
                     errormessage = Resources.ErrorOutOfMemory;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(IOException)))
+                else if (e.Error is IOException)
                 {
                     errormessage = Resources.ErrorFileInUse;
                 }

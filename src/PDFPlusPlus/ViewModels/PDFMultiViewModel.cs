@@ -967,19 +967,19 @@ namespace PDFPlusPlus.ViewModels
             else if (e.Error != null)
             {
                 string errMsg = "";
-                // IsAssignableFrom is used here in reverse of "is", so only the exact types, or
-                // their base types, match. A subclass of IOException gets no specific message.
-                if (e.Error.GetType().IsAssignableFrom(typeof(EasyPDFException)))
+                // Each branch matches the error's type or any type derived from it, so a subclass
+                // of IOException gets the file-in-use message too.
+                if (e.Error is EasyPDFException)
                 {
                     var easyPDFException = e.Error as EasyPDFException;
                     errMsg = easyPDFException.ErrorMsg;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(OutOfMemoryException)))
+                else if (e.Error is OutOfMemoryException)
                 {
                     var outOfMemoryException = e.Error as OutOfMemoryException;
                     errMsg = Resources.Resources.ErrorOutOfMemory;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(IOException)))
+                else if (e.Error is IOException)
                 {
                     errMsg = Resources.Resources.ErrorFileInUse;
                 }

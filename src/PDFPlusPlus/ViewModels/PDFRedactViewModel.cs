@@ -786,18 +786,18 @@ namespace PDFPlusPlus.ViewModels
             {
                 string errorMsg = "";
 
-                // Only exact types of these three are recognised; other errors are reported with
-                // the generic message alone.
-                if (e.Error.GetType().IsAssignableFrom(typeof(EasyPDFException)))
+                // These three types and the types derived from them are recognised; other errors
+                // are reported with the generic message alone.
+                if (e.Error is EasyPDFException)
                 {
                     EasyPDFException typedError = e.Error as EasyPDFException;
                     errorMsg = typedError.ErrorMsg;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(OutOfMemoryException)))
+                else if (e.Error is OutOfMemoryException)
                 {
                     errorMsg = Resources.Resources.ErrorOutOfMemory;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(IOException)))
+                else if (e.Error is IOException)
                 {
                     errorMsg = Resources.Resources.ErrorFileInUse;
                 }

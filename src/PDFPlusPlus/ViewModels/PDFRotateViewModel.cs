@@ -4,7 +4,7 @@ using EasyPDF.Reporting;
 using PDFPlusPlus.BusinessLogic;
 using PDFPlusPlus.InterProcessCommunication;
 using PDFPlusPlus.Resources;
-using PDFPlusPlus.Views.PDFRotateView;
+using static PDFPlusPlus.Views.PDFRotateView;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -469,18 +469,18 @@ namespace PDFPlusPlus.ViewModels
             {
                 string errorMsg = "";
                 // The order of checks matters. A library error carries its own message. The other
-                // two checks compare exact types, so an exception derived from them leaves
-                // errorMsg empty and only the generic prefix is shown.
+                // two checks match their types and the types derived from them; any other error
+                // leaves errorMsg empty and only the generic prefix is shown.
                 if (e.Error is EasyPDF.EasyPDFException)
                 {
                     EasyPDF.EasyPDFException easyError = e.Error as EasyPDF.EasyPDFException;
                     errorMsg = easyError.ErrorMsg;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(System.OutOfMemoryException)))
+                else if (e.Error is System.OutOfMemoryException)
                 {
                     errorMsg = Resources.Resources.ErrorOutOfMemory;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(System.IO.IOException)))
+                else if (e.Error is System.IO.IOException)
                 {
                     errorMsg = Resources.Resources.ErrorFileInUse;
                 }
@@ -571,11 +571,11 @@ namespace PDFPlusPlus.ViewModels
                 {
                     // we set marqueeProgressBar to Indeterminate when progress is 0
                     if (value == 0 && worker.IsBusy) {
-                        Views.PDFStampView.StampView.ProgressBarStamp.IsIndeterminate = true;
+                        RotateView.ProgressBarStamp.IsIndeterminate = true;
                         MainWindow.AppWindow.TaskbarItemProgressState = TaskbarItemProgressState.Indeterminate;
                     }
                     else {
-                        Views.PDFStampView.StampView.ProgressBarStamp.IsIndeterminate = false;
+                        RotateView.ProgressBarStamp.IsIndeterminate = false;
                         MainWindow.AppWindow.TaskbarItemProgressState = TaskbarItemProgressState.Normal;
                     }
                     currentProgress = value;

@@ -3,7 +3,7 @@ using EasyPDF.InterProcessCommunication;
 using EasyPDF.Reporting;
 using PDFPlusPlus.BusinessLogic;
 using PDFPlusPlus.Resources;
-using PDFPlusPlus.Views.PDFSplitView;
+using static PDFPlusPlus.Views.PDFSplitView;
 using Sentry;
 using System;
 using System.Collections.Generic;

@@ -18,7 +18,7 @@ using PDFPlusPlus.Helpers;
 using PDFPlusPlus.InterProcessCommunication;
 using PDFPlusPlus.Resources;
 using PDFPlusPlus.Properties;
-using PDFPlusPlus.Views.PDFStampView;
+using static PDFPlusPlus.Views.PDFStampView;
 using Sentry;
 
 namespace PDFPlusPlus.ViewModels
@@ -1245,11 +1245,11 @@ namespace PDFPlusPlus.ViewModels
                     EasyPDFException ex = (EasyPDFException)e.Error as EasyPDFException;
                     errorText = ex.ErrorMsg;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(OutOfMemoryException)))
+                else if (e.Error is OutOfMemoryException)
                 {
                     errorText = Resources.Resources.ErrorOutOfMemory;
                 }
-                else if (e.Error.GetType().IsAssignableFrom(typeof(IOException)))
+                else if (e.Error is IOException)
                 {
                     errorText = Resources.Resources.ErrorFileInUse;
                 }
