@@ -107,6 +107,27 @@ namespace EasyPDF
             set => setConfigurations(nameof(SecondLines), JsonConvert.SerializeObject(value));
         }
 
+        public string DefaultAnnexline
+        {
+            get => getConfiguration(nameof(DefaultAnnexline));
+            set => setConfigurations(nameof(DefaultAnnexline), value);
+        }
+
+        public List<string> AnnexLines
+        {
+            get => getList(nameof(AnnexLines));
+            set => setConfigurations(nameof(AnnexLines), JsonConvert.SerializeObject(value));
+        }
+
+        /// <summary>
+        /// The names of the stamp templates to choose from.
+        /// </summary>
+        public IList<string> Templates
+        {
+            get => getList(nameof(Templates));
+            set => setConfigurations(nameof(Templates), JsonConvert.SerializeObject(value));
+        }
+
         /// <summary>
         /// The stored value, or "" when the key was never set.
         /// </summary>
@@ -132,12 +153,12 @@ namespace EasyPDF
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(key));
         }
 
-        private bool getBool(string key)
+        internal bool getBool(string key)
         {
             return bool.TryParse(getConfiguration(key), out bool value) && value;
         }
 
-        private IList<string> getList(string key)
+        private List<string> getList(string key)
         {
             string json = getConfiguration(key);
             return json.Length > 0 ? JsonConvert.DeserializeObject<List<string>>(json) : new List<string>();

@@ -53,6 +53,7 @@ namespace EasyPDF
                 {
                     Pdf = new PDFtronFile(value, Password);
                     OriginalFileName = Path.GetFileName(value);
+                    IsLegalBinder = Pdf.Doc.GetDocInfo().GetCustomData(BinderDocument.DataKey).Length > 0;
                 }
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(PageCount));
@@ -291,6 +292,167 @@ namespace EasyPDF
         public void AddAttachment(string path)
         {
             Pdf.Doc.AddFileAttachment(path);
+        }
+
+        /// <summary>
+        /// The pages to turn, and by how much, when the Stamp tool processes the file.
+        /// </summary>
+        public string RotatePageRange { get; set; }
+        public int RotationAngle { get; set; }
+
+        public event EasyProgressEvent RedactProgressUpdate;
+
+        private volatile bool cancelBackground;
+        private readonly System.Threading.ManualResetEventSlim backgroundIdle = new System.Threading.ManualResetEventSlim(true);
+
+        /// <summary>
+        /// Whether an image is shown at less than 150 dots per inch; set by CheckIfFileContainsLowDPIImages.
+        /// </summary>
+        public bool ContainsLowDPIImages { get; private set; }
+
+        /// <summary>
+        /// Looks through the pages' images; a cancellable check stops at CancelBackgroundTasksAndWait.
+        /// </summary>
+        public void CheckIfFileContainsLowDPIImages(bool cancellable)
+        {
+            backgroundIdle.Reset();
+            cancelBackground = false;
+            try
+            {
+                ContainsLowDPIImages = false;
+                PDFDoc doc = Pdf?.Doc;
+                for (int number = 1; doc != null && number <= doc.GetPageCount() && !ContainsLowDPIImages && !(cancellable && cancelBackground); number++)
+                {
+                    using (var reader = new ElementReader())
+                    {
+                        reader.Begin(doc.GetPage(number));
+                        for (Element element = reader.Next(); element != null && !ContainsLowDPIImages; element = reader.Next())
+                        {
+                            var box = new Rect();
+                            ContainsLowDPIImages = element.GetType() == Element.Type.e_image && element.GetImageWidth() > 0
+                                && element.GetBBox(box) && box.Width() > 0 && element.GetImageWidth() / (box.Width() / 72) < 150;
+                        }
+                    }
+                }
+                OnPropertyChanged(nameof(ContainsLowDPIImages));
+            }
+            finally
+            {
+                backgroundIdle.Set();
+            }
+        }
+
+        public void CancelBackgroundTasksAndWait()
+        {
+            cancelBackground = true;
+            backgroundIdle.Wait();
+        }
+
+        /// <summary>
+        /// Whether the file on disk can no longer be read as a whole.
+        /// </summary>
+        public bool IsPDFCorrupted()
+        {
+            try
+            {
+                using (var doc = new PDFDoc(OriginalFullPathName))
+                {
+                    for (int page = 1; page <= doc.GetPageCount(); page++)
+                    {
+                        doc.GetPage(page).GetPageWidth();
+                    }
+                    return !doc.InitSecurityHandler(Password);
+                }
+            }
+            catch (Exception)
+            {
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// The markings of the file (its annotations that are search results) as JSON.
+        /// </summary>
+        public void ExportAnnotationsAsJsonFile(string path)
+        {
+            var results = new List<SearchResult>();
+            for (int number = 1; number <= PageCount; number++)
+            {
+                Page page = Pdf.Doc.GetPage(number);
+                for (int i = 0; i < page.GetNumAnnots(); i++)
+                {
+                    results.AddRange(page.GetAnnot(i).AsSearchResult(number));
+                }
+            }
+            File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(results));
+        }
+
+        public void ImportAnnotationsFromJsonFile(string path)
+        {
+            var results = new SearchResults();
+            foreach (SearchResult result in Newtonsoft.Json.JsonConvert.DeserializeObject<List<SearchResult>>(File.ReadAllText(path)))
+            {
+                results.Add(result);
+            }
+            Pdf.MarkWithAnnotations(results);
+        }
+
+        public void ExportAnnotationsAsXfdfFile(string path)
+        {
+            using (var fdf = Pdf.Doc.FDFExtract(PDFDoc.ExtractFlag.e_annots_only))
+            {
+                fdf.SaveAsXFDF(path);
+            }
+        }
+
+        /// <summary>
+        /// Puts the annotations of an XFDF file onto the pages, those of pages firstPage to lastPage
+        /// (-1 for the last) moved by pageOffset pages; with replace, the annotations those pages
+        /// had are removed first.
+        /// </summary>
+        public void ImportAnnotationsFromXfdfFile(string path, int pageOffset, int firstPage, int lastPage, bool replace)
+        {
+            using (var fdf = pdftron.FDF.FDFDoc.CreateFromXFDF(path))
+            {
+                int last = lastPage < 0 ? int.MaxValue : lastPage;
+                var chosen = fdf.Annots.Where(a => a.page >= firstPage && a.page <= last).Select(a => (page: a.page + pageOffset, a.annot)).ToList();
+                if (replace)
+                {
+                    foreach (Page page in chosen.Select(a => Pdf.Doc.GetPage(a.page)).Where(p => p != null))
+                    {
+                        for (int i = page.GetNumAnnots() - 1; i >= 0; i--)
+                        {
+                            page.AnnotRemove(page.GetAnnot(i));
+                        }
+                    }
+                }
+                fdf.Annots.Clear();
+                fdf.Annots.AddRange(chosen);
+                Pdf.Doc.FDFMerge(fdf);
+            }
+        }
+
+        /// <summary>
+        /// Web links to a page of this document ("#page=N") become links to that page.
+        /// </summary>
+        public void RecreateDocumentlinkFromWebLinks()
+        {
+            for (int number = 1; number <= PageCount; number++)
+            {
+                Page page = Pdf.Doc.GetPage(number);
+                for (int i = page.GetNumAnnots() - 1; i >= 0; i--)
+                {
+                    Annot annot = page.GetAnnot(i);
+                    var target = annot.GetType() == Annot.Type.e_Link ? System.Text.RegularExpressions.Regex.Match(new pdftron.PDF.Annots.Link(annot).GetURI() ?? "", @"#page=(\d+)$") : null;
+                    if (target?.Success == true && Pdf.Doc.GetPage(int.Parse(target.Groups[1].Value)) is Page destination)
+                    {
+                        var link = new pdftron.PDF.Annots.Link(annot);
+                        link.SetDestination(Destination.CreateFit(destination));
+                        page.AnnotRemove(annot);
+                        page.AnnotPushBack(link);
+                    }
+                }
+            }
         }
 
         /// <summary>

@@ -23,6 +23,8 @@ namespace pdftron.PDF
         internal string OverlayText;
         internal double[] QuadPoints;
         internal readonly Dictionary<string, string> CustomData = new Dictionary<string, string>();
+        internal string Uri;
+        internal int GoToPage;
         private PdfDictionary read;
         private bool withAppearance;
 
@@ -41,6 +43,8 @@ namespace pdftron.PDF
             OverlayText = other.OverlayText;
             QuadPoints = other.QuadPoints;
             CustomData = other.CustomData;
+            Uri = other.Uri;
+            GoToPage = other.GoToPage;
             read = other.read;
             withAppearance = other.withAppearance;
         }
@@ -50,6 +54,7 @@ namespace pdftron.PDF
             e_Square,
             e_Highlight,
             e_Redact,
+            e_Link,
             e_Unknown
         }
 
@@ -60,6 +65,7 @@ namespace pdftron.PDF
                 case "Square": return Type.e_Square;
                 case "Highlight": return Type.e_Highlight;
                 case "Redact": return Type.e_Redact;
+                case "Link": return Type.e_Link;
                 default: return Type.e_Unknown;
             }
         }
@@ -143,6 +149,20 @@ namespace pdftron.PDF
                 }
                 dict.Elements["/PDFPlusPlusData"] = data;
             }
+            if (GoToPage > 0)
+            {
+                var destination = new PdfArray(doc);
+                destination.Elements.Add(doc.Pages[GoToPage - 1].Reference);
+                destination.Elements.Add(new PdfName("/Fit"));
+                dict.Elements["/Dest"] = destination;
+            }
+            else if (Uri != null)
+            {
+                var action = new PdfDictionary(doc);
+                action.Elements["/S"] = new PdfName("/URI");
+                action.Elements["/URI"] = new PdfString(Uri);
+                dict.Elements["/A"] = action;
+            }
             if (withAppearance)
             {
                 dict.Elements["/AP"] = Appearance(doc);
@@ -199,6 +219,8 @@ namespace pdftron.PDF
             annot.QuadPoints = Numbers(dict.Elements.GetArray("/QuadPoints"));
             annot.Opacity = dict.Elements.ContainsKey("/CA") ? dict.Elements.GetReal("/CA") : 1;
             annot.OverlayText = dict.Elements.ContainsKey("/OverlayText") ? dict.Elements.GetString("/OverlayText") : null;
+            PdfDictionary action = dict.Elements.GetDictionary("/A");
+            annot.Uri = action?.Elements.GetName("/S") == "/URI" ? action.Elements.GetString("/URI") : null;
             PdfDictionary data = dict.Elements.GetDictionary("/PDFPlusPlusData");
             foreach (string key in data?.Elements.Keys ?? Enumerable.Empty<string>())
             {
@@ -293,6 +315,27 @@ namespace pdftron.PDF.Annots
         public void SetOverlayText(string text)
         {
             OverlayText = text;
+        }
+    }
+
+    public class Link : Annot
+    {
+        public Link(Annot annot) : base(annot)
+        {
+        }
+
+        /// <summary>
+        /// The web address the link opens; null when it opens none.
+        /// </summary>
+        public string GetURI() => Uri;
+
+        /// <summary>
+        /// Makes the link go to the page instead; it takes effect when the link is pushed onto a page.
+        /// </summary>
+        public void SetDestination(Destination destination)
+        {
+            GoToPage = destination.GetPage().GetIndex();
+            Uri = null;
         }
     }
 

@@ -9,6 +9,7 @@ using PdfSharp.Pdf.Content.Objects;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace pdftron.PDF
 {
@@ -24,6 +25,8 @@ namespace pdftron.PDF
         internal readonly Type Kind;
         internal readonly Page Source;
         internal readonly List<CObject> Operators;
+        internal XMatrix Placement;
+        internal int ImageWidth;
 
         internal Element(Type kind, Page source, List<CObject> operators)
         {
@@ -35,9 +38,28 @@ namespace pdftron.PDF
         public new Type GetType() => Kind;
 
         /// <summary>
-        /// Text is not measured here: the box stays as it is and false is returned.
+        /// The image's width in pixels; 0 for other elements.
         /// </summary>
-        public bool GetBBox(Rect outRect) => false;
+        public int GetImageWidth() => ImageWidth;
+
+        /// <summary>
+        /// The box an image is drawn in, on the page. Text is not measured here: for other
+        /// elements the box stays as it is and false is returned.
+        /// </summary>
+        public bool GetBBox(Rect outRect)
+        {
+            if (Kind != Type.e_image)
+            {
+                return false;
+            }
+            XPoint[] corners = { new XPoint(0, 0), new XPoint(1, 0), new XPoint(0, 1), new XPoint(1, 1) };
+            Placement.Transform(corners);
+            outRect.x1 = corners.Min(c => c.X);
+            outRect.y1 = corners.Min(c => c.Y);
+            outRect.x2 = corners.Max(c => c.X);
+            outRect.y2 = corners.Max(c => c.Y);
+            return true;
+        }
     }
 
     public class ElementReader : IDisposable
@@ -51,12 +73,28 @@ namespace pdftron.PDF
             elements.Clear();
             var pending = new List<CObject>();
             Element last = null;
+            var states = new Stack<XMatrix>();
+            XMatrix ctm = XMatrix.Identity;
             foreach (CObject item in ContentReader.ReadContent(page.PdfPage))
             {
                 var op = item as COperator;
+                if (op?.Name == "q")
+                {
+                    states.Push(ctm);
+                }
+                else if (op?.Name == "Q" && states.Count > 0)
+                {
+                    ctm = states.Pop();
+                }
+                else if (op?.Name == "cm" && op.Operands.Count == 6)
+                {
+                    double[] m = op.Operands.Select(Number).ToArray();
+                    ctm.Prepend(new XMatrix(m[0], m[1], m[2], m[3], m[4], m[5]));
+                }
                 if (op?.Name == "Do")
                 {
-                    elements.Enqueue(new Element(Element.Type.e_image, page, new List<CObject> { op }));
+                    var image = page.PdfPage.Resources.Elements.GetDictionary("/XObject")?.Elements.GetDictionary((op.Operands[0] as CName)?.Name ?? "");
+                    elements.Enqueue(new Element(Element.Type.e_image, page, new List<CObject> { op }) { Placement = ctm, ImageWidth = image?.Elements.GetInteger("/Width") ?? 0 });
                     continue;
                 }
                 pending.Add(item);
@@ -68,6 +106,8 @@ namespace pdftron.PDF
             }
             last?.Operators.AddRange(pending);
         }
+
+        private static double Number(CObject operand) => operand is CReal real ? real.Value : operand is CInteger integer ? integer.Value : 0;
 
         /// <summary>
         /// The next element, or null at the end.

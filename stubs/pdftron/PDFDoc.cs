@@ -27,17 +27,38 @@ namespace pdftron.PDF
             Document = new PdfDocument();
         }
 
+        /// <summary>
+        /// Opens the file; an encrypted one stays closed until InitSecurityHandler gets its password.
+        /// </summary>
         public PDFDoc(string path)
         {
             this.path = path;
-            Document = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
+            try
+            {
+                Document = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
+            }
+            catch (PdfReaderException ex) when (ex.Message.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                Document = null;
+            }
         }
 
         /// <summary>
-        /// The document is opened with its security handler by the constructor.
+        /// True when the document is open, after the password when it needs one.
         /// </summary>
-        public bool InitSecurityHandler()
+        public bool InitSecurityHandler(string password = "")
         {
+            if (Document == null && !string.IsNullOrEmpty(password))
+            {
+                try
+                {
+                    Document = PdfReader.Open(path, password, PdfDocumentOpenMode.Modify);
+                }
+                catch (PdfReaderException)
+                {
+                    return false;
+                }
+            }
             return Document != null;
         }
 
@@ -223,6 +244,26 @@ namespace pdftron.PDF
 
         public Bookmark GetFirstBookmark() => Bookmark.At(this, Document.Outlines, 0);
 
+        public PDFDocInfo GetDocInfo() => new PDFDocInfo(this);
+
+        public enum ExtractFlag
+        {
+            e_annots_only
+        }
+
+        public pdftron.FDF.FDFDoc FDFExtract(ExtractFlag flag) => pdftron.FDF.FDFDoc.Extract(this);
+
+        /// <summary>
+        /// Puts the annotations onto their pages; those for pages the document lacks are left out.
+        /// </summary>
+        public void FDFMerge(pdftron.FDF.FDFDoc fdf)
+        {
+            foreach (var (page, annot) in fdf.Annots)
+            {
+                GetPage(page)?.AnnotPushBack(annot);
+            }
+        }
+
         /// <summary>
         /// Numbers the pages from the given page on as the label says.
         /// </summary>
@@ -260,6 +301,27 @@ namespace pdftron.PDF
         public void Dispose()
         {
             Document?.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The document's information dictionary, with custom entries of the program's own.
+    /// </summary>
+    public class PDFDocInfo
+    {
+        private readonly PDFDoc doc;
+
+        internal PDFDocInfo(PDFDoc doc)
+        {
+            this.doc = doc;
+        }
+
+        public string GetCustomData(string key) => doc.Document.Info.Elements.GetString("/" + key) ?? "";
+
+        public void SetCustomData(string key, string value)
+        {
+            doc.Document.Info.Elements["/" + key] = new PdfString(value, PdfStringEncoding.Unicode);
+            doc.Changed();
         }
     }
 
@@ -493,6 +555,12 @@ namespace pdftron.PDF
 
         public string GetTitle() => Title;
 
+        public bool IsOpen() => siblings != null && index < siblings.Count && siblings[index].Opened;
+
+        public bool HasChildren() => siblings != null && index < siblings.Count && siblings[index].HasChildren;
+
+        public Bookmark GetFirstChild() => HasChildren() ? At(doc, siblings[index].Outlines, 0) : new Bookmark();
+
         public Bookmark GetNext() => siblings == null ? new Bookmark() : At(doc, siblings, index + 1);
 
         public Action GetAction() => Action ?? new Action();
@@ -512,6 +580,16 @@ namespace pdftron.PDF
         public Page GetPage() => Page;
     }
 
+    public class ActionParameter
+    {
+        public ActionParameter(Action action)
+        {
+            Action = action;
+        }
+
+        internal Action Action { get; }
+    }
+
     public class Action
     {
         internal Destination Destination { get; private set; }
@@ -519,5 +597,7 @@ namespace pdftron.PDF
         public static Action CreateGoto(Destination destination) => new Action { Destination = destination };
 
         public Destination GetDest() => Destination ?? new Destination();
+
+        public bool IsValid() => Destination != null;
     }
 }

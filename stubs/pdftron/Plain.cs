@@ -65,12 +65,77 @@ namespace pdftron.PDF
     public class PDFViewWPF : System.Windows.Controls.Control
     {
         private PDFDoc doc;
+        private int currentPage = 1;
 
         public PDFDoc GetDoc() => doc;
 
         public void SetDoc(PDFDoc doc)
         {
             this.doc = doc;
+            currentPage = 1;
+        }
+
+        public int GetCurrentPage() => currentPage;
+
+        public bool SetCurrentPage(int pageNumber)
+        {
+            if (doc == null || pageNumber < 1 || pageNumber > doc.GetPageCount())
+            {
+                return false;
+            }
+            currentPage = pageNumber;
+            return true;
+        }
+    }
+}
+
+namespace pdftron.PDF.Tools
+{
+    /// <summary>
+    /// Holds the tool the viewer's user works with; the plain viewer draws nothing with it.
+    /// </summary>
+    public class ToolManager
+    {
+        public enum ToolType
+        {
+            e_pan,
+            e_text_select,
+            e_line_create,
+            e_rect_create,
+            e_text_highlight,
+            e_annot_edit
+        }
+
+        public ToolManager(PDFViewWPF view)
+        {
+            View = view;
+        }
+
+        public PDFViewWPF View { get; }
+
+        public ToolType CurrentTool { get; private set; }
+
+        public void CreateTool(ToolType type)
+        {
+            CurrentTool = type;
+        }
+    }
+}
+
+namespace pdftron.PDF.Tools.Utilities
+{
+    public static class ActionUtils
+    {
+        /// <summary>
+        /// A go-to action shows its page.
+        /// </summary>
+        public static void ExecuteAction(ActionParameter parameter, PDFViewWPF view)
+        {
+            Page page = parameter.Action?.GetDest().GetPage();
+            if (page != null)
+            {
+                view.SetCurrentPage(page.GetIndex());
+            }
         }
     }
 }

@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using pdftron.PDF;
 using PDFPlusPlus.Controls;
 using PDFPlusPlus.Helpers;
-using pdftron.PDF.Controls;
-using pdftron.PDF.Model;
 using PDFPlusPlus.Controls.ViewModels;
 
 

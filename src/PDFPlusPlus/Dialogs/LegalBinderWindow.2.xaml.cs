@@ -3,7 +3,6 @@ using EasyPDF.InterProcessCommunication;
 using PDFPlusPlus.InterProcessCommunication;
 using EasyPDF.Helpers;
 using PDFPlusPlus.BusinessLogic;
-using PDFPlusPlus.Settings;
 using PDFPlusPlus.ViewModels;
 using System;
 using System.ComponentModel;

@@ -111,7 +111,7 @@ namespace PDFPlusPlus.Helpers
                     file_path = input_path;
                     docpassword = password;
                     doc = new PDFDoc(input_path);
-                    doc.InitSecurityHandler();
+                    doc.InitSecurityHandler(docpassword);
                     undoManager = doc.GetUndoManager();
                 }
             }

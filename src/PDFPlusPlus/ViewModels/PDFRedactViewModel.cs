@@ -1,5 +1,4 @@
 using EasyPDF;
-using EasyPDF.Help;
 using EasyPDF.Helpers;
 using EasyPDF.InterProcessCommunication;
 using EasyPDF.Reporting;
@@ -8,7 +7,6 @@ using PDFPlusPlus.Dialogs;
 using PDFPlusPlus.Helpers;
 using PDFPlusPlus.InterProcessCommunication;
 using PDFPlusPlus.Resources;
-using Swordfish.NET.Collections;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -11,13 +11,13 @@ using System.Windows.Shell;
 using EasyPDF;
 using EasyPDF.Helpers;
 using EasyPDF.InterProcessCommunication;
-using EasyPDF.Outline;
 using Newtonsoft.Json;
 using PDFPlusPlus.BusinessLogic;
 using PDFPlusPlus.Helpers;
 using PDFPlusPlus.InterProcessCommunication;
 using PDFPlusPlus.Resources;
 using PDFPlusPlus.Properties;
+using beAEasyBinder;
 using static PDFPlusPlus.Views.PDFStampView;
 using Sentry;
 

@@ -76,7 +76,7 @@ namespace PDFPlusPlus.Views
           {
             // Converted without prompting the user. The list holds the converted file, while the
             // display name stays the one the caller passed.
-            string pdffile = FileToPDF.ConvertFileToPDF(fullfilepath, allowinteraction: false, repairDocumentIfNeeded: true);
+            string pdffile = FileToPDF.ConvertFileToPDF(fullfilepath);
             vm.PDFFiles.Add(new PDFfile(pdffile) { OriginalFileName = filename });
           }
           else return;
@@ -121,7 +121,7 @@ namespace PDFPlusPlus.Views
           {
             // Converted without prompting; the batch entry's FileDescription becomes the display
             // name.
-            string pdffile = FileToPDF.ConvertFileToPDF(fileObject.FullFilePath, allowinteraction: false, repairDocumentIfNeeded: true);
+            string pdffile = FileToPDF.ConvertFileToPDF(fileObject.FullFilePath);
             vm.PDFFiles.Add(new PDFfile(pdffile) { OriginalFileName = fileObject.FileDescription });
           }
         }
@@ -184,14 +184,14 @@ namespace PDFPlusPlus.Views
 
       // Only the process command is refreshed here, not the full InvalidateCommands used when
       // adding files.
-      vm.ProcessPDFCommand.RaiseCanExecuteChanged();
+      ((ViewModels.DelegateCommand)vm.ProcessPDFCommand).RaiseCanExecuteChanged();
     }
 
     private void MenuItemRemoveAll_Click(object sender, RoutedEventArgs e)
     {
       PDFPlusPlus.ViewModels.PDFMergeViewModel vm = this.DataContext as PDFPlusPlus.ViewModels.PDFMergeViewModel;
       vm.PDFFiles.Clear();
-      vm.ProcessPDFCommand.RaiseCanExecuteChanged();
+      ((ViewModels.DelegateCommand)vm.ProcessPDFCommand).RaiseCanExecuteChanged();
     }
 
     private void txtStartNumber_Wheel(object sender, System.Windows.Input.MouseWheelEventArgs e)

@@ -131,14 +131,14 @@ namespace PDFPlusPlus.Views
       }
       // The execute button's enabled state depends on the list, so it is re-evaluated after
       // removing.
-      tmpPDFCollection.ProcessPDFCommand.RaiseCanExecuteChanged();
+      ((DelegateCommand)tmpPDFCollection.ProcessPDFCommand).RaiseCanExecuteChanged();
     }
 
     private void MenuItemRemoveAll_Click(object sender, RoutedEventArgs e)
     {
       PDFMultiViewModel tmpPDFCollection = DataContext as PDFMultiViewModel;
       tmpPDFCollection.PDFFiles.Clear();
-      tmpPDFCollection.ProcessPDFCommand.RaiseCanExecuteChanged();
+      ((DelegateCommand)tmpPDFCollection.ProcessPDFCommand).RaiseCanExecuteChanged();
     }
 
     private void MenuItemOCRAll_Click(object sender, RoutedEventArgs e)
