@@ -1,6 +1,10 @@
 using EasyPDF;
+using EasyPDF.InterProcessCommunication;
 using PDFPlusPlus.BusinessLogic;
+using PDFPlusPlus.Dialogs;
 using PDFPlusPlus.Helpers;
+using PDFPlusPlus.InterProcessCommunication;
+using PDFPlusPlus.Views;
 using System;
 using System.IO;
 using System.Linq;
@@ -11,8 +15,9 @@ using System.Windows.Shell;
 namespace PDFPlusPlus
 {
     /// <summary>
-    /// The main window: one tab per tool, the taskbar progress, and the server end of the pipe
-    /// through which a second copy hands over its arguments.
+    /// The main window: one tab per tool, the taskbar progress, the server end of the pipe through
+    /// which a second copy hands over its arguments, and the receiver of the partner programs'
+    /// messages.
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -42,6 +47,97 @@ namespace PDFPlusPlus
         {
             base.OnSourceInitialized(e);
             WindowHandle = new WindowInteropHelper(this).Handle;
+            HwndSource.FromHwnd(WindowHandle)?.AddHook(OnWndProc);
+        }
+
+        /// <summary>
+        /// A message from a partner program counts as its ping; its files go to the tool that asked
+        /// for them, to the viewer, or to the legal binder window.
+        /// </summary>
+        private IntPtr OnWndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg != CopyDataMessage.WM_COPYDATA)
+            {
+                return IntPtr.Zero;
+            }
+            CopyDataMessage.CopyDataStruct cds = CopyDataMessage.LParamToCopyDataStruct(lParam);
+            if (!InterProcessCommunicationObject.TryParse(cds, out InterProcessCommunicationObject message))
+            {
+                return IntPtr.Zero;
+            }
+            bool forBinder = (short)cds.DwData == (short)InterProcessCommunicationType.BinderWindow;
+            handled = true;
+            BritetroCommunication.LastReceiveHandle = message.SendersHandle;
+            BritetroCommunication.LastVersionNumber = message.VersionNumber;
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                BritetroCommunication.PingReceived(message.SendersHandle);
+                try
+                {
+                    Receive(message, forBinder);
+                }
+                catch (Exception ex)
+                {
+                    CommunicationService.submitErrorReport(ex, null, "MainWindow.OnWndProc");
+                }
+            }));
+            return new IntPtr(1);
+        }
+
+        private void Receive(InterProcessCommunicationObject message, bool forBinder)
+        {
+            string sender = EasyPDF.InterProcessCommunication.Helpers.GetProcessNameByWindowHandle(message.SendersHandle);
+            var file = message.Files.FirstOrDefault();
+            if (forBinder || message.FileAction == IPCFileAction.Layer2Download)
+            {
+                var binder = Application.Current.Windows.OfType<LegalBinderWindow>().FirstOrDefault();
+                if (binder != null)
+                {
+                    binder.HandleIPCObject(message);
+                }
+                else
+                {
+                    new LegalBinderWindow(message) { Owner = this }.Show();
+                }
+                return;
+            }
+            if (file == null)
+            {
+                return;
+            }
+            if (message.Action == IPCAction.OpenFile)
+            {
+                new ViewerDialog(file.FullFilePath) { Owner = this }.Show();
+                return;
+            }
+            switch (message.FileAction)
+            {
+                case IPCFileAction.MergingCandidate:
+                    TabControlMain.SelectedIndex = 2;
+                    PDFMergeView.MergeView.AddFiles(message, sender);
+                    break;
+                case IPCFileAction.saveas:
+                    TabControlMain.SelectedIndex = 3;
+                    PDFSplitView.SplitView.OpenFile(file.FileDescription, file.FullFilePath, sender, message.Reference);
+                    break;
+                case IPCFileAction.ReceiveNewSource:
+                    TabControlMain.SelectedIndex = 4;
+                    PDFRotateView.RotateView.OpenFile(file.FileDescription, file.FullFilePath, sender, message.Reference);
+                    break;
+                case IPCFileAction.ChooseSingleFile:
+                    TabControlMain.SelectedIndex = 5;
+                    PDFRedactView.RedactView.OpenFile(file.FileDescription, file.FullFilePath, sender, message.Reference);
+                    break;
+                case IPCFileAction.ReplaceInDMS:
+                    TabControlMain.SelectedIndex = 1;
+                    PDFMultiView.MultiView.AddFiles(message, sender);
+                    break;
+                default:
+                    TabControlMain.SelectedIndex = 0;
+                    PDFStampView.StampView.OpenFile(file.FileDescription, file.FullFilePath, sender, message.Reference);
+                    break;
+            }
+            Activate();
         }
 
         public TaskbarItemProgressState TaskbarItemProgressState
@@ -65,6 +161,7 @@ namespace PDFPlusPlus
             foreach (string file in arguments.Select(a => a.Trim()).Where(File.Exists))
             {
                 TabControlMain.SelectedIndex = 0;
+                PDFStampView.StampView.OpenFile(Path.GetFileName(file), file);
             }
             if (WindowState == WindowState.Minimized)
             {

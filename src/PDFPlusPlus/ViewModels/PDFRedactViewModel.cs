@@ -723,6 +723,11 @@ namespace PDFPlusPlus.ViewModels
 
                 // Turns every included result into a real redaction before saving.
                 MarkBasedOnCache(markforredaction: true);
+                if (worker.CancellationPending)
+                {
+                    e.Cancel = true;
+                    return;
+                }
 
                 string tmpfilename = Configuration.GetUniqTempFilename(".pdf");
                 pdfTronFile.Save(tmpfilename);

@@ -836,7 +836,7 @@ namespace PDFPlusPlus.ViewModels
 
         private void ExportAnnotationsAsJson()
         {
-            string filename = Toolbox.SaveDialog("annotations.json", ".pdf", "(*.pdf)|*.pdf");
+            string filename = Toolbox.SaveDialog("annotations.json", ".json", "(*.json)|*.json");
             pdfFile.ExportAnnotationsAsJsonFile(filename);
         }
 
@@ -851,7 +851,7 @@ namespace PDFPlusPlus.ViewModels
 
         private void ExportAnnotationsAsXfdfFile()
         {
-            string filename = Toolbox.SaveDialog("annotations.xfdf", ".pdf", "(*.pdf)|*.pdf");
+            string filename = Toolbox.SaveDialog("annotations.xfdf", ".xfdf", "(*.xfdf)|*.xfdf");
             pdfFile.ExportAnnotationsAsXfdfFile(filename);
         }
 
@@ -894,7 +894,7 @@ namespace PDFPlusPlus.ViewModels
 
         private void SaveAsDocx()
         {
-            string filename = Toolbox.SaveDialog("docx", ".pdf", "(*.pdf)|*.pdf");
+            string filename = Toolbox.SaveDialog("docx", ".docx", "(*.docx)|*.docx");
             if (filename != null) WordInteropHelper.OpenPdfInWord(pdfFile.OriginalFullPathName, true, filename);
         }
 

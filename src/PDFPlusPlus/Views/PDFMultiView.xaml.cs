@@ -127,7 +127,7 @@ namespace PDFPlusPlus.Views
       // Each removal drops that row from the selection, which is what ends the loop.
       while (dgMergeFiles.SelectedItems.Count > 0)
       {
-        tmpPDFCollection.PDFFiles.RemoveAt(dgMergeFiles.SelectedIndex);
+        tmpPDFCollection.PDFFiles.Remove((PDFfile)dgMergeFiles.SelectedItem);
       }
       // The execute button's enabled state depends on the list, so it is re-evaluated after
       // removing.

@@ -168,7 +168,7 @@ namespace PDFPlusPlus.Views
                         || FileToPDF.IsFileConvertable(fileName))
                     {
                         string fPath = EasyPDF.Configuration.appTempFolder;
-                        if (fileName.ToString().IndexOfAny(Path.GetInvalidFileNameChars()) > 0)
+                        if (fileName.ToString().IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                         {
                             // Each invalid character becomes "_", e.g. "a:b.pdf" becomes
                             // "a_b.pdf".
