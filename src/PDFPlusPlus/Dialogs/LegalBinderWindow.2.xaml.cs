@@ -90,7 +90,7 @@ namespace PDFPlusPlus.Dialogs
                     legalBinderViewModel.IPCLatestFileObject = IPCObject.Files[0];
                     legalBinderViewModel.IPCProjectReference = IPCObject.Reference;
                     legalBinderViewModel.IPCLatestReference = IPCObject.Reference;
-                    // Always sent to britetro, and since this is IPC - send it back to britetro
+                    // Since this is IPC, the binder is sent back to the program it came from
                     if (legalBinderViewModel.BritetroEnabled)
                     {
                         // With either integration enabled, saving goes back to the case-management
@@ -99,7 +99,7 @@ namespace PDFPlusPlus.Dialogs
                     }
                     else if (legalBinderViewModel.SelveMexEnabled)
                     {
-                        legalBinderViewModel.LastSavedTo = "britetro";
+                        legalBinderViewModel.LastSavedTo = "selvemex";
                     }
                 }
             }
@@ -1006,10 +1006,17 @@ namespace PDFPlusPlus.Dialogs
                             }
                         }
 
+                        // An empty binder takes the files at the top level.
+                        if (legalBinderViewModel.Binder.TOC.Count == 0)
+                        {
+                            targetList = legalBinderViewModel.Binder.TOC;
+                            targetIndex = 0;
+                            break;
+                        }
+
                         // Walks to the deepest last branch. Example: the last top-level item A has
                         // children [x, B], and B has children [y]. The walk stops at B because y
-                        // has no children, so the files are appended after y. The walk calls
-                        // Last(), which needs at least one top-level item.
+                        // has no children, so the files are appended after y.
                         var node = legalBinderViewModel.Binder.TOC.Last();
                         while (node.Children != null && node.Children.Count > 0)
                         {
@@ -1369,7 +1376,7 @@ namespace PDFPlusPlus.Dialogs
             toc.BookmarkType = EasyBookmarkType.TableOfContent;
 
             // The table of contents goes right after a front page at index 0, or first otherwise.
-            if (legalBinderViewModel.Bookmarks[0].BookmarkType == EasyBookmarkType.Frontpage)
+            if (legalBinderViewModel.Bookmarks.Count > 0 && legalBinderViewModel.Bookmarks[0].BookmarkType == EasyBookmarkType.Frontpage)
             {
                 legalBinderViewModel.Bookmarks.Insert(1, toc); // Add after fp
             }
@@ -1876,9 +1883,9 @@ namespace PDFPlusPlus.Dialogs
             switch (e.Key)
             {
                 case Key.Escape:
-                    if (sender is EasyBookmark)
+                    if ((sender as FrameworkElement)?.DataContext is EasyBookmark bookmark)
                     {
-                        (sender as EasyBookmark).RestoreValue(nameof(EasyBookmark.Date));
+                        bookmark.RestoreValue(nameof(EasyBookmark.Date));
                     }
                     break;
             }

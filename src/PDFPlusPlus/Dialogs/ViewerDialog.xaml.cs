@@ -29,6 +29,8 @@ namespace PDFPlusPlus.Dialogs
             // Assumes the view model declared in XAML is in place once InitializeComponent
             // returns.
             pdfViewModel = DataContext as PDFViewerModel;
+            PDFGrid.Children.Add(pdfViewModel.Viewer);
+            Sidebar.Children.Add(pdfViewModel.SideWindow);
             pdfViewModel.ShowHighlightTools = showHighlightTools;
             pdfViewModel.ShowRedactionTools = showRedactionTools;
             pdfViewModel.IsRedactionMode = showRedactionTools;
@@ -143,7 +145,21 @@ namespace PDFPlusPlus.Dialogs
             Close();
         }
 
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            (PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource)?.AddHook(OnWndProc);
+        }
+
         #region Drop files
+        void mainGrid_Drop(object sender, DragEventArgs e)
+        {
+            if (pdfViewModel.CanOpenDocuments && e.Data.GetData(DataFormats.FileDrop) is string[] files && files.Length > 0)
+            {
+                pdfViewModel.OpenFile(files[0], null);
+            }
+        }
+
         void mainGrid_DragOver(object sender, DragEventArgs e)
         {
             // DragOver re-evaluates on each move so the cursor effect matches DragEnter.

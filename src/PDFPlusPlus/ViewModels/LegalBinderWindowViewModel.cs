@@ -176,12 +176,12 @@ namespace PDFPlusPlus.ViewModels
 
         /// <summary>
         /// "save" writes to the file the binder came from, asking for one the first time; any other
-        /// mode asks. A binder from Britetro goes back there.
+        /// mode asks. A binder from Britetro or SelveMex goes back there.
         /// </summary>
         private void Save(string mode)
         {
             string path = mode == "save" ? savedPath : null;
-            if (LastSavedTo == "britetro")
+            if (LastSavedTo == "britetro" || LastSavedTo == "selvemex")
             {
                 path = Path.Combine(Configuration.appTempFolder, Path.GetFileNameWithoutExtension(IPCLatestFileObject?.FileDescription ?? Resources.LegalBinder.DefaultBinderFilename).ReplaceInvalidFileNameChars() + ".pdf");
             }
@@ -194,6 +194,10 @@ namespace PDFPlusPlus.ViewModels
             if (LastSavedTo == "britetro")
             {
                 BritetroCommunication.SaveToBritetro(path, IPCLatestFileObject?.FileDescription, IPCLatestReference ?? IPCProjectReference);
+            }
+            else if (LastSavedTo == "selvemex")
+            {
+                SelveMexCommunication.SaveToSelveMex(path, IPCLatestFileObject?.FileDescription, IPCLatestReference ?? IPCProjectReference);
             }
             else
             {

@@ -599,7 +599,7 @@ namespace PDFPlusPlus.ViewModels
             MainWindow.AppWindow.Dispatcher.Invoke(new Action(() =>
             {
                 _tmpViewerFilename = tmpfilename;
-                viewerDialog = new PDFPlusPlus.Dialogs.ViewerDialog(tmpfilename, SearchResults, true, true, false);
+                viewerDialog = new PDFPlusPlus.Dialogs.ViewerDialog(tmpfilename, SearchResults, false, true, false);
                 viewerDialog.Owner = MainWindow.AppWindow;
                 viewerDialog.Closed += ViewerDialog_Closed;
                 viewerDialog.Show();
