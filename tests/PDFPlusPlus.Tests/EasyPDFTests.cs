@@ -38,6 +38,18 @@ namespace PDFPlusPlus.Tests
         }
 
         [Fact]
+        public void TheBulkRunWritesEachProcessedFileToItsSaveAsName()
+        {
+            string folder = Path.Combine(Path.GetDirectoryName(TestPdf.NewPath()), Path.GetRandomFileName(), "Processed");
+            Directory.CreateDirectory(folder);
+            var file = new PDFfile(TestPdf.Create("Body")) { MustApplyStamp = true, AnnexLine = "Bilag", AnnexNumber = "4" };
+            file.SaveAsFilename = Path.Combine(folder, file.OriginalFileName);
+
+            Assert.Equal(file.SaveAsFilename, new EasyPDFMethods().ProcessPDF(file));
+            Assert.Contains("Bilag 4", TestPdf.PageTexts(file.SaveAsFilename)[0]);
+        }
+
+        [Fact]
         public void RotatePagesTurnsOnlyTheListedPagesAndRefusesAnInvalidList()
         {
             string path = TestPdf.Create("P1", "P2", "P3");

@@ -11,9 +11,15 @@ namespace PDFPlusPlus.Tests
     public class PDFtronFileTests
     {
         [Fact]
-        public void MergeGivesAllPagesInOrderWithBlankPagesForDoubleSidedAndAFileNameBookmarkEach()
+        public void MergeGivesAllPagesInOrderWithBlankPagesForDoubleSidedTheFilesBookmarksAndAFileNameBookmarkEach()
         {
-            var files = new PDFfiles { new PDFfile(TestPdf.Create("A1")), new PDFfile(TestPdf.Create("B1", "B2")) };
+            string second = TestPdf.Create("B1", "B2");
+            using (var document = PdfSharp.Pdf.IO.PdfReader.Open(second, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+            {
+                document.Outlines.Add("Second page of B", document.Pages[1]);
+                document.Save(second);
+            }
+            var files = new PDFfiles { new PDFfile(TestPdf.Create("A1")), new PDFfile(second) };
             string merged = TestPdf.NewPath();
 
             PDFtronFile.MergePDFs(files, merged, doubleSided: true, importBookmarks: true, insertFilenamesAsNewBookmarks: true);
@@ -23,7 +29,7 @@ namespace PDFPlusPlus.Tests
             {
                 Assert.True(document.TryGetBookmarks(out var bookmarks));
                 var pages = bookmarks.Roots.Cast<UglyToad.PdfPig.Outline.DocumentBookmarkNode>().Select(b => (b.Title, b.PageNumber));
-                Assert.Equal(new[] { (files[0].OriginalFileName, 1), (files[1].OriginalFileName, 3) }, pages);
+                Assert.Equal(new[] { (files[0].OriginalFileName, 1), ("Second page of B", 4), (files[1].OriginalFileName, 3) }, pages);
             }
         }
 
@@ -74,22 +80,27 @@ namespace PDFPlusPlus.Tests
         }
 
         [Fact]
-        public void RedactionDrawsFilledBoxesWhereTheHitsWere()
+        public void RedactionDrawsFilledBoxesWhereTheTermTheCprNumberAndTheMailAddressWere()
         {
             string output = TestPdf.NewPath();
-            SearchResult hit;
-            using (var pdf = new PDFtronFile(TestPdf.Create("Client 010190-1234 signed")))
+            var results = new SearchResults();
+            using (var pdf = new PDFtronFile(TestPdf.Create("Hansen 010190-1234 hansen@example.dk")))
             {
-                var results = SearchCpr(pdf);
-                hit = results[0];
+                pdf.Search(new List<SearchRequest>
+                {
+                    new SearchRequest { Needle = "Hansen", WholeWord = true, CaseSensitive = true },
+                    new SearchRequest { Needle = SearchRequest.cprRegex, RegExSearch = true },
+                    new SearchRequest { Needle = SearchRequest.emailRegex, RegExSearch = true }
+                }, results);
                 pdf.MarkForRedaction(results);
                 pdf.Save(output);
             }
 
+            Assert.Equal(new[] { "010190-1234", "Hansen", "hansen@example.dk" }, results.Select(r => r.TermResult).OrderBy(t => t));
             using (var document = UglyToad.PdfPig.PdfDocument.Open(output))
             {
-                var boxes = document.GetPage(1).Paths.Where(p => p.IsFilled).Select(p => p.GetBoundingRectangle().Value);
-                Assert.Contains(boxes, b => System.Math.Abs(b.Left - hit.BoundsRect.x1) < 1 && System.Math.Abs(b.Top - hit.BoundsRect.y2) < 1);
+                var boxes = document.GetPage(1).Paths.Where(p => p.IsFilled).Select(p => p.GetBoundingRectangle().Value).ToList();
+                Assert.All(results, hit => Assert.Contains(boxes, b => System.Math.Abs(b.Left - hit.BoundsRect.x1) < 1 && System.Math.Abs(b.Top - hit.BoundsRect.y2) < 1));
             }
         }
 
