@@ -42,7 +42,7 @@ namespace PDFPlusPlus.BusinessLogic
             {
                 try
                 {
-                    using (var server = new NamedPipeServerStream(pipeName, PipeDirection.In))
+                    using (var server = new NamedPipeServerStream(pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances))
                     {
                         server.WaitForConnection();
                         string message = new StreamReader(server).ReadToEnd();

@@ -20,7 +20,7 @@ namespace PDFPlusPlus.Helpers
                 // is scrolled and searched again.
                 if (presenter == null)
                 {
-                    dataGrid.ScrollIntoView(rowContainer, dataGrid.Columns[column]);
+                    dataGrid.ScrollIntoView(rowContainer.Item, dataGrid.Columns[column]);
                     presenter = GetVisualChild<DataGridCellsPresenter>(rowContainer);
                 }
                 // try to get the cell but it may possibly be virtualized
@@ -28,7 +28,7 @@ namespace PDFPlusPlus.Helpers
                 if (cell == null)
                 {
                     // now try to bring into view and retreive the cell
-                    dataGrid.ScrollIntoView(rowContainer, dataGrid.Columns[column]);
+                    dataGrid.ScrollIntoView(rowContainer.Item, dataGrid.Columns[column]);
                     // There is no UpdateLayout here, unlike GetRow, so the retry may still return
                     // null.
                     cell = (DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(column);
