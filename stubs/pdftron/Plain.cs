@@ -1,6 +1,7 @@
 // Plain stand-ins for the parts of PDFTron that need a renderer or a converter which no served
 // package has: PDFDraw gives a blank white bitmap of the page's size, HTML2PDF converts nothing,
-// PDFACompliance writes the document unchanged, and PDFViewWPF holds its document and draws nothing.
+// PDFACompliance writes the document unchanged, and the viewer (PDFViewWPF with its ToolManager and
+// ActionUtils) holds its document, page and tool and draws nothing.
 using System;
 using System.Drawing;
 using System.IO;
