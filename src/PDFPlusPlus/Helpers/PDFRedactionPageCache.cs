@@ -140,7 +140,7 @@ namespace PDFPlusPlus.Helpers
             // Spaces match any whitespace run, a hyphen may be followed by whitespace, and *
             // matches the rest of a word. For example, "doe-smi*" becomes \b(doe-\s*smi\S*)\b. All
             // other characters go into the pattern as typed.
-            needle = @"\b(" + needle.Replace(" ", @"\s+").Replace("-", @"-\s*").Replace("*", @"\S*") + @")\b";
+            needle = @"\b(" + needle.Replace(" ", @"\s+").Replace("*", @"\S*").Replace("-", @"-\s*") + @")\b";
 
             return FindAndMarkRegex(needle, out matchcount, false, group);
         }

@@ -427,8 +427,9 @@ namespace PDFPlusPlus.Helpers
 						for (int i = 0; i < highlight.GetQuadPointCount(); i++)
 						{
 							QuadPoint quad = highlight.GetQuadPoint(i);
-							// The box uses corners p1 and p3 of the quad as opposite corners.
-							Rect boundsRect = new Rect(quad.p1.x, quad.p1.y, quad.p3.x, quad.p3.y);
+							// The box spans all four corners, whatever order the quad lists them in.
+							double[] xs = { quad.p1.x, quad.p2.x, quad.p3.x, quad.p4.x }, ys = { quad.p1.y, quad.p2.y, quad.p3.y, quad.p4.y };
+							Rect boundsRect = new Rect(xs.Min(), ys.Min(), xs.Max(), ys.Max());
 
 							searchResults.Add(new SearchResult() { BoundsRect = boundsRect, Page = currentpagenum, ExcludeFromRedaction = false, Group = SearchResultGroups.Analysered, OverlayColor = Color.Black, TermResult = "Highlight" });
 						}

@@ -651,9 +651,10 @@ namespace PDFPlusPlus.Helpers
                 temp_src_file = EasyPDF.Configuration.GetUniqTempFilename(".pdf");
                 // On-load PDF/A conversion is turned off during SaveAs so that saving does not
                 // call back into this conversion.
+                bool convertToPDFA = pdfFile.ConvertToPDFA;
                 if (pdfFile.ConvertToPDFA) pdfFile.ConvertToPDFA = false; // To disable on-load conversion, to avoid a potentially recursive call
                 pdfFile.SaveAs(temp_src_file);
-                pdfFile.ConvertToPDFA = true; // ...but can retain the flag, on the "real" PDF
+                pdfFile.ConvertToPDFA = convertToPDFA; // ...but can retain the flag, on the "real" PDF
             }
             else temp_src_file = pdfFile.OriginalFullPathName;
 
