@@ -480,13 +480,31 @@ namespace Syncfusion.UI.Xaml.TreeGrid
             }
         }
 
+        /// <summary>
+        /// Rebuilds the nodes and tells of the change in nodes: the node added, removed or moved,
+        /// with its place among the nodes.
+        /// </summary>
         private void ListChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (initCount == 0)
+            List<TreeNode> before = View.Nodes.ToList();
+            RepopulateTree();
+            TreeNode NodeOf(List<TreeNode> nodes, IList items) => nodes.FirstOrDefault(n => items != null && items.Count > 0 && ReferenceEquals(n.Item, items[0]));
+            TreeNode added = NodeOf(View.Nodes, e.NewItems), removed = NodeOf(before, e.OldItems);
+            switch (e.Action)
             {
-                RepopulateTree();
+                case NotifyCollectionChangedAction.Add when added != null:
+                    View.RaiseNodeCollectionChanged(new NotifyCollectionChangedEventArgs(e.Action, added, View.Nodes.IndexOf(added)));
+                    break;
+                case NotifyCollectionChangedAction.Remove when removed != null:
+                    View.RaiseNodeCollectionChanged(new NotifyCollectionChangedEventArgs(e.Action, removed, before.IndexOf(removed)));
+                    break;
+                case NotifyCollectionChangedAction.Move when added != null:
+                    View.RaiseNodeCollectionChanged(new NotifyCollectionChangedEventArgs(e.Action, added, View.Nodes.IndexOf(added), before.IndexOf(removed)));
+                    break;
+                default:
+                    View.RaiseNodeCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+                    break;
             }
-            View.RaiseNodeCollectionChanged(e);
         }
 
         public void ScrollInView(RowColumnIndex rowColumnIndex)
