@@ -279,10 +279,6 @@ namespace Syncfusion.UI.Xaml.TreeGrid
         internal void ShowDragDropPopup(DropPosition dropPosition, ObservableCollection<TreeNode> nodes, DragEventArgs args)
         {
         }
-
-        internal void RaiseDragStart(TreeGridRowDragStartEventArgs e) => DragStart?.Invoke(TreeGrid, e);
-
-        internal void RaiseDrop(TreeGridRowDropEventArgs e) => Drop?.Invoke(TreeGrid, e);
     }
 
     public class TreeGridColumnSizer
