@@ -23,7 +23,12 @@ namespace EasyPDF
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        internal PDFtronFile Pdf { get; private set; }
+        private PDFtronFile pdf;
+
+        /// <summary>
+        /// The open document; a closed file opens it from its path again when it is next used.
+        /// </summary>
+        internal PDFtronFile Pdf => pdf ?? Open();
 
         public PDFfile()
         {
@@ -47,17 +52,20 @@ namespace EasyPDF
             get => originalFullPathName;
             set
             {
-                Close();
                 originalFullPathName = value;
-                if (!string.IsNullOrEmpty(value))
+                Reload();
+                if (pdf != null)
                 {
-                    Pdf = new PDFtronFile(value, Password);
                     OriginalFileName = Path.GetFileName(value);
-                    IsLegalBinder = Pdf.Doc.GetDocInfo().GetCustomData(BinderDocument.DataKey).Length > 0;
+                    IsLegalBinder = pdf.Doc.GetDocInfo().GetCustomData(BinderDocument.DataKey).Length > 0;
                 }
                 OnPropertyChanged();
-                OnPropertyChanged(nameof(PageCount));
             }
+        }
+
+        private PDFtronFile Open()
+        {
+            return string.IsNullOrEmpty(originalFullPathName) ? null : pdf = new PDFtronFile(originalFullPathName, Password);
         }
 
         public string OriginalFileName
@@ -70,7 +78,7 @@ namespace EasyPDF
 
         public string Password { get; set; }
 
-        public bool IsModified => Pdf?.IsModified ?? false;
+        public bool IsModified => pdf?.IsModified ?? false;
 
         public bool ConvertToPDFA { get; set; }
 
@@ -82,7 +90,7 @@ namespace EasyPDF
             set { statusString = value; OnPropertyChanged(); }
         }
 
-        public ObservableCollection<SplitData> SplitCollection { get; set; }
+        public ObservableCollection<SplitData> SplitCollection { get; set; } = new ObservableCollection<SplitData>();
 
         public string SaveAsFilename { get; set; }
 
@@ -92,9 +100,27 @@ namespace EasyPDF
         public int PageRangeStart { get; set; }
         public int PageRangeEnd { get; set; }
 
-        public string AnnexLine { get; set; }
-        public string AnnexNumber { get; set; }
-        public string SecondLine { get; set; }
+        private string annexLine;
+        private string annexNumber;
+        private string secondLine;
+
+        public string AnnexLine
+        {
+            get => annexLine;
+            set { annexLine = value; OnPropertyChanged(); }
+        }
+
+        public string AnnexNumber
+        {
+            get => annexNumber;
+            set { annexNumber = value; OnPropertyChanged(); }
+        }
+
+        public string SecondLine
+        {
+            get => secondLine;
+            set { secondLine = value; OnPropertyChanged(); }
+        }
 
         /// <summary>
         /// The stamp's distance from the right and top edges, in millimetres.
@@ -102,7 +128,7 @@ namespace EasyPDF
         public float StampMarginRight { get; set; } = float.Parse(PDFPlusPlus.Properties.Resources.dsStampMarginRight, System.Globalization.CultureInfo.InvariantCulture);
         public float StampMarginTop { get; set; } = float.Parse(PDFPlusPlus.Properties.Resources.dsStampMarginTop, System.Globalization.CultureInfo.InvariantCulture);
 
-        public bool PermanentStamps { get; set; }
+        public bool PermanentStamps { get; set; } = Configuration.Instance.PermanentStamps;
         public string Template { get; set; }
         public bool? AutoPlaceStampsToPrint { get; set; }
         public bool? MustTrytoRecompress { get; set; }
@@ -490,17 +516,19 @@ namespace EasyPDF
         }
 
         /// <summary>
-        /// Reads the file again from disk.
+        /// Reads the file again from disk; the name it was given stays.
         /// </summary>
         public void Reload()
         {
-            OriginalFullPathName = OriginalFullPathName;
+            Close();
+            Open();
+            OnPropertyChanged(nameof(PageCount));
         }
 
         public void Close()
         {
-            Pdf?.Dispose();
-            Pdf = null;
+            pdf?.Dispose();
+            pdf = null;
         }
 
         public void Dispose()

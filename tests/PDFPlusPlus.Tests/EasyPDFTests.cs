@@ -38,6 +38,24 @@ namespace PDFPlusPlus.Tests
         }
 
         [Fact]
+        public void AFileDisposedAfterARunIsStampedAgainKeepsItsNameOnReloadAndSplitsItsOwnList()
+        {
+            var file = new PDFfile(TestPdf.Create("P1", "P2", "P3")) { OriginalFileName = "Contract.pdf", MustApplyStamp = true, AnnexLine = "Bilag", AnnexNumber = "1" };
+            new EasyPDFMethods().ProcessPDF(ref file);
+            file.Dispose();
+
+            string output = new EasyPDFMethods().ProcessPDF(ref file);
+            file.Reload();
+            file.SplitCollection.Add(new SplitData { Pagelist = "2-3", ResultingFilename = "part.pdf" });
+            var parts = PDFtronFile.SplitPDF(file, Path.GetDirectoryName(TestPdf.NewPath()), true);
+
+            Assert.Contains("Bilag 1", TestPdf.PageTexts(output)[0]);
+            Assert.Equal(3, file.PageCount);
+            Assert.Equal("Contract.pdf", file.OriginalFileName);
+            Assert.Equal(new[] { "P2", "P3" }, TestPdf.PageTexts(parts.Single()));
+        }
+
+        [Fact]
         public void TheBulkRunWritesEachProcessedFileToItsSaveAsName()
         {
             string folder = Path.Combine(Path.GetDirectoryName(TestPdf.NewPath()), Path.GetRandomFileName(), "Processed");

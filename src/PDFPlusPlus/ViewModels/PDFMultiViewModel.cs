@@ -809,9 +809,9 @@ namespace PDFPlusPlus.ViewModels
 
                             }
                             filename += ".pdf";
-                            // The subfolder is not created here; only the other branches create
-                            // their folders.
+                            // The subfolder is created here, as the other branches create their folders.
                             file.SaveAsFilename = Path.Combine(Path.GetDirectoryName(file.OriginalFullPathName), BulkDestinationSuffix, filename);
+                            Directory.CreateDirectory(Path.GetDirectoryName(file.SaveAsFilename));
                         }
                         else if (BulkDestionationEnum == "britetro")
                         {

@@ -373,6 +373,8 @@ namespace PDFPlusPlus.ViewModels
 				// The handler is removed before it is added so that it is never attached twice.
 				pdfFile.SplitCollection.CollectionChanged -= SplitCollection_CollectionChanged;
 				pdfFile.SplitCollection.CollectionChanged += SplitCollection_CollectionChanged;
+				// The analysis fills the list on its worker thread, under the list's lock.
+				System.Windows.Data.BindingOperations.EnableCollectionSynchronization(pdfFile.SplitCollection, pdfFile.SplitCollection);
 			}
 			OpenOnSuccess = true;
 			worker = new BackgroundWorker();
@@ -416,12 +418,15 @@ namespace PDFPlusPlus.ViewModels
 
 		/// <summary>
 		/// This runs on a background thread, yet CreateSplitList modifies the ObservableCollection,
-		/// which may be bound to the UI.
+		/// which is bound to the UI; the list's lock lets the grid follow it.
 		/// </summary>
 		private void DoWork_AnalyseForSplit(object sender, DoWorkEventArgs e)
 		{
 			_analyseInProgress = true;
-			CreateSplitList();
+			lock (pdfFile.SplitCollection)
+			{
+				CreateSplitList();
+			}
 		}
 
 		private void RunAnalyseForSplitWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
