@@ -1,5 +1,7 @@
-// Plain stand-in for Syncfusion's HTML converter (Syncfusion.HtmlConverter), a WebKit renderer that
-// no package registry serves: it writes the document's visible text, line by line, on A4 pages.
+// Plain stand-in for Syncfusion's HTML converter (Syncfusion.HtmlConverter: HtmlToPdfConverter,
+// WebKitConverterSettings, HtmlRenderingEngine; Syncfusion.Pdf.HtmlToPdf.SinglePageLayout), a WebKit
+// renderer that no package registry serves: it writes the document's visible text, line by line, on
+// A4 pages. Also Syncfusion.Data's ISortDirection.
 using PdfSharp.Drawing;
 using Syncfusion.Pdf;
 using System.Collections.Generic;

@@ -1,6 +1,8 @@
 // Stand-in for Syncfusion's PDF library (Syncfusion.Pdf, Syncfusion.Pdf.Graphics), which no
-// package registry serves without a licence: documents of sections and pages with their page
-// settings, and bitmaps drawn onto pages, made with PDFsharp.
+// package registry serves without a licence, made with PDFsharp: PdfDocument with its sections and
+// pages (PdfSection(Collection), PdfSectionPageCollection, PdfDocumentPageCollection, PdfPage),
+// PdfPageSettings, PdfMargins, PdfViewerPreferences and the page enums; TextWord, TextLine and
+// TextLines; PdfImage, PdfBitmap and PdfGraphics, which draws bitmaps onto pages.
 using PdfSharp.Drawing;
 using System;
 using System.Collections.Generic;

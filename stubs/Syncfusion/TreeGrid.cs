@@ -1,7 +1,8 @@
 // Plain stand-in for Syncfusion's tree grid (Syncfusion.UI.Xaml.TreeGrid and the grid, scroll-axis
 // and shared controls it uses), a vendor control that no package registry serves: it draws
 // nothing, keeps the state the binder window reads (its nodes, built from the items and their
-// child lists, the selection, the columns) and raises the events the window handles.
+// child lists, the selection, the columns) and raises the node, current-row, selection and
+// items-source changes; it raises no sorting, cell-editing, column-resizing or row drag-and-drop events.
 using System;
 using System.Collections;
 using System.Collections.Generic;

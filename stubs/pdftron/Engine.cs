@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using UglyToad.PdfPig.Content;
 
 namespace pdftron
 {
@@ -47,29 +46,49 @@ namespace pdftron
     }
 
     /// <summary>
-    /// The words of a page grouped into lines, top to bottom and left to right, as PdfPig reads them.
+    /// A word of a page, with its box and the box of each of its characters, in the page's own coordinates.
+    /// </summary>
+    internal class TextWord
+    {
+        internal string Text;
+        internal pdftron.PDF.Rect Box;
+        internal List<pdftron.PDF.Rect> Characters;
+    }
+
+    /// <summary>
+    /// The words of a page grouped into lines, top to bottom and left to right, as PdfPig reads them
+    /// from the document's upright copy (PDFDoc.UprightBytes). PdfPig counts from the crop box's
+    /// corner, so its boxes are moved by that corner.
     /// </summary>
     internal static class PageText
     {
-        internal static List<List<Word>> Lines(byte[] pdf, int pageNumber)
+        internal static List<List<TextWord>> Lines(byte[] upright, int pageNumber)
         {
-            using (var document = UglyToad.PdfPig.PdfDocument.Open(pdf))
+            using (var document = UglyToad.PdfPig.PdfDocument.Open(upright))
             {
-                var lines = new List<List<Word>>();
-                var words = document.GetPage(pageNumber).GetWords().Where(w => !string.IsNullOrWhiteSpace(w.Text));
-                foreach (Word word in words.OrderByDescending(w => w.BoundingBox.Top).ThenBy(w => w.BoundingBox.Left))
+                var page = document.GetPage(pageNumber);
+                double left = page.CropBox.Bounds.Left, bottom = page.CropBox.Bounds.Bottom;
+                pdftron.PDF.Rect Moved(UglyToad.PdfPig.Core.PdfRectangle box) => new pdftron.PDF.Rect(box.Left + left, box.Bottom + bottom, box.Right + left, box.Top + bottom);
+                var lines = new List<List<TextWord>>();
+                var words = page.GetWords().Where(w => !string.IsNullOrWhiteSpace(w.Text)).Select(w => new TextWord
                 {
-                    double middle = (word.BoundingBox.Top + word.BoundingBox.Bottom) / 2;
-                    List<Word> line = lines.FirstOrDefault(l => Math.Abs(middle - (l[0].BoundingBox.Top + l[0].BoundingBox.Bottom) / 2) < Math.Max(l[0].BoundingBox.Height, 1) / 2);
+                    Text = string.Concat(w.Letters.Select(l => l.Value)),
+                    Box = Moved(w.BoundingBox),
+                    Characters = w.Letters.SelectMany(l => l.Value.Select(c => Moved(l.GlyphRectangle))).ToList()
+                });
+                foreach (TextWord word in words.OrderByDescending(w => w.Box.y2).ThenBy(w => w.Box.x1))
+                {
+                    double middle = (word.Box.y2 + word.Box.y1) / 2;
+                    List<TextWord> line = lines.FirstOrDefault(l => Math.Abs(middle - (l[0].Box.y2 + l[0].Box.y1) / 2) < Math.Max(l[0].Box.Height(), 1) / 2);
                     if (line == null)
                     {
-                        lines.Add(line = new List<Word>());
+                        lines.Add(line = new List<TextWord>());
                     }
                     line.Add(word);
                 }
-                foreach (List<Word> line in lines)
+                foreach (List<TextWord> line in lines)
                 {
-                    line.Sort((a, b) => a.BoundingBox.Left.CompareTo(b.BoundingBox.Left));
+                    line.Sort((a, b) => a.Box.x1.CompareTo(b.Box.x1));
                 }
                 return lines;
             }

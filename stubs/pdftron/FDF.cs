@@ -36,6 +36,17 @@ namespace pdftron.FDF
 
         private static double[] Numbers(string text) => text?.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
 
+        /// <summary>
+        /// A colour as XFDF writes it: "#RRGGBB".
+        /// </summary>
+        private static string Hex(double[] color)
+        {
+            ColorPt rgb = Annot.ToRGB(color);
+            return "#" + string.Concat(Enumerable.Range(0, 3).Select(i => ((int)Math.Round(rgb.Get(i) * 255)).ToString("X2")));
+        }
+
+        private static double[] Hex(string text) => text == null ? null : Enumerable.Range(0, 3).Select(i => Convert.ToInt32(text.Substring(1 + 2 * i, 2), 16) / 255.0).ToArray();
+
         public void SaveAsXFDF(string path)
         {
             var annots = Annots.Select(a => new XElement(Xfdf + a.annot.Subtype.ToLowerInvariant(),
@@ -43,8 +54,8 @@ namespace pdftron.FDF
                 new XAttribute("name", a.annot.Id),
                 new XAttribute("rect", Numbers(new[] { a.annot.Box.x1, a.annot.Box.y1, a.annot.Box.x2, a.annot.Box.y2 })),
                 new XAttribute("opacity", a.annot.Opacity.ToString(CultureInfo.InvariantCulture)),
-                a.annot.Color == null ? null : new XAttribute("color", Numbers(a.annot.Color)),
-                a.annot.Interior == null ? null : new XAttribute("interior-color", Numbers(a.annot.Interior)),
+                a.annot.Color == null ? null : new XAttribute("color", Hex(a.annot.Color)),
+                a.annot.Interior == null ? null : new XAttribute("interior-color", Hex(a.annot.Interior)),
                 a.annot.QuadPoints == null ? null : new XAttribute("coords", Numbers(a.annot.QuadPoints)),
                 a.annot.OverlayText == null ? null : new XAttribute("overlay-text", a.annot.OverlayText),
                 a.annot.CustomData.Select(d => new XElement(Xfdf + "data", new XAttribute("key", d.Key), d.Value))));
@@ -62,8 +73,8 @@ namespace pdftron.FDF
                     Subtype = element.Name.LocalName == "redact" ? "Redact" : char.ToUpperInvariant(element.Name.LocalName[0]) + element.Name.LocalName.Substring(1),
                     Box = new Rect(rect[0], rect[1], rect[2], rect[3]),
                     Opacity = (double?)element.Attribute("opacity") ?? 1,
-                    Color = Numbers((string)element.Attribute("color")),
-                    Interior = Numbers((string)element.Attribute("interior-color")),
+                    Color = Hex((string)element.Attribute("color")),
+                    Interior = Hex((string)element.Attribute("interior-color")),
                     QuadPoints = Numbers((string)element.Attribute("coords")),
                     OverlayText = (string)element.Attribute("overlay-text")
                 };

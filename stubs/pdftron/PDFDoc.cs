@@ -17,6 +17,7 @@ namespace pdftron.PDF
         private readonly object sync = new object();
         private UndoManager undoManager;
         private byte[] bytesCache;
+        private byte[] uprightCache;
         private PdfDocument importCopy;
         private bool modified;
 
@@ -73,6 +74,7 @@ namespace pdftron.PDF
         {
             modified = true;
             bytesCache = null;
+            uprightCache = null;
             importCopy = null;
         }
 
@@ -110,6 +112,31 @@ namespace pdftron.PDF
                     Document = PdfReader.Open(new MemoryStream(bytesCache), PdfDocumentOpenMode.Modify);
                 }
                 return bytesCache;
+            }
+        }
+
+        /// <summary>
+        /// The document as PDF bytes with its pages unturned, so that text is read as written on the
+        /// page, in the page's own coordinates.
+        /// </summary>
+        internal byte[] UprightBytes()
+        {
+            lock (sync)
+            {
+                if (uprightCache == null)
+                {
+                    PdfDocument upright = PdfReader.Open(new MemoryStream(ToBytes()), PdfDocumentOpenMode.Modify);
+                    foreach (PdfPage page in upright.Pages)
+                    {
+                        page.Elements.Remove("/Rotate");
+                    }
+                    using (var stream = new MemoryStream())
+                    {
+                        upright.Save(stream, false);
+                        uprightCache = stream.ToArray();
+                    }
+                }
+                return uprightCache;
             }
         }
 
@@ -379,11 +406,39 @@ namespace pdftron.PDF
         private bool Turned => GetRotation() == Rotate.e_90 || GetRotation() == Rotate.e_270;
 
         /// <summary>
-        /// The width of the crop box as the page is shown, so after its rotation.
+        /// The width of the crop box, or of the media box where the page has none, as the page is
+        /// shown, so after its rotation.
         /// </summary>
-        public double GetPageWidth() => Turned ? PdfPage.CropBox.Height : PdfPage.CropBox.Width;
+        public double GetPageWidth() => Turned ? PdfPage.EffectiveCropBoxReadOnly.Height : PdfPage.EffectiveCropBoxReadOnly.Width;
 
-        public double GetPageHeight() => Turned ? PdfPage.CropBox.Width : PdfPage.CropBox.Height;
+        public double GetPageHeight() => Turned ? PdfPage.EffectiveCropBoxReadOnly.Width : PdfPage.EffectiveCropBoxReadOnly.Height;
+
+        /// <summary>
+        /// Graphics that draw on the page as it is shown: upright, from the top left corner of its
+        /// crop box. PDFsharp's own graphics take neither the box's corner nor the rotation into account.
+        /// </summary>
+        internal PdfSharp.Drawing.XGraphics ShownGraphics()
+        {
+            PdfRectangle box = PdfPage.EffectiveCropBoxReadOnly;
+            var graphics = PdfSharp.Drawing.XGraphics.FromPdfPage(PdfPage, PdfSharp.Drawing.XGraphicsPdfPageOptions.Append);
+            double height = graphics.PageSize.Height;
+            switch (GetRotation())
+            {
+                case Rotate.e_90:
+                    graphics.MultiplyTransform(new PdfSharp.Drawing.XMatrix(0, -1, 1, 0, box.X1, height - box.Y1));
+                    break;
+                case Rotate.e_180:
+                    graphics.MultiplyTransform(new PdfSharp.Drawing.XMatrix(-1, 0, 0, -1, box.X2, height - box.Y1));
+                    break;
+                case Rotate.e_270:
+                    graphics.MultiplyTransform(new PdfSharp.Drawing.XMatrix(0, 1, -1, 0, box.X2, height - box.Y2));
+                    break;
+                default:
+                    graphics.TranslateTransform(box.X1, height - box.Y2);
+                    break;
+            }
+            return graphics;
+        }
 
         /// <summary>
         /// The page number, from 1.

@@ -2,7 +2,6 @@
 // the overlay colour with its overlay text; the content beneath is not removed, which no served
 // package can do.
 using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 using System.Collections;
 using System.Linq;
 
@@ -52,13 +51,13 @@ namespace pdftron.PDF
             {
                 Page page = doc.GetPage(onPage.Key);
                 if (page == null) continue;
-                PdfRectangle media = page.PdfPage.MediaBox;
                 using (XGraphics graphics = XGraphics.FromPdfPage(page.PdfPage, XGraphicsPdfPageOptions.Append))
                 {
                     foreach (Redaction redaction in onPage)
                     {
+                        // The box is in the page's own coordinates, which PDFsharp's graphics draw turned upside down.
                         Rect r = redaction.Box;
-                        var box = new XRect(System.Math.Min(r.x1, r.x2) - media.X1, media.Y2 - System.Math.Max(r.y1, r.y2), r.Width(), r.Height());
+                        var box = new XRect(System.Math.Min(r.x1, r.x2), graphics.PageSize.Height - System.Math.Max(r.y1, r.y2), r.Width(), r.Height());
                         if (app.RedactionOverlay)
                         {
                             graphics.DrawRectangle(app.Border ? new XPen(XColors.Black) : null, new XSolidBrush(ToXColor(app.PositiveOverlayColor)), box);

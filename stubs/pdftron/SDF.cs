@@ -1,5 +1,5 @@
-// Stand-in for PDFTron's pdftron.SDF: save options and the undo manager, whose snapshots are saved
-// copies of the document with its modified flag.
+// Stand-in for PDFTron's pdftron.SDF: SDFDoc's save options and the UndoManager, whose snapshots are
+// saved copies of the document with its modified flag; and pdftron.Common.PDFNetException.
 using pdftron.PDF;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
-// Stand-in for PDFTron's Stamper and PageLabel (pdftron.PDF): text stamped onto pages with PDFsharp,
-// in the machine's fonts, and page labels.
+// Stand-in for PDFTron's Stamper, PageSet and PageLabel (pdftron.PDF): text stamped with PDFsharp, in
+// the machine's fonts, onto pages as they are shown, and page labels.
 using PdfSharp.Drawing;
 using System;
 using System.Linq;
@@ -101,16 +101,16 @@ namespace pdftron.PDF
             {
                 Page page = doc.GetPage(number);
                 if (page == null) continue;
-                using (XGraphics graphics = XGraphics.FromPdfPage(page.PdfPage, XGraphicsPdfPageOptions.Append))
+                using (XGraphics graphics = page.ShownGraphics())
                 {
                     double lineHeight = font.GetHeight();
-                    double top = vertical == VerticalAlignment.e_vertical_top ? y : graphics.PageSize.Height - y - lineHeight * lines.Length;
+                    double top = vertical == VerticalAlignment.e_vertical_top ? y : page.GetPageHeight() - y - lineHeight * lines.Length;
                     for (int i = 0; i < lines.Length; i++)
                     {
                         double width = graphics.MeasureString(lines[i], font).Width;
                         double left = horizontal == HorizontalAlignment.e_horizontal_left ? x
-                            : horizontal == HorizontalAlignment.e_horizontal_right ? graphics.PageSize.Width - x - width
-                            : (graphics.PageSize.Width - width) / 2;
+                            : horizontal == HorizontalAlignment.e_horizontal_right ? page.GetPageWidth() - x - width
+                            : (page.GetPageWidth() - width) / 2;
                         graphics.DrawString(lines[i], font, new XSolidBrush(color), new XRect(left, top + i * lineHeight, width, lineHeight), XStringFormats.TopLeft);
                     }
                 }

@@ -1,12 +1,12 @@
 // Stand-in for PDFTron's text search and text extraction (pdftron.PDF.TextSearch, Highlights,
 // TextExtractor): the words and their boxes come from PdfPig; a page's text is its words joined by
-// spaces and its lines by line breaks, and a match is boxed per line by the words it touches.
+// spaces and its lines by line breaks, and a match is boxed per line from its first to its last
+// character, as high as the words it touches.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using PigWord = UglyToad.PdfPig.Content.Word;
 
 namespace pdftron.PDF
 {
@@ -48,7 +48,7 @@ namespace pdftron.PDF
         public bool Begin(PDFDoc doc, string pattern, int mode, int startPage, int endPage)
         {
             this.mode = mode;
-            pdf = doc.ToBytes();
+            pdf = doc.UprightBytes();
             current = Math.Max(startPage, 1);
             last = endPage < 1 || endPage > doc.GetPageCount() ? doc.GetPageCount() : endPage;
             string expression = (mode & (int)Mode.e_reg_expression) != 0 ? pattern : Regex.Escape(pattern);
@@ -93,9 +93,9 @@ namespace pdftron.PDF
 
         private IEnumerable<Match> Find(int pageNumber)
         {
-            List<List<PigWord>> lines = PageText.Lines(pdf, pageNumber);
+            List<List<TextWord>> lines = PageText.Lines(pdf, pageNumber);
             var text = new StringBuilder();
-            var spans = new List<(int start, int end, int line, PigWord word)>();
+            var spans = new List<(int start, int end, int line, TextWord word)>();
             for (int l = 0; l < lines.Count; l++)
             {
                 if (l > 0) text.Append('\n');
@@ -113,8 +113,9 @@ namespace pdftron.PDF
                 var quads = new List<double>();
                 foreach (var line in touched.GroupBy(s => s.line))
                 {
-                    double left = line.Min(s => s.word.BoundingBox.Left), right = line.Max(s => s.word.BoundingBox.Right);
-                    double bottom = line.Min(s => s.word.BoundingBox.Bottom), top = line.Max(s => s.word.BoundingBox.Top);
+                    var characters = line.SelectMany(s => s.word.Characters.Skip(Math.Max(m.Index - s.start, 0)).Take(Math.Min(m.Index + m.Length, s.end) - Math.Max(m.Index, s.start))).ToList();
+                    double left = characters.Min(c => c.x1), right = characters.Max(c => c.x2);
+                    double bottom = line.Min(s => s.word.Box.y1), top = line.Max(s => s.word.Box.y2);
                     quads.AddRange(new[] { left, bottom, right, bottom, right, top, left, top });
                 }
                 string ambient = string.Join(" ", touched.Select(s => s.line).Distinct().Select(l => string.Join(" ", lines[l].Select(w => w.Text))));
@@ -157,21 +158,21 @@ namespace pdftron.PDF
 
     public class TextExtractor
     {
-        private List<List<PigWord>> lines = new List<List<PigWord>>();
+        private List<List<TextWord>> lines = new List<List<TextWord>>();
 
         public void Begin(Page page)
         {
-            lines = page.GetIndex() > 0 ? PageText.Lines(page.Owner.ToBytes(), page.GetIndex()) : new List<List<PigWord>>();
+            lines = page.GetIndex() > 0 ? PageText.Lines(page.Owner.UprightBytes(), page.GetIndex()) : new List<List<TextWord>>();
         }
 
         public Line GetFirstLine() => new Line(lines, 0);
 
         public class Line
         {
-            private readonly List<List<PigWord>> lines;
+            private readonly List<List<TextWord>> lines;
             private readonly int index;
 
-            internal Line(List<List<PigWord>> lines, int index)
+            internal Line(List<List<TextWord>> lines, int index)
             {
                 this.lines = lines;
                 this.index = index;
@@ -186,10 +187,10 @@ namespace pdftron.PDF
 
         public class Word
         {
-            private readonly List<PigWord> words;
+            private readonly List<TextWord> words;
             private readonly int index;
 
-            internal Word(List<PigWord> words, int index)
+            internal Word(List<TextWord> words, int index)
             {
                 this.words = words;
                 this.index = index;
@@ -201,8 +202,8 @@ namespace pdftron.PDF
 
             public Rect GetBBox()
             {
-                var box = words[index].BoundingBox;
-                return new Rect(box.Left, box.Bottom, box.Right, box.Top);
+                Rect box = words[index].Box;
+                return new Rect(box.x1, box.y1, box.x2, box.y2);
             }
         }
     }

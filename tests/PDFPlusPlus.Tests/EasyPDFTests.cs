@@ -56,6 +56,58 @@ namespace PDFPlusPlus.Tests
         }
 
         [Fact]
+        public void AStampOnATurnedPageIsUprightAtTheTopRightOfThePageAsShown()
+        {
+            string path = TestPdf.Create("Body");
+            TestPdf.Modify(path, document => document.Pages[0].Rotate = 90);
+            var file = new PDFfile(path) { MustApplyStamp = true, AnnexLine = "Bilag", AnnexNumber = "7" };
+
+            string output = new EasyPDFMethods().ProcessPDF(ref file);
+
+            using (var document = UglyToad.PdfPig.PdfDocument.Open(output))
+            {
+                var page = document.GetPage(1);
+                var stamp = page.GetWords().Where(w => w.Text == "Bilag" || w.Text == "7").ToList();
+                Assert.Equal(2, stamp.Count);
+                Assert.All(stamp, w => Assert.True(w.BoundingBox.Right > page.Width - 50 && w.BoundingBox.Right < page.Width && w.BoundingBox.Top > page.Height - 50 && w.BoundingBox.Top < page.Height));
+            }
+        }
+
+        [Fact]
+        public void PagesAreLandscapeOrPortraitAsShownAndReadingTheirSizeLeavesTheFileAsItWas()
+        {
+            string path = TestPdf.Create("Portrait", "Landscape", "Turned", "Portrait");
+            TestPdf.Modify(path, document =>
+            {
+                document.Pages[1].MediaBox = new PdfSharp.Pdf.PdfRectangle(new PdfSharp.Drawing.XPoint(0, 0), new PdfSharp.Drawing.XPoint(842, 595));
+                document.Pages[2].Rotate = 90;
+            });
+            var file = new PDFfile(path);
+
+            Assert.Equal("2-3", file.GetLandscapePagelist());
+            Assert.Equal("1,4", file.GetPortraitPagelist());
+            file.Save();
+            Assert.All(PdfReader.Open(path, PdfDocumentOpenMode.Import).Pages.Cast<PdfSharp.Pdf.PdfPage>(), page => Assert.False(page.HasCropBox));
+        }
+
+        [Fact]
+        public void XfdfColoursOfAnotherProgramAreImportedAndExportedAsTheyWere()
+        {
+            string xfdf = TestPdf.NewPath(".xfdf");
+            File.WriteAllText(xfdf, "<?xml version=\"1.0\"?><xfdf xmlns=\"http://ns.adobe.com/xfdf/\"><annots>"
+                + "<square page=\"0\" name=\"a1\" rect=\"70,750,200,780\" color=\"#FF0000\" interior-color=\"#00FF80\"/></annots></xfdf>");
+            var file = new PDFfile(TestPdf.Create("Body"));
+            string exported = TestPdf.NewPath(".xfdf");
+
+            file.ImportAnnotationsFromXfdfFile(xfdf, 0, 0, -1, false);
+            file.ExportAnnotationsAsXfdfFile(exported);
+
+            var square = System.Xml.Linq.XDocument.Load(exported).Descendants().Single(e => e.Name.LocalName == "square");
+            Assert.Equal("#FF0000", (string)square.Attribute("color"));
+            Assert.Equal("#00FF80", (string)square.Attribute("interior-color"));
+        }
+
+        [Fact]
         public void TheBulkRunWritesEachProcessedFileToItsSaveAsName()
         {
             string folder = Path.Combine(Path.GetDirectoryName(TestPdf.NewPath()), Path.GetRandomFileName(), "Processed");

@@ -57,6 +57,34 @@ namespace PDFPlusPlus.Tests
         }
 
         [Fact]
+        public void ACprNumberOnATurnedPageWithAShiftedMediaBoxIsFoundAndItsRedactionCoversItAlone()
+        {
+            string path = TestPdf.Create("Cover", "CPR:010203-1234");
+            TestPdf.Modify(path, document =>
+            {
+                document.Pages[1].MediaBox = new PdfSharp.Pdf.PdfRectangle(new PdfSharp.Drawing.XPoint(50, 50), new PdfSharp.Drawing.XPoint(645, 892));
+                document.Pages[1].Rotate = 90;
+            });
+            string output = TestPdf.NewPath();
+            using (var pdf = new PDFtronFile(path))
+            {
+                SearchResults results = SearchCpr(pdf);
+                Assert.Equal("010203-1234", Assert.Single(results).TermResult);
+                pdf.MarkForRedaction(results);
+                pdf.Save(output);
+            }
+
+            using (var document = UglyToad.PdfPig.PdfDocument.Open(output))
+            {
+                var page = document.GetPage(2);
+                var box = page.Paths.Where(p => p.IsFilled).Select(p => p.GetBoundingRectangle().Value).Single();
+                var letters = page.Letters.Take(15).Select(l => l.GlyphRectangle.Centroid)
+                    .Select(c => box.Left < c.X && c.X < box.Right && box.Bottom < c.Y && c.Y < box.Top).ToList();
+                Assert.Equal(Enumerable.Repeat(false, 4).Concat(Enumerable.Repeat(true, 11)), letters);
+            }
+        }
+
+        [Fact]
         public void MarkingsSavedInTheFileAreReadBackAsTheSameResults()
         {
             string path = TestPdf.Create("Client 010190-1234 signed");

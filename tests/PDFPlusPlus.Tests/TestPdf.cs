@@ -43,6 +43,18 @@ namespace PDFPlusPlus.Tests
             return path;
         }
 
+        /// <summary>
+        /// Changes the file's document and saves it in its place.
+        /// </summary>
+        internal static void Modify(string path, System.Action<PdfDocument> change)
+        {
+            using (var document = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+            {
+                change(document);
+                document.Save(path);
+            }
+        }
+
         internal static List<string> PageTexts(string path)
         {
             using (var document = UglyToad.PdfPig.PdfDocument.Open(path))
