@@ -121,31 +121,52 @@ namespace EasyPDF
             return Move(bookmark, parentList, parentList.IndexOf(owner) + 1);
         }
 
+        /// <summary>
+        /// Puts the row after the given row where that row is in the binder, else at the end.
+        /// </summary>
+        public void Insert(EasyBookmark row, EasyBookmark after)
+        {
+            EasyBookmarks list = TOC.ListOf(after) ?? TOC;
+            int index = list.IndexOf(after);
+            list.Insert(index < 0 ? list.Count : index + 1, row);
+            IsModified = true;
+        }
+
+        /// <summary>
+        /// The documents listed on each page of the table of contents.
+        /// </summary>
+        private const int ContentsLines = 50;
+
         public void Save(string path)
         {
             PDFNetLoader.Instance().PDFNetInitialise();
+            var documents = TOC.All().Where(r => r.BookmarkType == EasyBookmarkType.Document && r.File?.Pdf != null).ToList();
+            int next = 1;
+            foreach (EasyBookmark row in TOC.All())
+            {
+                int pages = row.BookmarkType == EasyBookmarkType.TableOfContent ? Math.Max(1, (documents.Count + ContentsLines - 1) / ContentsLines)
+                    : row.File?.Pdf == null ? 0 : row.File.PageCount;
+                row.FirstPage = pages > 0 ? next : 0;
+                row.LastPage = pages > 0 ? next + pages - 1 : 0;
+                next += pages;
+            }
             using (var doc = new PDFDoc())
             {
-                foreach (EasyBookmark row in TOC.All())
+                foreach (EasyBookmark row in TOC.All().Where(r => r.FirstPage > 0))
                 {
-                    row.FirstPage = row.LastPage = 0;
-                    if (row.File?.Pdf == null)
+                    if (row.BookmarkType == EasyBookmarkType.TableOfContent)
                     {
-                        continue;
+                        AddContents(doc, row.Title, documents);
                     }
-                    row.FirstPage = doc.GetPageCount() + 1;
-                    for (int page = 1; page <= row.File.PageCount; page++)
+                    else
                     {
-                        doc.PagePushBack(row.File.Pdf.Doc.GetPage(page));
-                    }
-                    row.LastPage = doc.GetPageCount();
-                    if (TOC.Contains(row))
-                    {
-                        Bookmark bookmark = Bookmark.Create(doc, ((row.Annex ?? "") + " " + (row.Title ?? "")).Trim());
-                        bookmark.SetAction(pdftron.PDF.Action.CreateGoto(Destination.CreateFit(doc.GetPage(row.FirstPage))));
-                        doc.AddRootBookmark(bookmark);
+                        for (int page = 1; page <= row.File.PageCount; page++)
+                        {
+                            doc.PagePushBack(row.File.Pdf.Doc.GetPage(page));
+                        }
                     }
                 }
+                AddBookmarks(doc, TOC, null);
                 if (doc.GetPageCount() == 0)
                 {
                     doc.PagePushBack(doc.PageCreate(new Rect(0, 0, 595, 842)));
@@ -154,6 +175,65 @@ namespace EasyPDF
                 doc.Save(path, SDFDoc.SaveOptions.e_remove_unused);
             }
             IsModified = false;
+        }
+
+        /// <summary>
+        /// A4 pages under the title listing the documents: annex, date, title and first page.
+        /// </summary>
+        private static void AddContents(PDFDoc doc, string title, System.Collections.Generic.List<EasyBookmark> documents)
+        {
+            int first = 0;
+            do
+            {
+                doc.PagePushBack(doc.PageCreate(new Rect(0, 0, 595, 842)));
+                var lines = documents.Skip(first).Take(ContentsLines).ToList();
+                int page = doc.GetPageCount();
+                StampColumn(doc, page, title ?? "", 14, Stamper.HorizontalAlignment.e_horizontal_left, 57, 57);
+                StampColumn(doc, page, string.Join("\n", lines.Select(r => r.Annex ?? "")), 10, Stamper.HorizontalAlignment.e_horizontal_left, 57, 90);
+                StampColumn(doc, page, string.Join("\n", lines.Select(r => r.Date?.ToShortDateString() ?? "")), 10, Stamper.HorizontalAlignment.e_horizontal_left, 110, 90);
+                StampColumn(doc, page, string.Join("\n", lines.Select(r => r.Title ?? "")), 10, Stamper.HorizontalAlignment.e_horizontal_left, 185, 90);
+                StampColumn(doc, page, string.Join("\n", lines.Select(r => r.FirstPage)), 10, Stamper.HorizontalAlignment.e_horizontal_right, 57, 90);
+                first += ContentsLines;
+            }
+            while (first < documents.Count);
+        }
+
+        private static void StampColumn(PDFDoc doc, int page, string text, double fontSize, Stamper.HorizontalAlignment alignment, double x, double y)
+        {
+            var stamper = new Stamper(Stamper.SizeType.e_font_size, fontSize, 0);
+            stamper.SetAlignment(alignment, Stamper.VerticalAlignment.e_vertical_top);
+            stamper.SetPosition(x, y);
+            stamper.StampText(doc, text, new PageSet(page));
+        }
+
+        /// <summary>
+        /// An outline entry for each row with pages, or with rows under it that have pages, under
+        /// the entry of the row it is under; it goes to the first of those pages.
+        /// </summary>
+        private static void AddBookmarks(PDFDoc doc, EasyBookmarks rows, Bookmark parent)
+        {
+            foreach (EasyBookmark row in rows)
+            {
+                EasyBookmark first = new[] { row }.Concat(row.Children?.All() ?? Enumerable.Empty<EasyBookmark>()).FirstOrDefault(r => r.FirstPage > 0);
+                if (first == null)
+                {
+                    continue;
+                }
+                Bookmark bookmark = Bookmark.Create(doc, ((row.Annex ?? "") + " " + (row.Title ?? "")).Trim());
+                bookmark.SetAction(pdftron.PDF.Action.CreateGoto(Destination.CreateFit(doc.GetPage(first.FirstPage))));
+                if (parent == null)
+                {
+                    doc.AddRootBookmark(bookmark);
+                }
+                else
+                {
+                    parent.AddChild(bookmark);
+                }
+                if (row.Children != null)
+                {
+                    AddBookmarks(doc, row.Children, bookmark);
+                }
+            }
         }
 
         /// <summary>
@@ -170,7 +250,7 @@ namespace EasyPDF
                     return null;
                 }
                 var binder = JsonConvert.DeserializeObject<BinderDocument>(json);
-                foreach (EasyBookmark row in binder.TOC.All().Where(r => r.FirstPage > 0))
+                foreach (EasyBookmark row in binder.TOC.All().Where(r => r.FirstPage > 0 && r.BookmarkType != EasyBookmarkType.TableOfContent))
                 {
                     string file = Path.Combine(Configuration.appTempFolder, Path.GetRandomFileName(), row.Filename ?? "document.pdf");
                     Directory.CreateDirectory(Path.GetDirectoryName(file));

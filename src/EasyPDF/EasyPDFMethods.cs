@@ -88,14 +88,16 @@ namespace EasyPDF
 
         /// <summary>
         /// AnnexLine and AnnexNumber on the first line and SecondLine under it, at the top right of
-        /// each page in the range, at the file's margins.
+        /// each page in the range, at the file's margins. A second line that carries the
+        /// criminal-law fields as JSON is stamped as the act and its number.
         /// </summary>
         private void Stamp(PDFDoc doc, PDFfile file, int first, int last)
         {
             string text = ((file.AnnexLine ?? "") + " " + (file.AnnexNumber ?? "")).Trim();
             if (!string.IsNullOrWhiteSpace(file.SecondLine))
             {
-                text += "\n" + file.SecondLine;
+                var criminal = System.Text.RegularExpressions.Regex.Match(file.SecondLine, "^\\{ \"criminalact\": \"(.*)\", \"criminalactnumber\": \"(.*)\" \\}$");
+                text += "\n" + (criminal.Success ? (criminal.Groups[1].Value + " " + criminal.Groups[2].Value).Trim() : file.SecondLine);
             }
             var stamper = new Stamper(Stamper.SizeType.e_font_size, 12, 0);
             stamper.SetAlignment(Stamper.HorizontalAlignment.e_horizontal_right, Stamper.VerticalAlignment.e_vertical_top);

@@ -95,7 +95,7 @@ namespace PDFPlusPlus
                 {
                     binder.HandleIPCObject(message);
                 }
-                else
+                else if (file != null)
                 {
                     new LegalBinderWindow(message) { Owner = this }.Show();
                 }

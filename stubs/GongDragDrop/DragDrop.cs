@@ -4,8 +4,10 @@
 // target list. No adorners are drawn.
 using System;
 using System.Collections;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -156,16 +158,18 @@ namespace GongSolutions.Wpf.DragDrop
 
         private static void Handle(ItemsControl control, DragEventArgs args, Action<IDropTarget, IDropInfo> call)
         {
+            // A data grid's new-row placeholder is not a row to insert after.
+            int rows = control.Items.Cast<object>().Count(item => item != CollectionView.NewItemPlaceholder);
             var info = new DropInfo
             {
                 Data = args.Data.GetDataPresent(ItemFormat) ? args.Data.GetData(ItemFormat) : args.Data,
                 TargetCollection = control.ItemsSource ?? control.Items,
-                InsertIndex = control.Items.Count
+                InsertIndex = rows
             };
             if (ItemsControl.ContainerFromElement(control, args.OriginalSource as DependencyObject) is FrameworkElement container)
             {
                 int index = control.ItemContainerGenerator.IndexFromContainer(container);
-                info.InsertIndex = args.GetPosition(container).Y > container.ActualHeight / 2 ? index + 1 : index;
+                info.InsertIndex = Math.Min(args.GetPosition(container).Y > container.ActualHeight / 2 ? index + 1 : index, rows);
             }
             call(GetDropHandler(control) ?? DefaultDropHandler, info);
             args.Effects = info.Effects;

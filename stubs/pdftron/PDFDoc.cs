@@ -265,8 +265,7 @@ namespace pdftron.PDF
 
         public void AddRootBookmark(Bookmark bookmark)
         {
-            Document.Outlines.Add(bookmark.Title, bookmark.Action?.Destination?.Page?.PdfPage);
-            Changed();
+            bookmark.Added(this, Document.Outlines);
         }
 
         public Bookmark GetFirstBookmark() => Bookmark.At(this, Document.Outlines, 0);
@@ -592,6 +591,26 @@ namespace pdftron.PDF
         private int index;
 
         public static Bookmark Create(PDFDoc doc, string title) => new Bookmark { Title = title };
+
+        /// <summary>
+        /// Puts the bookmark made by Create at the end of the outline's list.
+        /// </summary>
+        internal void Added(PDFDoc owner, PdfOutlineCollection list)
+        {
+            doc = owner;
+            siblings = list;
+            index = list.Count;
+            list.Add(Title, Action?.Destination?.Page?.PdfPage);
+            owner.Changed();
+        }
+
+        /// <summary>
+        /// Puts the bookmark made by Create last under this one, which is in the outline.
+        /// </summary>
+        public void AddChild(Bookmark child)
+        {
+            child.Added(doc, siblings[index].Outlines);
+        }
 
         internal static Bookmark At(PDFDoc doc, PdfOutlineCollection siblings, int index)
         {

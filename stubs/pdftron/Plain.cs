@@ -68,6 +68,13 @@ namespace pdftron.PDF
         private PDFDoc doc;
         private int currentPage = 1;
 
+        public delegate void CurrentPageNumberChangedHandler(PDFViewWPF viewer, int currentPage, int totalPages);
+
+        /// <summary>
+        /// Raised when SetCurrentPage shows another page.
+        /// </summary>
+        public event CurrentPageNumberChangedHandler CurrentPageNumberChanged;
+
         public PDFDoc GetDoc() => doc;
 
         public void SetDoc(PDFDoc doc)
@@ -85,6 +92,7 @@ namespace pdftron.PDF
                 return false;
             }
             currentPage = pageNumber;
+            CurrentPageNumberChanged?.Invoke(this, pageNumber, doc.GetPageCount());
             return true;
         }
     }

@@ -38,6 +38,22 @@ namespace PDFPlusPlus.Tests
         }
 
         [Fact]
+        public void TheCriminalLawSecondLineIsStampedAsTheActAndItsNumber()
+        {
+            var file = new PDFfile(TestPdf.Create("Body"))
+            {
+                MustApplyStamp = true,
+                AnnexLine = "Bilag",
+                AnnexNumber = "2",
+                SecondLine = "{ \"criminalact\": \"Forhold\", \"criminalactnumber\": \"1\" }"
+            };
+
+            string output = new EasyPDFMethods().ProcessPDF(ref file);
+
+            Assert.Equal("Bilag 2 Forhold 1 Body", TestPdf.PageTexts(output)[0]);
+        }
+
+        [Fact]
         public void AFileDisposedAfterARunIsStampedAgainKeepsItsNameOnReloadAndSplitsItsOwnList()
         {
             var file = new PDFfile(TestPdf.Create("P1", "P2", "P3")) { OriginalFileName = "Contract.pdf", MustApplyStamp = true, AnnexLine = "Bilag", AnnexNumber = "1" };

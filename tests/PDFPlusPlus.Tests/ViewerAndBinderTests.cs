@@ -41,21 +41,47 @@ namespace PDFPlusPlus.Tests
         }
 
         [Fact]
-        public void ASavedBinderOpensWithItsTreeAndTheRowsFiles()
+        public void ASavedBinderHasItsContentsPageAndOutlineAndOpensWithItsTreeAndTheRowsFiles()
         {
             var (binder, heading, letter, _) = SmallBinder();
             binder.Indent(letter);
+            binder.TOC.Insert(0, new EasyBookmark { Title = "Contents", BookmarkType = EasyBookmarkType.TableOfContent });
             string path = TestPdf.NewPath();
 
             binder.Save(path);
             BinderDocument opened = BinderDocument.Open(path);
 
             Assert.True(new PDFfile(path).IsLegalBinder);
-            Assert.Equal(new[] { "Correspondence", "Reply" }, opened.TOC.Select(b => b.Title));
-            EasyBookmark child = Assert.Single(opened.TOC[0].Children);
+            Assert.Equal(new[] { "Contents 1 Letter 2 2 Reply 3", "Letter page", "Reply 1", "Reply 2" }, TestPdf.PageTexts(path));
+            using (var document = UglyToad.PdfPig.PdfDocument.Open(path))
+            {
+                Assert.True(document.TryGetBookmarks(out var outline));
+                var roots = outline.Roots.Cast<UglyToad.PdfPig.Outline.DocumentBookmarkNode>().ToList();
+                Assert.Equal(new[] { ("Contents", 1), ("Correspondence", 2), ("2 Reply", 3) }, roots.Select(b => (b.Title, b.PageNumber)));
+                var nested = (UglyToad.PdfPig.Outline.DocumentBookmarkNode)Assert.Single(roots[1].Children);
+                Assert.Equal(("1 Letter", 2), (nested.Title, nested.PageNumber));
+            }
+            Assert.Equal(new[] { "Contents", "Correspondence", "Reply" }, opened.TOC.Select(b => b.Title));
+            Assert.Null(opened.TOC[0].File);
+            EasyBookmark child = Assert.Single(opened.TOC[1].Children);
             Assert.Equal(("1", "Letter"), (child.Annex, child.Title));
-            Assert.Equal(new[] { "Reply 1", "Reply 2" }, TestPdf.PageTexts(opened.TOC[1].File.OriginalFullPathName));
+            Assert.Equal(new[] { "Reply 1", "Reply 2" }, TestPdf.PageTexts(opened.TOC[2].File.OriginalFullPathName));
             Assert.Null(BinderDocument.Open(TestPdf.Create("not a binder")));
+        }
+
+        [Fact]
+        public void APastedRowGoesAfterTheSelectedRowInItsListOrAtTheEndWhenThatRowWasCut()
+        {
+            var (binder, heading, letter, reply) = SmallBinder();
+            binder.Indent(letter);
+            var note = new EasyBookmark { Title = "Note" };
+            binder.TOC.Remove(reply);
+
+            binder.Insert(note, letter);
+            binder.Insert(reply.Clone(), reply);
+
+            Assert.Equal(new[] { letter, note }, heading.Children);
+            Assert.Equal(new[] { "Correspondence", "Reply" }, binder.TOC.Select(b => b.Title));
         }
 
         [Fact]

@@ -50,10 +50,14 @@ namespace PDFPlusPlus.Dialogs
         void ViewerDialog_Loaded(object sender, RoutedEventArgs e)
         {
             // A missing or empty path simply opens nothing. Once a file is loaded, further
-            // documents cannot be opened or dropped.
+            // documents cannot be opened or dropped; a cancelled password closes the viewer.
             if (!string.IsNullOrEmpty(initialLoadFilePath) && File.Exists(initialLoadFilePath))
             {
-                pdfViewModel.OpenFile(initialLoadFilePath, initialSearchResults);
+                if (!pdfViewModel.OpenFile(initialLoadFilePath, initialSearchResults))
+                {
+                    Close();
+                    return;
+                }
                 pdfViewModel.CanOpenDocuments = false;
             }
 

@@ -5,14 +5,27 @@ using System.Windows.Input;
 namespace PDFPlusPlus.ViewModels
 {
     /// <summary>
-    /// A command whose view model says when its ability to run changed.
+    /// A command whose view model says when its ability to run changed; WPF's requery asks it again too.
     /// </summary>
     public class DelegateCommand : ICommand
     {
         private readonly Action<object> execute;
         private readonly Func<object, bool> canexecute;
+        private EventHandler canExecuteChanged;
 
-        public event EventHandler CanExecuteChanged;
+        public event EventHandler CanExecuteChanged
+        {
+            add
+            {
+                canExecuteChanged += value;
+                CommandManager.RequerySuggested += value;
+            }
+            remove
+            {
+                canExecuteChanged -= value;
+                CommandManager.RequerySuggested -= value;
+            }
+        }
 
         public DelegateCommand(Action<object> execute, Func<object, bool> canexecute = null)
         {
@@ -32,11 +45,11 @@ namespace PDFPlusPlus.ViewModels
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher == null || dispatcher.CheckAccess())
             {
-                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+                canExecuteChanged?.Invoke(this, EventArgs.Empty);
             }
             else
             {
-                dispatcher.BeginInvoke(new Action(() => CanExecuteChanged?.Invoke(this, EventArgs.Empty)));
+                dispatcher.BeginInvoke(new Action(() => canExecuteChanged?.Invoke(this, EventArgs.Empty)));
             }
         }
     }

@@ -32,13 +32,13 @@ namespace PDFPlusPlus.ViewModels
         public LegalBinderWindowViewModel()
         {
             AddDocument = new DelegateCommand(grid => AddDocuments(Toolbox.ChoosePDFsDialog(), Selected(grid)));
-            MoveUp = RowCommand(Binder.MoveUp);
-            MoveDown = RowCommand(Binder.MoveDown);
-            Indent = RowCommand(Binder.Indent);
-            Outdent = RowCommand(Binder.Outdent);
+            MoveUp = RowCommand(row => Binder.MoveUp(row));
+            MoveDown = RowCommand(row => Binder.MoveDown(row));
+            Indent = RowCommand(row => Binder.Indent(row));
+            Outdent = RowCommand(row => Binder.Outdent(row));
             Copy = new DelegateCommand(grid => clipboard = Selected(grid)?.Clone(), grid => Selected(grid) != null);
             Cut = new DelegateCommand(grid => { clipboard = Selected(grid).Clone(); Bookmarks.ListOf(Selected(grid)).Remove(Selected(grid)); }, grid => Selected(grid) != null);
-            Paste = new DelegateCommand(grid => Insert(clipboard.Clone(), Selected(grid)), grid => clipboard != null);
+            Paste = new DelegateCommand(grid => Binder.Insert(clipboard.Clone(), Selected(grid)), grid => clipboard != null);
             UndoCommand = new DelegateCommand(o => Binder.UndoRedo.Undo());
             RedoCommand = new DelegateCommand(o => Binder.UndoRedo.Redo());
             OpenCommand = new DelegateCommand(path => Open((string)path));
@@ -144,17 +144,10 @@ namespace PDFPlusPlus.ViewModels
                 {
                     var row = new EasyBookmark();
                     row.PopulateByBestGuesses(file, false, Binder.HideAnnexColumn);
-                    Insert(row, after);
+                    Binder.Insert(row, after);
                     after = row;
                 }
             }
-        }
-
-        private void Insert(EasyBookmark row, EasyBookmark after)
-        {
-            EasyBookmarks list = after == null ? Bookmarks : Bookmarks.ListOf(after);
-            list.Insert(after == null ? list.Count : list.IndexOf(after) + 1, row);
-            Binder.IsModified = true;
         }
 
         private void Open(string path)

@@ -38,6 +38,7 @@ namespace PDFPlusPlus.ViewModels
             CMDOpenDocument = new DelegateCommand(o => { string path = Toolbox.ChoosePDFDialog(); if (path != null) OpenFile(path, null); }, o => CanOpenDocuments);
             CMDPreviousPage = new DelegateCommand(o => ShowPage(Viewer.GetCurrentPage() - 1), o => pdf != null);
             CMDNextPage = new DelegateCommand(o => ShowPage(Viewer.GetCurrentPage() + 1), o => pdf != null);
+            Viewer.CurrentPageNumberChanged += (viewer, current, total) => OnPropertyChanged(nameof(PageInfo));
         }
 
         public PDFViewWPF Viewer { get; } = new PDFViewWPF();
@@ -93,28 +94,28 @@ namespace PDFPlusPlus.ViewModels
         private void ShowPage(int page)
         {
             Viewer.SetCurrentPage(page);
-            OnPropertyChanged(nameof(PageInfo));
         }
 
         /// <summary>
-        /// Opens the file, asking for its password when it has one, and marks the search results in it.
+        /// Opens the file, asking for its password until it opens the file, and marks the search
+        /// results in it; false when the user cancels the password.
         /// </summary>
-        public void OpenFile(string path, SearchResults searchResults)
+        public bool OpenFile(string path, SearchResults searchResults)
         {
-            Close();
             string password = "";
             using (var probe = new PDFDoc(path))
             {
-                if (!probe.InitSecurityHandler())
+                while (!probe.InitSecurityHandler(password))
                 {
                     var dialog = new AuthorizeDlg { Owner = Application.Current.MainWindow };
                     if (dialog.ShowDialog() != true)
                     {
-                        return;
+                        return false;
                     }
                     password = dialog.m_pass.Password;
                 }
             }
+            Close();
             pdf = new PDFtronFile(path, password);
             Viewer.SetDoc(pdf.Doc);
             SearchResults = searchResults ?? new SearchResults();
@@ -127,6 +128,7 @@ namespace PDFPlusPlus.ViewModels
             {
                 ((DelegateCommand)command).RaiseCanExecuteChanged();
             }
+            return true;
         }
 
         /// <summary>

@@ -50,6 +50,8 @@ namespace PDFPlusPlus.Controls.ViewModels
         public void SetupConnectionsWithCurrentDocument(PDFViewWPF viewer, SearchResults searchResults)
         {
             Connect(viewer.GetDoc(), searchResults);
+            // The search adds its hits on a worker thread, under the list's lock.
+            System.Windows.Data.BindingOperations.EnableCollectionSynchronization(Results, Results);
         }
 
         internal void Connect(PDFDoc document, SearchResults searchResults)
