@@ -117,12 +117,16 @@ namespace pdftron.PDF
 
         /// <summary>
         /// The document as PDF bytes with its pages unturned, so that text is read as written on the
-        /// page, in the page's own coordinates.
+        /// page, in the page's own coordinates; the document itself where no page is turned.
         /// </summary>
         internal byte[] UprightBytes()
         {
             lock (sync)
             {
+                if (Document.Pages.Cast<PdfPage>().All(page => page.Rotate % 360 == 0))
+                {
+                    return ToBytes();
+                }
                 if (uprightCache == null)
                 {
                     PdfDocument upright = PdfReader.Open(new MemoryStream(ToBytes()), PdfDocumentOpenMode.Modify);
