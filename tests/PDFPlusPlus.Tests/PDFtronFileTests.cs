@@ -41,9 +41,11 @@ namespace PDFPlusPlus.Tests
         }
 
         [Fact]
-        public void ACprPatternIsFoundOnItsPageWithABoxAroundItAndABlankNeedleFindsNothing()
+        public void ACprPatternIsFoundOnItsPageOfAFileOpenedWithItsPasswordWithABoxAroundItAndABlankNeedleFindsNothing()
         {
-            using (var pdf = new PDFtronFile(TestPdf.Create("Nothing here", "Client 010190-1234 signed")))
+            string path = TestPdf.Create("Nothing here", "Client 010190-1234 signed");
+            TestPdf.Modify(path, document => document.SecuritySettings.UserPassword = "secret");
+            using (var pdf = new PDFtronFile(path, "secret"))
             {
                 SearchResult hit = Assert.Single(SearchCpr(pdf));
                 Assert.Equal("010190-1234", hit.TermResult);
@@ -85,6 +87,22 @@ namespace PDFPlusPlus.Tests
         }
 
         [Fact]
+        public void AFailedSaveOrSearchLeavesTheDocumentFreeForTheNextSave()
+        {
+            using (var pdf = new PDFtronFile(TestPdf.Create("Signed")))
+            {
+                Assert.ThrowsAny<IOException>(() => pdf.Save(Path.Combine(TestPdf.NewPath(""), "missing.pdf")));
+                pdf.Search(new SearchRequest { Needle = "(", RegExSearch = true }, new SearchResults());
+
+                string output = TestPdf.NewPath();
+                var saver = new System.Threading.Thread(() => pdf.Save(output)) { IsBackground = true };
+                saver.Start();
+                Assert.True(saver.Join(10000));
+                Assert.Equal(new[] { "Signed" }, TestPdf.PageTexts(output));
+            }
+        }
+
+        [Fact]
         public void MarkingsSavedInTheFileAreReadBackAsTheSameResults()
         {
             string path = TestPdf.Create("Client 010190-1234 signed");
@@ -112,7 +130,7 @@ namespace PDFPlusPlus.Tests
         {
             string output = TestPdf.NewPath();
             var results = new SearchResults();
-            using (var pdf = new PDFtronFile(TestPdf.Create("Hansen 010190-1234 hansen@example.dk")))
+            using (var pdf = new PDFtronFile(TestPdf.Create("Hansen 010190-1234 hansen@example.dk post@firma.info")))
             {
                 pdf.Search(new List<SearchRequest>
                 {
@@ -124,7 +142,7 @@ namespace PDFPlusPlus.Tests
                 pdf.Save(output);
             }
 
-            Assert.Equal(new[] { "010190-1234", "Hansen", "hansen@example.dk" }, results.Select(r => r.TermResult).OrderBy(t => t));
+            Assert.Equal(new[] { "010190-1234", "Hansen", "hansen@example.dk", "post@firma.info" }, results.Select(r => r.TermResult).OrderBy(t => t));
             using (var document = UglyToad.PdfPig.PdfDocument.Open(output))
             {
                 var boxes = document.GetPage(1).Paths.Where(p => p.IsFilled).Select(p => p.GetBoundingRectangle().Value).ToList();

@@ -21,6 +21,8 @@ namespace PDFPlusPlus.Helpers
                 if (presenter == null)
                 {
                     dataGrid.ScrollIntoView(rowContainer.Item, dataGrid.Columns[column]);
+                    // As in GetRow, the layout pass applies the row's template before the search.
+                    dataGrid.UpdateLayout();
                     presenter = GetVisualChild<DataGridCellsPresenter>(rowContainer);
                 }
                 // try to get the cell but it may possibly be virtualized

@@ -139,8 +139,8 @@ namespace PDFPlusPlus.Helpers
 
             // Spaces match any whitespace run, a hyphen may be followed by whitespace, and *
             // matches the rest of a word. For example, "doe-smi*" becomes \b(doe-\s*smi\S*)\b. All
-            // other characters go into the pattern as typed.
-            needle = @"\b(" + needle.Replace(" ", @"\s+").Replace("*", @"\S*").Replace("-", @"-\s*") + @")\b";
+            // other characters are escaped, so they match as typed.
+            needle = @"\b(" + Regex.Escape(needle).Replace(@"\ ", @"\s+").Replace(@"\*", @"\S*").Replace("-", @"-\s*") + @")\b";
 
             return FindAndMarkRegex(needle, out matchcount, false, group);
         }
@@ -162,9 +162,9 @@ namespace PDFPlusPlus.Helpers
         public List<RectangleF> FindAndMarkEmail(out int matchcount)
         {
             matchcount = 0;
-            // Each dot-separated part of the domain ending must be 2 or 3 word characters. Like
-            // CPR hits, these results start out excluded.
-            return FindAndMarkRegex(@"\b([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)\b", out matchcount, true, SearchResultGroups.Email);
+            // Each dot-separated part of the domain ending must be at least 2 word characters.
+            // Like CPR hits, these results start out excluded.
+            return FindAndMarkRegex(@"\b([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)\b", out matchcount, true, SearchResultGroups.Email);
         }
 
         public List<RectangleF> FindAndMarkRegex(string regexNeedle, out int matchcount, bool excludeByDefault = false, SearchResultGroups group = SearchResultGroups.Søgning)
@@ -221,7 +221,7 @@ namespace PDFPlusPlus.Helpers
                         }
                         else
                         {
-                            result.Add(current);
+                            result.Add(correctBounds ? Corrected(current) : current);
                             current = new RectangleF(DetailedTextLines[line.Key].WordCollection[word.Key].Bounds.Location, DetailedTextLines[line.Key].WordCollection[word.Key].Bounds.Size);
                         }
                         // Despite its name, this holds the previous word index in the current
@@ -233,16 +233,18 @@ namespace PDFPlusPlus.Helpers
                 {
                     if (correctBounds)
                     {
-                        // The rotation correction here is applied only to the rectangle added at
-                        // the end of a line.
-                        current = IsPdfiumExtracted
-                               ? GetCorrectedPdfiumBounds(current, this.PageSize, this.PageRotation ?? PdfPageRotateAngle.RotateAngle0)
-                               : GetCorrectedBounds(current, this.PageSize, this.PageRotation ?? PdfPageRotateAngle.RotateAngle0);
+                        // The rotation correction is applied to every rectangle added, the one at
+                        // the end of a line as well as those closed by a gap.
+                        current = Corrected(current);
                     }
                     result.Add(current);
                 }
             }
             return result;
+
+            RectangleF Corrected(RectangleF bounds) => IsPdfiumExtracted
+                   ? GetCorrectedPdfiumBounds(bounds, this.PageSize, this.PageRotation ?? PdfPageRotateAngle.RotateAngle0)
+                   : GetCorrectedBounds(bounds, this.PageSize, this.PageRotation ?? PdfPageRotateAngle.RotateAngle0);
         }
 
         public List<string> GetFoundTerms()
@@ -378,7 +380,7 @@ namespace PDFPlusPlus.Helpers
             {
                 foreach (var term in item.Value)
                 {
-                    if (!term.ExcludeFromRedaction)
+                    if (!onlyIncluded || !term.ExcludeFromRedaction)
                     {
                         result.Add(term);
                     }
@@ -606,9 +608,9 @@ namespace PDFPlusPlus.Helpers
             }
             else if (rotationAngle == PdfPageRotateAngle.RotateAngle180)
             {
-                r.Location = new PointF(pagesize.Width - bounds.X,
-                                        pagesize.Height - bounds.Y);
-                r.Size = new SizeF(bounds.Height, bounds.Width);
+                // At 180° both axes are mirrored and the size is kept.
+                r.Location = new PointF(pagesize.Width - bounds.X - bounds.Width,
+                                        pagesize.Height - bounds.Y - bounds.Height);
             }
             else if (rotationAngle == PdfPageRotateAngle.RotateAngle270)
             {
@@ -633,6 +635,8 @@ namespace PDFPlusPlus.Helpers
                 item.Value.Clear();
             }
             searchesAndResults.Clear();
+            // The redactions are rebuilt from the now empty results at the next GetRedactions.
+            _redactionsmodified = true;
             // This runs after the setter above has set the event, so the cache ends unsignalled
             // and later searches wait for new text.
             _eventSlim?.Reset();

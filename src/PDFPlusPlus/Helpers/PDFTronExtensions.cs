@@ -92,12 +92,20 @@ namespace PDFPlusPlus.Helpers
 						if (searchRequest.CaseSensitive.GetValueOrDefault())
 							mode |= (int)TextSearch.Mode.e_case_sensitive;
 
+						// The read lock is released even when Begin or Run throws, for example on
+						// an invalid regular expression.
 						doc.LockRead();
-						ts.Begin(doc, needle, mode, searchRequest.StartPage.GetValueOrDefault(1), searchRequest.EndPage ?? doc.GetPageCount());
-						doc.UnlockRead();
+						try
+						{
+							ts.Begin(doc, needle, mode, searchRequest.StartPage.GetValueOrDefault(1), searchRequest.EndPage ?? doc.GetPageCount());
+						}
+						finally
+						{
+							doc.UnlockRead();
+						}
 						// Expected pages are summed across requests for progress. For example,
 						// StartPage 1 with EndPage unset on a 10 page document adds 10.
-						totalPages += (searchRequest.EndPage ?? doc.GetPageCount()) - searchRequest.StartPage.GetValueOrDefault(1) + 1;
+						Interlocked.Add(ref totalPages, (searchRequest.EndPage ?? doc.GetPageCount()) - searchRequest.StartPage.GetValueOrDefault(1) + 1);
 
 						int p = searchRequest.StartPage.GetValueOrDefault();
 						while (true)
@@ -106,9 +114,15 @@ namespace PDFPlusPlus.Helpers
 								return;
 
 							doc.LockRead();
-							hlts = new Highlights();
-							status = ts.Run(ref p, ref result_str, ref ambient_str, hlts);
-							doc.UnlockRead();
+							try
+							{
+								hlts = new Highlights();
+								status = ts.Run(ref p, ref result_str, ref ambient_str, hlts);
+							}
+							finally
+							{
+								doc.UnlockRead();
+							}
 
 							if (status == TextSearch.ResultCode.e_found)
 							{
@@ -407,7 +421,7 @@ namespace PDFPlusPlus.Helpers
 					// Black means three zero RGB components, or a fourth component of 1 (CMYK key
 					// fully on). White means RGB all 1, or CMYK all 0. Any other colour keeps
 					// whatever the JSON or the default gave.
-					if (interiorColor_compnum >= 3 && (interiorColor.Get(0) == 0 && interiorColor.Get(1) == 0 && interiorColor.Get(2) == 0 || interiorColor.Get(3) == 1))
+					if (interiorColor_compnum == 3 && interiorColor.Get(0) == 0 && interiorColor.Get(1) == 0 && interiorColor.Get(2) == 0 || interiorColor_compnum == 4 && interiorColor.Get(3) == 1)
 						newresult.OverlayColor = Color.Black;
 					else if (interiorColor_compnum == 3 && interiorColor.Get(0) == 1 && interiorColor.Get(1) == 1 && interiorColor.Get(2) == 1 || interiorColor_compnum == 4 && interiorColor.Get(0) == 0 && interiorColor.Get(1) == 0 && interiorColor.Get(2) == 0 && interiorColor.Get(3) == 0)
 						newresult.OverlayColor = Color.White;
@@ -422,7 +436,7 @@ namespace PDFPlusPlus.Helpers
 
 					// Only highlights that are black, by interior colour or stroke colour, become
 					// results.
-					if ((interiorColorCompNum2 >= 3 && (interiorColor2.Get(0) == 0 && interiorColor2.Get(1) == 0 && interiorColor2.Get(2) == 0 || interiorColor2.Get(3) == 1)) || (clr.Get(0) == 0 && clr.Get(1) == 0 && clr.Get(2) == 0))
+					if ((interiorColorCompNum2 == 3 && interiorColor2.Get(0) == 0 && interiorColor2.Get(1) == 0 && interiorColor2.Get(2) == 0 || interiorColorCompNum2 == 4 && interiorColor2.Get(3) == 1) || (clr.Get(0) == 0 && clr.Get(1) == 0 && clr.Get(2) == 0))
 					{
 						for (int i = 0; i < highlight.GetQuadPointCount(); i++)
 						{

@@ -169,16 +169,22 @@ namespace PDFPlusPlus.Helpers
             {
                 SaveBegin?.Invoke(this, new EventArgs());
                 doc.Lock();
-                if (output_path == null || output_path == file_path)
+                try
                 {
-                    // e_remove_unused rewrites the whole file, while e_incremental appends the
-                    // changes to the end of the existing file.
-                    doc.Save(incremental ? SDFDoc.SaveOptions.e_incremental : SDFDoc.SaveOptions.e_remove_unused);
+                    if (output_path == null || output_path == file_path)
+                    {
+                        // e_remove_unused rewrites the whole file, while e_incremental appends the
+                        // changes to the end of the existing file.
+                        doc.Save(incremental ? SDFDoc.SaveOptions.e_incremental : SDFDoc.SaveOptions.e_remove_unused);
+                    }
+                    else doc.Save(output_path,
+                        incremental ? SDFDoc.SaveOptions.e_incremental : SDFDoc.SaveOptions.e_remove_unused);
                 }
-                else doc.Save(output_path,
-                    incremental ? SDFDoc.SaveOptions.e_incremental : SDFDoc.SaveOptions.e_remove_unused);
-                // If Save throws, this Unlock is never reached and the document stays locked.
-                doc.Unlock();
+                finally
+                {
+                    // Unlocked also when Save throws, so the document does not stay locked.
+                    doc.Unlock();
+                }
                 SaveFinalised?.Invoke(this, new CompletedEventArgs {IsSuccessful = true});
             }
             catch (Exception)
@@ -200,9 +206,15 @@ namespace PDFPlusPlus.Helpers
                 SaveBegin?.Invoke(this, new EventArgs());
 
                 doc.Lock();
-                doc.Save(stream, SDFDoc.SaveOptions.e_remove_unused);
-                if (flushStream) stream.Flush();
-                doc.Unlock();
+                try
+                {
+                    doc.Save(stream, SDFDoc.SaveOptions.e_remove_unused);
+                    if (flushStream) stream.Flush();
+                }
+                finally
+                {
+                    doc.Unlock();
+                }
 
                 SaveFinalised?.Invoke(this, new CompletedEventArgs {IsSuccessful = true});
             }
@@ -594,11 +606,14 @@ namespace PDFPlusPlus.Helpers
 
                 pdfimage.Quality = 85; // Jpegquality
                 pdfimage.Draw(page, new RectangleF(0, 0, pageSize.Width, pageSize.Height));
+                // The 300 dpi page bitmap is drawn into the page, so it is released at once.
+                pdfimage.Dispose();
 
                 GenericProgress?.Invoke(this, new GenericProgressEventArgs {Current = (i + 1), Maximum = n, Minimum = 0, IsSuccessful = true});
                 Progress?.Invoke(this, new GenericProgressEventArgs {Current = (i + 1), Maximum = n, Minimum = 0, IsSuccessful = true});
             }
             doc.Save(dstFilePath);
+            doc.Close(true);
             return dstFilePath;
         }
 
@@ -702,7 +717,7 @@ namespace PDFPlusPlus.Helpers
 
                 using (PDFDoc ocr_doc = new PDFDoc(filename))
                 {
-                    ocr_doc.InitSecurityHandler();
+                    ocr_doc.InitSecurityHandler(docpassword);
                     var itr = ocr_doc.GetPageIterator();
                     // OCR pages are matched to this document by page number, which assumes the OCR
                     // step neither adds nor removes pages.
@@ -757,7 +772,7 @@ namespace PDFPlusPlus.Helpers
 
             using (PDFDoc ocr_doc = new PDFDoc(filename))
             {
-                ocr_doc.InitSecurityHandler();
+                ocr_doc.InitSecurityHandler(docpassword);
                 for (int i = 0; i < pageNumbers.Count; i++)
                 {
                     if (IsCancellationPending()) break;

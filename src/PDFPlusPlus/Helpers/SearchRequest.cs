@@ -16,7 +16,7 @@ namespace PDFPlusPlus.Helpers
         /// <summary>
         /// The regex used for email detection.
         /// </summary>
-        public const string emailRegex = "\\b([\\w\\.\\-]+)@([\\w\\-]+)((\\.(\\w){2,3})+)\\b";
+        public const string emailRegex = "\\b([\\w\\.\\-]+)@([\\w\\-]+)((\\.(\\w){2,})+)\\b";
         /// <summary>
         /// The regex used for name detection.
         /// </summary>

@@ -110,13 +110,20 @@ namespace PDFPlusPlus.Helpers
                 try
                 {
                     item.UndoAction?.Invoke();
-                    // Reached only if the action did not throw. An item whose action throws is
-                    // lost from both stacks, and the exception is swallowed. An item with no
+                    // Reached only if the action did not throw. An item whose action throws stays
+                    // on the undo stack, and the exception goes to the caller. An item with no
                     // UndoAction still moves to redo.
                     _Redo.Push(item);
                 }
-                catch (Exception) { }
-                UndoRedoInProces = false;
+                catch (Exception)
+                {
+                    _Undo.Push(item);
+                    throw;
+                }
+                finally
+                {
+                    UndoRedoInProces = false;
+                }
             }
 
         }
@@ -141,7 +148,13 @@ namespace PDFPlusPlus.Helpers
                         // remaining redo items are kept.
                         _Undo.Push(item);
                     }
-                    catch (Exception) { }
+                    catch (Exception)
+                    {
+                        // The item stays on the redo stack, and the exception goes to the caller.
+                        _Redo.Push(item);
+                        UndoRedoInProces = false;
+                        throw;
+                    }
                 }
                 UndoRedoInProces = false;
             }

@@ -112,8 +112,7 @@ namespace PDFPlusPlus.Helpers
                     object saveChanges = Type.Missing;
                     object originalFormat = Type.Missing;
                     object routeDocument = Type.Missing;
-                    // Only the document is closed. The hidden Word instance is not quit here and
-                    // only has its COM reference released.
+                    // Only the document is closed here. The hidden Word instance is quit below.
                     wrdDoc.Close(ref saveChanges, ref originalFormat, ref routeDocument);
                     return newFileName;
                 }
@@ -126,7 +125,8 @@ namespace PDFPlusPlus.Helpers
             finally
             {
                 // Releasing the RCWs drops this process's references. In view mode, Word itself
-                // stays open for the user.
+                // stays open for the user; the hidden instance of a conversion is quit, also when
+                // the conversion failed.
                 if (wrdDoc != null)
                 {
                     Marshal.ReleaseComObject(wrdDoc);
@@ -134,6 +134,7 @@ namespace PDFPlusPlus.Helpers
 
                 if (wrdApp != null)
                 {
+                    if (saveAsDocx) wrdApp.Quit();
                     Marshal.ReleaseComObject(wrdApp);
                 }
             }
