@@ -239,15 +239,15 @@ namespace PDFPlusPlus
 
                     wrote_it = manager.Write(message, 1000);
 
-                    // Only a delivered message ends this copy. Otherwise the mutex is released and
-                    // dropped, and this copy starts its own window.
+                    // Only a delivered message ends this copy. Otherwise the mutex, which this copy
+                    // does not own and so cannot release, is closed and dropped, and this copy starts
+                    // its own window.
                     if (wrote_it)
                     {
                         Environment.Exit(0);
                     }
 
                     //app be able for running
-                    Mutex.ReleaseMutex();
                     Mutex.Close();
                     Mutex.Dispose();
                     Mutex = null;
@@ -257,7 +257,6 @@ namespace PDFPlusPlus
                 {
                     try
                     {
-                        Mutex.ReleaseMutex();
                         Mutex.Close();
                         Mutex.Dispose();
                         Mutex = null;

@@ -225,77 +225,89 @@ namespace EasyPDF.Helpers
             EasyPDF.PDFfiles pdfFiles = new EasyPDF.PDFfiles();
             pdfFiles.Add(pdfFile);
 
-            // Starts at 1 because index 0 is the body.
-            for (int i = 1; i < result.Length; i++)
+            try
             {
-                if (!string.IsNullOrEmpty(result[i]))
+                // Starts at 1 because index 0 is the body.
+                for (int i = 1; i < result.Length; i++)
                 {
-                    string attachmentPdfFilePath = string.Empty;
-                    switch (Path.GetExtension(result[i]).ToLower())
+                    if (!string.IsNullOrEmpty(result[i]))
                     {
-                        case ".pdf":
-                            attachmentPdfFilePath = result[i];
-                            break;
-                        case ".msg":
-                        case ".eml":
-                            // Nested e-mails recurse with the same flags. When
-                            // convertAttachmentsToPDF is false they are neither merged nor
-                            // embedded.
-                            if (convertAttachmentsToPDF)
+                        string attachmentPdfFilePath = string.Empty;
+                        switch (Path.GetExtension(result[i]).ToLower())
+                        {
+                            case ".pdf":
+                                attachmentPdfFilePath = result[i];
+                                break;
+                            case ".msg":
+                            case ".eml":
+                                // Nested e-mails recurse with the same flags. When
+                                // convertAttachmentsToPDF is false they are neither merged nor
+                                // embedded.
+                                if (convertAttachmentsToPDF)
+                                {
+                                    attachmentPdfFilePath = ConvertEmailToPDF(result[i], offlineMode, convertAttachmentsToPDF, attachIfNotConvertable);
+                                }
+                                break;
+                            default:
+                                // Only extensions outside ConvertableFileExtensions, or any attachment
+                                // when conversion is off, are embedded. A conversion that returns null
+                                // adds nothing.
+                                if (convertAttachmentsToPDF && IsFileConvertable(result[i]))
+                                {
+                                    // Attachments are always converted online and in portrait,
+                                    // whatever this call's offlineMode is.
+                                    attachmentPdfFilePath = ConvertFileToPDF(result[i], false, true, false);
+                                }
+                                else
+                                {
+                                    if (attachIfNotConvertable)
+                                    {
+                                        pdfFile.AddAttachment(result[i]);
+                                    }
+                                }
+                                break;
+                        }
+
+                        if (!string.IsNullOrEmpty(attachmentPdfFilePath))
+                        {
+                            // If the result cannot be opened as a PDF, the original attachment is
+                            // embedded instead.
+                            try
                             {
-                                attachmentPdfFilePath = ConvertEmailToPDF(result[i], offlineMode, convertAttachmentsToPDF, attachIfNotConvertable);
+                                EasyPDF.PDFfile attachmentPdf = new PDFfile(attachmentPdfFilePath);
+                                pdfFiles.Add(attachmentPdf);
                             }
-                            break;
-                        default:
-                            // Only extensions outside ConvertableFileExtensions, or any attachment
-                            // when conversion is off, are embedded. A conversion that returns null
-                            // adds nothing.
-                            if (convertAttachmentsToPDF && IsFileConvertable(result[i]))
+                            catch (Exception e)
                             {
-                                // Attachments are always converted online and in portrait,
-                                // whatever this call's offlineMode is.
-                                attachmentPdfFilePath = ConvertFileToPDF(result[i], false, true, false);
-                            }
-                            else
-                            {
+                                Console.WriteLine(e);
                                 if (attachIfNotConvertable)
                                 {
                                     pdfFile.AddAttachment(result[i]);
                                 }
                             }
-                            break;
-                    }
-
-                    if (!string.IsNullOrEmpty(attachmentPdfFilePath))
-                    {
-                        // If the result cannot be opened as a PDF, the original attachment is
-                        // embedded instead.
-                        try
-                        {
-                            EasyPDF.PDFfile attachmentPdf = new PDFfile(attachmentPdfFilePath);
-                            pdfFiles.Add(attachmentPdf);
-                        }
-                        catch (Exception e)
-                        {
-                            Console.WriteLine(e);
-                            if (attachIfNotConvertable)
-                            {
-                                pdfFile.AddAttachment(result[i]);
-                            }
                         }
                     }
                 }
+
+                // The merge delegate is static and shared by every PDFfiles merge. It is swapped to
+                // the PDFtron merger only for this merge and then put back.
+                PDFfiles.DelegateMergeFunction saveFunc = PDFfiles.delegateMergeFunction;
+                PDFfiles.delegateMergeFunction = new EasyPDF.PDFfiles.DelegateMergeFunction(PDFtronFile.MergePDFs);
+                try
+                {
+                    convertedFileName = pdfFiles.Merge(null, false, true, false, false, true, false);
+                }
+                finally
+                {
+                    PDFfiles.delegateMergeFunction = saveFunc;
+                }
             }
-
-            // The merge delegate is static and shared by every PDFfiles merge. It is swapped to
-            // the PDFtron merger only for this merge and then put back.
-            PDFfiles.DelegateMergeFunction saveFunc = PDFfiles.delegateMergeFunction;
-            PDFfiles.delegateMergeFunction = new EasyPDF.PDFfiles.DelegateMergeFunction(PDFtronFile.MergePDFs);
-            convertedFileName = pdfFiles.Merge(null, false, true, false, false, true, false);
-            PDFfiles.delegateMergeFunction = saveFunc;
-
-            // Closes the source documents once the merged file has been written.
-            pdfFiles.CloseAll();
+            finally
+            {
+                // Closes the source documents once the merged file has been written, or the
+                // conversion has failed.
+                pdfFiles.CloseAll();
+            }
             return convertedFileName;
         }
 

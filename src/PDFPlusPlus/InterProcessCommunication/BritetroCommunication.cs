@@ -145,7 +145,7 @@ namespace PDFPlusPlus.InterProcessCommunication
             var processName = Helpers.GetProcessNameByWindowHandle(wndHandle);
 
 
-            if (!string.IsNullOrEmpty(windowTitle) && windowTitle.ToLower().Contains("britetro"))
+            if (!string.IsNullOrEmpty(processName) && processName.ToLower().Contains("britetro"))
                 return true;
 
 

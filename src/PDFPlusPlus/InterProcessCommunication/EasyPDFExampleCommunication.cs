@@ -154,7 +154,7 @@ namespace PDFPlusPlus.InterProcessCommunication
             var processName = Helpers.GetProcessNameByWindowHandle(wndHandle);
 
 
-            if (!string.IsNullOrEmpty(windowTitle) && windowTitle.ToLower().Contains("easypdf example"))
+            if (!string.IsNullOrEmpty(processName) && processName.ToLower().Contains("easypdfexample"))
                 return true;
 
 
