@@ -517,6 +517,8 @@ namespace PDFPlusPlus.ViewModels
             easyPdfMethods.ProgressUpdate += ProgressReporter;
             easyPdfMethods.delegateCancelPending = WorkerCancelPending;
 
+            // Removed before it is added, so a later run does not report each update twice.
+            PDFFiles.ProgressUpdate -= ProgressReporter;
             PDFFiles.ProgressUpdate += ProgressReporter;
             PDFFiles.delegateCancelPending = WorkerCancelPending;
 
@@ -826,9 +828,9 @@ namespace PDFPlusPlus.ViewModels
             {
                 dropInfo.Effects = DragDropEffects.Copy;
 
-                // The add is started but not awaited, so the drop returns at once while the files
-                // load.
-                HandleDropActionAsync(dropInfo, o.GetFileDropList());
+                // The add is awaited, so a failure reaches the application's error handler; the
+                // drop still returns at once while the files load.
+                await HandleDropActionAsync(dropInfo, o.GetFileDropList());
             }
             else if (o != null && o.GetDataPresent("FileGroupDescriptor"))
             {
@@ -890,7 +892,7 @@ namespace PDFPlusPlus.ViewModels
                         }; // we are expecting StringCollection since that is a FileDropList; so mimic it
                         // Each attachment is added as soon as it is written, at the drop position,
                         // in the same way as a normal file drop.
-                        HandleDropActionAsync(dropInfo, tmp);
+                        await HandleDropActionAsync(dropInfo, tmp);
                     }
                 }
             }
@@ -915,12 +917,18 @@ namespace PDFPlusPlus.ViewModels
         {
             IsLoadingFiles = true;
             // Conversion and unzipping can be slow, so they run off the UI thread. IsLoadingFiles
-            // covers the whole add.
-            await Task.Run(() =>
+            // covers the whole add, and is cleared also when it fails.
+            try
             {
-                _addfileshelper(files, position);
-            });
-            IsLoadingFiles = false;
+                await Task.Run(() =>
+                {
+                    _addfileshelper(files, position);
+                });
+            }
+            finally
+            {
+                IsLoadingFiles = false;
+            }
             ((DelegateCommand)ProcessPDFCommand).RaiseCanExecuteChanged();
         }
 
@@ -947,8 +955,8 @@ namespace PDFPlusPlus.ViewModels
 
             foreach (string file in files)
             {
-                // Paths that do not exist and directories are skipped here.
-                if (!File.Exists(file) || Directory.Exists(file)) continue;
+                // Paths that do not exist are skipped here; a folder adds its files below.
+                if (!File.Exists(file) && !Directory.Exists(file)) continue;
 
                 if (Path.GetExtension(file).ToLower() == ".zip")
                 {

@@ -783,7 +783,8 @@ namespace PDFPlusPlus.ViewModels
                     var britetrofilenames = new List<string>();
                     var britetrooriginalfilenames = new List<string>();
 
-                    foreach (PDFfile file in pdfFiles)
+                    // A copy is walked, so files dropped on the list during the run do not break it.
+                    foreach (PDFfile file in pdfFiles.ToList())
                     {
                         if (!file.MustOCRScan && !file.MustApplyStamp && !file.MustApplyPageNumbers && file.Optimize != true)
                             continue;
@@ -793,12 +794,12 @@ namespace PDFPlusPlus.ViewModels
                             string filename = Path.GetFileNameWithoutExtension(file.OriginalFullPathName);
                             if (file.MustApplyStamp)
                             {
-                                // AnnexLine and AnnexNumber go into the pattern as they are, with
-                                // no escaping. The prefix is added only when the file name does
+                                // AnnexLine and AnnexNumber go into the pattern escaped, so they
+                                // match as typed. The prefix is added only when the file name does
                                 // not already start with that label. For example, "Exhibit 3 -
                                 // report" gets no second prefix, and "report" becomes "Exhibit 3 -
                                 // report.pdf".
-                                var expr = @"^(\s?-?\s?" + file.AnnexLine + @"[\s_-]{0,3}?" + file.AnnexNumber + ")";
+                                var expr = @"^(\s?-?\s?" + System.Text.RegularExpressions.Regex.Escape(file.AnnexLine ?? "") + @"[\s_-]{0,3}?" + System.Text.RegularExpressions.Regex.Escape(file.AnnexNumber ?? "") + ")";
                                 var checker = new System.Text.RegularExpressions.Regex(expr, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                                 var thematch = checker.Match(filename);
@@ -845,8 +846,8 @@ namespace PDFPlusPlus.ViewModels
                                 var backupname = Path.Combine(backupfolder, Path.GetFileNameWithoutExtension(file.OriginalFullPathName) + Path.GetExtension(file.OriginalFullPathName));
                                 int i = 1;
                                 // Numbered the same way as above, so earlier backups are never
-                                // overwritten. A failed copy is ignored and the original is still
-                                // overwritten.
+                                // overwritten. Without its backup the original is not overwritten:
+                                // the file is left out, and the run ends showing the error.
                                 while (File.Exists(backupname))
                                 {
                                     backupname = Path.Combine(backupfolder, Path.GetFileNameWithoutExtension(file.OriginalFullPathName) + " (" + i.ToString() + ")" + Path.GetExtension(file.OriginalFullPathName));
@@ -858,7 +859,8 @@ namespace PDFPlusPlus.ViewModels
                                 }
                                 catch
                                 {
-
+                                    e.Result = Resources.Resources.StatusError;
+                                    continue;
                                 }
                             }
 
@@ -876,10 +878,11 @@ namespace PDFPlusPlus.ViewModels
                         if (file.MustOCRScan)
                         {
                             Sentry.SentrySdk.AddBreadcrumb("MultiView->Do->OCR-vector", "action");
+                            PDFtronFile doc = null;
                             try
                             {
                                 string tempfilename = Configuration.GetUniqTempFilename("pdf");
-                                var doc = new PDFtronFile(file.OriginalFullPathName, file.Password);
+                                doc = new PDFtronFile(file.OriginalFullPathName, file.Password);
                                 // When OCR returns pages, the file is saved to a temp file and
                                 // processing continues from there, because OriginalFullPathName is
                                 // changed to point at it. OCR is marked done only if every page
@@ -901,6 +904,8 @@ namespace PDFPlusPlus.ViewModels
                             }
                             catch (Exception ex)
                             {
+                                // The document is closed also when OCR or the save fails.
+                                doc?.Close();
                                 CommunicationService.submitErrorReport(ex, file);
                             }
                         }
@@ -995,7 +1000,9 @@ namespace PDFPlusPlus.ViewModels
             }
             else
             {
-                ProgressReporter(100d, Resources.Resources.StatusDone);
+                // A file left out for want of its backup, or a failed upload of the staged files,
+                // leaves StatusError as the result, which is shown instead of done.
+                ProgressReporter(100d, Resources.Resources.StatusError.Equals(e.Result) ? e.Result : Resources.Resources.StatusDone);
                 if (MainWindow.AppWindow.IsActive == true)
                 {
                     MainWindow.AppWindow.TaskbarItemProgressState = TaskbarItemProgressState.None;

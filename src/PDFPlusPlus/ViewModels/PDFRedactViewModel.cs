@@ -539,9 +539,10 @@ namespace PDFPlusPlus.ViewModels
 
                 // Turns the user's term into a pattern: a space matches any whitespace run, "*"
                 // matches any non-space run, and "-" allows whitespace after it. "a-b c" becomes
-                // "a-\s*b\s+c".
+                // "a-\s*b\s+c". Other characters of a term that is not a regular expression are
+                // escaped, so "Dr. (Hansen)" matches as typed.
                 SearchRequest sr = new SearchRequest() {
-                    Needle = needle.Replace(" ", @"\s+").Replace("*", @"\S*").Replace("-", @"-\s*"), ExcludeByDefault = false,
+                    Needle = (needleIsRegularExpression ? needle : System.Text.RegularExpressions.Regex.Escape(needle).Replace(@"\ ", " ").Replace(@"\*", "*")).Replace(" ", @"\s+").Replace("*", @"\S*").Replace("-", @"-\s*"), ExcludeByDefault = false,
                     DefaultResultGroup = SearchResultGroups.Søgning, OverlayString = OverlayText, OverlayColor = oc
                 };
                 // Regex mode turns on whenever the rewrite changed the needle, so plain terms
@@ -742,7 +743,7 @@ namespace PDFPlusPlus.ViewModels
                     // is deleted first.
                     if (File.Exists(filename)) File.Delete(filename);
                     File.Move(tmpfilename, filename);
-                    Toolbox.OpenFile(filename);
+                    if (OpenOnSuccess) Toolbox.OpenFile(filename);
                 }
                 // A null result means the user cancelled the save dialog; the temporary file is
                 // left in place.

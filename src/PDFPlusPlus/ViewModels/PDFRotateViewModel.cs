@@ -269,7 +269,7 @@ namespace PDFPlusPlus.ViewModels
                 ce => EnableProcessButton());
 
             CancelCommand = new DelegateCommand(
-                o => { this.worker.CancelAsync(); },
+                o => { this.worker.CancelAsync(); ((DelegateCommand)ProcessPDFCommand).RaiseCanExecuteChanged(); },
                 ce => IsRunning());
 
             ChoosePDFCommand = new DelegateCommand(

@@ -435,8 +435,17 @@ namespace PDFPlusPlus.ViewModels
 			OnPropertyChanged("SplitList");
 			((DelegateCommand)ProcessPDFCommand).RaiseCanExecuteChanged();
 			// Called after the analysis worker, not the split worker, has finished. Because the
-			// split worker is not busy, this sets the progress properties directly.
-			ProgressReporter(0.0, Resources.Resources.Ready);
+			// split worker is not busy, this sets the progress properties directly. A failed
+			// analysis is shown and reported instead of Ready.
+			if (e.Error != null)
+			{
+				ProgressReporter(0.0, Resources.Resources.ErrorErrorOccured + " " + e.Error.Message);
+				CommunicationService.submitErrorReport(e.Error, pdfFile);
+			}
+			else
+			{
+				ProgressReporter(0.0, Resources.Resources.Ready);
+			}
 			SplitView.ProgressBarStamp.IsIndeterminate = false;
 		}
 
@@ -688,7 +697,9 @@ namespace PDFPlusPlus.ViewModels
 			}
 			else
 			{
-				ProgressReporter(100.0, Resources.Resources.StatusDone);
+				// A failed upload of the parts leaves StatusError as the result, which is shown
+				// instead of done.
+				ProgressReporter(100.0, Resources.Resources.StatusError.Equals(e.Result) ? e.Result : Resources.Resources.StatusDone);
 				// The taskbar state is cleared only when the window is active. Otherwise the last
 				// progress display stays visible to the user.
 				if (MainWindow.AppWindow.IsActive)

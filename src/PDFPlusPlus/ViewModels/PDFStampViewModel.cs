@@ -1024,13 +1024,16 @@ namespace PDFPlusPlus.ViewModels
 
                     try
                     {
-                        PDFtronFile doc = new PDFtronFile(pdfFile.OriginalFullPathName);
-                        doc.delegateCancelPending = new PDFtronFile.DelegateCancellationPending(() => worker.CancellationPending);
-                        SearchResults sr = new SearchResults();
-                        doc.ConvertAnnotations2SearchResults(sr);
-                        doc.MarkForRedaction(sr);
-                        doc.Save(tmpfilename, false);
-                        doc.Close();
+                        // The document is released also when a step throws.
+                        using (PDFtronFile doc = new PDFtronFile(pdfFile.OriginalFullPathName, pdfFile.Password))
+                        {
+                            doc.delegateCancelPending = new PDFtronFile.DelegateCancellationPending(() => worker.CancellationPending);
+                            SearchResults sr = new SearchResults();
+                            doc.ConvertAnnotations2SearchResults(sr);
+                            doc.MarkForRedaction(sr);
+                            doc.Save(tmpfilename, false);
+                            doc.Close();
+                        }
 
                         // The current file is closed before OriginalFullPathName is switched, so
                         // the old handle is released before the temp copy becomes the working
@@ -1040,7 +1043,9 @@ namespace PDFPlusPlus.ViewModels
                     }
                     catch (Exception ex)
                     {
+                        // A failed redaction ends the run, so no unredacted copy is saved.
                         CommunicationService.submitErrorReport(ex, pdfFile);
+                        throw;
                     }
                 }
                 if (ConvertToImages)
@@ -1050,8 +1055,8 @@ namespace PDFPlusPlus.ViewModels
                     ProgressReporter(0, "");
 
                     string tmpfilename = Configuration.GetUniqTempFilename("pdf");
-                    // Unlike redaction and vector OCR, this step has no catch; a failure ends the
-                    // whole run through the outer catch.
+                    // Unlike vector OCR, a failure of this step ends the whole run through the
+                    // outer catch.
                     PDFtronFile doc = new PDFtronFile(OriginalFullPathName, pdfFile.Password);
                     doc.delegateCancelPending = new PDFtronFile.DelegateCancellationPending(() => worker.CancellationPending);
                     doc.ConvertToImagePDF(tmpfilename);
@@ -1460,9 +1465,9 @@ namespace PDFPlusPlus.ViewModels
                     {
                         Console.WriteLine("Could not get Stream for '" + filename + "'. Possibly in use");
                         string Processes = Resources.Resources.MsgBoxUkendt;
-                        // Locking processes are looked up for the source file, not the chosen
-                        // target. Only the last process found is shown.
-                        List<Process> LockingFiles = FileLockingInfo.GetProcessesLockingFile(pdfFile.OriginalFullPathName);
+                        // Locking processes are looked up for the chosen target. Only the last
+                        // process found is shown.
+                        List<Process> LockingFiles = FileLockingInfo.GetProcessesLockingFile(filename);
                         foreach (Process p in LockingFiles)
                         {
                             Processes = p.ToString();
