@@ -65,7 +65,7 @@ namespace PDFPlusPlus.Controls
         {
             if (e.Key == Key.Return)
             {
-                this.srModel.PerformSearch();
+                this.srModel?.PerformSearch();
                 // Marking the key handled keeps Return from reaching other handlers after the
                 // search has started.
                 e.Handled = true;
@@ -74,7 +74,7 @@ namespace PDFPlusPlus.Controls
 
         private void SearchButton_Click(object sender, RoutedEventArgs e)
         {
-            this.srModel.PerformSearch();
+            this.srModel?.PerformSearch();
         }
 
         private void lvSearchResults_SourceUpdated(object sender, DataTransferEventArgs e)

@@ -176,8 +176,10 @@ namespace PDFPlusPlus.Controls
                     else
                     {
                         // A document with no outline hides the Outline tab instead of showing an
-                        // empty tree.
+                        // empty tree. A selection left there from the previous document moves to
+                        // the Search tab.
                         OutlineTabItem.Visibility = Visibility.Collapsed;
+                        if (OutlineTabItem.IsSelected) SearchTabItem.IsSelected = true;
                     }
 
                     // Don't forget to unlock when done. Additionally, locking/unlocking 
@@ -188,9 +190,11 @@ namespace PDFPlusPlus.Controls
                 }),null);
             }
 
-            // These handlers are added again on each call, so calling this method more than once
-            // makes each selection run its handler repeatedly.
+            // The handlers are removed before they are added, so calling this method again for
+            // another document does not make each selection run its handler repeatedly.
+            SideTabControl.SelectionChanged -= SideTabControl_SelectionChanged;
             SideTabControl.SelectionChanged += SideTabControl_SelectionChanged;
+            bookmark_tree.SelectedItemChanged -= bookmark_tree_SelectedItemChanged;
             bookmark_tree.SelectedItemChanged += bookmark_tree_SelectedItemChanged;
             if (this.IsRedactionsEnabled)
             {

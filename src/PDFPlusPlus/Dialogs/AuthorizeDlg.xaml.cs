@@ -12,8 +12,9 @@ namespace PDFPlusPlus.Dialogs
 		public AuthorizeDlg()
 		{
 			InitializeComponent();
-			// Focus starts in the password box so the user can type without clicking first.
-			m_pass.Focus();
+			// Focus starts in the password box, once it is shown, so the user can type without
+			// clicking first.
+			Loaded += (sender, e) => m_pass.Focus();
 		}
 
 		private void m_ok_Click(object sender, RoutedEventArgs e)

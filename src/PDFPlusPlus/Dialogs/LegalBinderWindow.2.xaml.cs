@@ -704,7 +704,15 @@ namespace PDFPlusPlus.Dialogs
 
                                 if (node.Level > 0)
                                 {
-                                    tocRoot?.Last().Children.Last().Children.Add((EasyBookmark)node.Item);
+                                    // Under the last child of the last top-level item, or under
+                                    // that item itself when it has no children.
+                                    EasyBookmark parent = tocRoot?.LastOrDefault();
+                                    parent = parent?.Children?.LastOrDefault() ?? parent;
+                                    if (parent != null)
+                                    {
+                                        parent.Children = parent.Children ?? new EasyBookmarks();
+                                        parent.Children.Add((EasyBookmark)node.Item);
+                                    }
                                 }
                                 else
                                 {
@@ -723,11 +731,16 @@ namespace PDFPlusPlus.Dialogs
                                 tocRoot?.Remove((EasyBookmark)node.Item);
                             }
 
-                            // Nested items become children of the last top-level item. Top-level
-                            // items move to the end.
+                            // Nested items become children of the last top-level item, which gets
+                            // a list of children if it has none. Top-level items move to the end.
                             if (node.Level > 0)
                             {
-                                tocRoot?.Last().Children.Add((EasyBookmark)node.Item);
+                                EasyBookmark parent = tocRoot?.LastOrDefault();
+                                if (parent != null)
+                                {
+                                    parent.Children = parent.Children ?? new EasyBookmarks();
+                                    parent.Children.Add((EasyBookmark)node.Item);
+                                }
                             }
                             else
                             {
@@ -1746,7 +1759,7 @@ namespace PDFPlusPlus.Dialogs
         {
             TreeGridCell currentCell = sender as TreeGridCell;
 
-            if (prevcell != null || prevcell != currentCell)
+            if (prevcell == null || prevcell != currentCell)
             {
                 currentCell.Focusable = true;
 

@@ -196,7 +196,7 @@ namespace PDFPlusPlus.Dialogs
 				ShowDragUI = false;
 				// Over the Filename column, the drag popup is hidden through the base class's
 				// private dragpopup field. Drop indicators are still shown below.
-				var popUp = (Popup)this.GetType().GetField("dragpopup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(this);
+				var popUp = (Popup)this.GetType().BaseType.GetField("dragpopup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(this);
 				popUp.IsOpen = false;
 			}
 

@@ -232,7 +232,7 @@ namespace PDFPlusPlus.Views
         // Rows stay in the seeding branch while the carried annex line is empty.
         if (tmpAnnexLine.Length == 0)
         {
-          tmpAnnexLine = tmp.AnnexLine;
+          tmpAnnexLine = tmp.AnnexLine ?? "";
           if (tmp.SecondLine == null)
           {
             if (Configuration.Instance.getConfiguration("DefaultSecondline").Length > 0)

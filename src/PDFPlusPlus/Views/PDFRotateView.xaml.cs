@@ -61,9 +61,10 @@ namespace PDFPlusPlus.Views
         if (senderProcessName == "Britetro") vm.SaveToBritetro = BritetroCommunication.IsBritetroAvailable();
 
         // The path is set first because the Checked handler returns early while it is null.
-        // Checked fires only on a state change, so if All pages is already selected, Pages is not
-        // rebuilt here.
+        // Checked fires only on a state change, so the handler is also called here, and Pages is
+        // rebuilt when All pages is already selected.
         RadioButtonAllPages.IsChecked = true;
+        RadioButton_Checked(RadioButtonAllPages, null);
       }
     }
 
@@ -100,6 +101,7 @@ namespace PDFPlusPlus.Views
             // their earlier values.
             vm.sendersReference = null;
             RadioButtonAllPages.IsChecked = true;
+            RadioButton_Checked(RadioButtonAllPages, null);
           }
         }
       }
@@ -112,7 +114,7 @@ namespace PDFPlusPlus.Views
       ViewModels.PDFRotateViewModel vm = this.DataContext as ViewModels.PDFRotateViewModel;
 
       //check arguments
-      if (vm.OriginalFullPathName.Length > 4)
+      if (vm.OriginalFullPathName?.Length > 4)
       {
         // Reached only for paths longer than four characters, e.g. "a.pdf".
         Toolbox.OpenFile(vm.OriginalFullPathName);

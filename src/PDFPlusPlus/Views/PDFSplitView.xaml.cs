@@ -242,7 +242,7 @@ namespace PDFPlusPlus.Views
             {
                 // Deferred to ApplicationIdle so the grid finishes committing the row and creates
                 // the fresh placeholder row before its template is reset.
-                Dispatcher.Invoke(new DispatcherOperationCallback(ResetNewItemTemplate), DispatcherPriority.ApplicationIdle, dgSplitFiles);
+                Dispatcher.BeginInvoke(new DispatcherOperationCallback(ResetNewItemTemplate), DispatcherPriority.ApplicationIdle, dgSplitFiles);
             }
         }
 
@@ -269,7 +269,8 @@ namespace PDFPlusPlus.Views
             // with ValidationStep UpdatedValue, Pagelist already holds the edited text.
             SplitData sd = (value as BindingGroup).Items[0] as SplitData;
 
-            var vm = PDFSplitView.SplitView.DataContext as PDFSplitViewModel;
+            // The view model is the one of the grid that holds the edited row.
+            var vm = (ItemsControl.ItemsControlFromItemContainer((value as BindingGroup).Owner) as FrameworkElement).DataContext as PDFSplitViewModel;
 
             if (!vm.PdfFile.ValidatePagelist(sd.Pagelist))
             {

@@ -145,7 +145,10 @@ namespace PDFPlusPlus.Views
                                         vm.sendersReference = null;
                                     }
                                 }
-                                catch { }
+                                catch (Exception ex)
+                                {
+                                    CommunicationService.submitErrorReport(ex);
+                                }
                                 // Reached whether conversion succeeded, returned empty or threw,
                                 // so the loading flag is always cleared on this path.
                                 vm.IsLoadingFiles = false;
@@ -214,7 +217,9 @@ namespace PDFPlusPlus.Views
                                 }
                                 catch (Exception ex)
                                 {
-                                    //Convert failed...try direct
+                                    // A failed conversion is reported; only a PDF attachment is
+                                    // opened directly below.
+                                    CommunicationService.submitErrorReport(ex);
                                 }
                                 // A converted file takes precedence. Its name is the attachment
                                 // name without an added ".pdf", unlike the explorer path.
