@@ -717,7 +717,7 @@ namespace PDFPlusPlus.Helpers
 
                 using (PDFDoc ocr_doc = new PDFDoc(filename))
                 {
-                    ocr_doc.InitSecurityHandler(docpassword);
+                    ocr_doc.InitSecurityHandler();
                     var itr = ocr_doc.GetPageIterator();
                     // OCR pages are matched to this document by page number, which assumes the OCR
                     // step neither adds nor removes pages.
@@ -772,7 +772,7 @@ namespace PDFPlusPlus.Helpers
 
             using (PDFDoc ocr_doc = new PDFDoc(filename))
             {
-                ocr_doc.InitSecurityHandler(docpassword);
+                ocr_doc.InitSecurityHandler();
                 for (int i = 0; i < pageNumbers.Count; i++)
                 {
                     if (IsCancellationPending()) break;
