@@ -154,9 +154,7 @@ namespace PDFPlusPlus.Helpers
             // whitespace may separate day, month and year. The last four digits may follow a dash,
             // a space or nothing, as one block or as 2+2. Both "010190-1234" and "01 01 90 12 34"
             // match.
-            return FindAndMarkRegex(@"\b(((0[1-9]|[12][0-9]|30)\s?(0[13-9]|1[012])|31\s?(0[13578]|1[02])|(0[1-9]|1[0-9]|2[0-8])\s?02)" +
-                                        @"\s?[0-9]{2}|29\s?02\s?((([2468][048]|[02468][48])|[13579][26])|([13579][26]|[02468][048]|0[0-9]|1[0-6])00))" +
-                                        @"(\s?-\s*|\s)?(\d{4}|\d{2}\s?\d{2})\b", out matchcount, true, SearchResultGroups.Cpr);
+            return FindAndMarkRegex(SearchRequest.cprRegex, out matchcount, true, SearchResultGroups.Cpr);
         }
 
         public List<RectangleF> FindAndMarkEmail(out int matchcount)
@@ -164,7 +162,7 @@ namespace PDFPlusPlus.Helpers
             matchcount = 0;
             // Each dot-separated part of the domain ending must be at least 2 word characters.
             // Like CPR hits, these results start out excluded.
-            return FindAndMarkRegex(@"\b([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)\b", out matchcount, true, SearchResultGroups.Email);
+            return FindAndMarkRegex(SearchRequest.emailRegex, out matchcount, true, SearchResultGroups.Email);
         }
 
         public List<RectangleF> FindAndMarkRegex(string regexNeedle, out int matchcount, bool excludeByDefault = false, SearchResultGroups group = SearchResultGroups.Søgning)
@@ -198,24 +196,24 @@ namespace PDFPlusPlus.Helpers
         internal List<RectangleF> GetAllBounds(bool correctBounds = false)
         {
             var result = new List<RectangleF>();
-            int previous = -1;
-            int previousline = -1;
+            int previousWord = -1;
             RectangleF current = new RectangleF();
 
             // Within one line, marked words with consecutive indices merge into one rectangle. A
             // gap closes the run. For example, marked words 2, 3 and 5 give union(2,3) and then 5.
             foreach (var line in marked.OrderBy(key => key.Key))
             {
-                previousline = -1;
+                // Reset per line, so runs never span lines.
+                previousWord = -1;
                 foreach (var word in line.Value.OrderBy(key => key.Key))
                 {
                     if (word.Value)
                     {
-                        if (previousline == -1)
+                        if (previousWord == -1)
                         {
                             current = new RectangleF(DetailedTextLines[line.Key].WordCollection[word.Key].Bounds.Location, DetailedTextLines[line.Key].WordCollection[word.Key].Bounds.Size);
                         }
-                        else if (word.Key - previousline <= 1)
+                        else if (word.Key - previousWord <= 1)
                         {
                             current = RectangleF.Union(current, DetailedTextLines[line.Key].WordCollection[word.Key].Bounds);
                         }
@@ -224,12 +222,10 @@ namespace PDFPlusPlus.Helpers
                             result.Add(correctBounds ? Corrected(current) : current);
                             current = new RectangleF(DetailedTextLines[line.Key].WordCollection[word.Key].Bounds.Location, DetailedTextLines[line.Key].WordCollection[word.Key].Bounds.Size);
                         }
-                        // Despite its name, this holds the previous word index in the current
-                        // line. It is reset per line, so runs never span lines.
-                        previousline = word.Key;
+                        previousWord = word.Key;
                     }
                 }
-                if (previousline > -1)
+                if (previousWord > -1)
                 {
                     if (correctBounds)
                     {
