@@ -306,7 +306,7 @@ namespace PDFPlusPlus.Helpers
                 square.SetOpacity(0.8);
                 square.RefreshAppearance();
 
-                var search3HitAsJson = JsonConvert.SerializeObject(item,
+                var searchHitAsJson = JsonConvert.SerializeObject(item,
                     Newtonsoft.Json.Formatting.None,
                     new JsonSerializerSettings
                     {
@@ -315,7 +315,7 @@ namespace PDFPlusPlus.Helpers
                     });
                 // The hit is stored as Base64 JSON under "srpp". ConvertAnnotations2SearchResults
                 // uses this tag to recognise the annotations this code created.
-                square.SetCustomData("srpp", search3HitAsJson.Base64Encode());
+                square.SetCustomData("srpp", searchHitAsJson.Base64Encode());
                 doc.Lock();
                 var page = doc.GetPage(item.Page);
                 page.AnnotPushBack(square);
@@ -357,14 +357,14 @@ namespace PDFPlusPlus.Helpers
                 redaction.SetOverlayText(item.OverlayString);
                 redaction.RefreshAppearance();
 
-                var search3HitAsJson = JsonConvert.SerializeObject(item,
+                var searchHitAsJson = JsonConvert.SerializeObject(item,
                     Newtonsoft.Json.Formatting.None,
                     new JsonSerializerSettings
                     {
                         NullValueHandling = NullValueHandling.Ignore,
                         MissingMemberHandling = MissingMemberHandling.Ignore
                     });
-                redaction.SetCustomData("srpp", search3HitAsJson.Base64Encode());
+                redaction.SetCustomData("srpp", searchHitAsJson.Base64Encode());
                 doc.Lock();
                 page.AnnotPushBack(redaction);
                 doc.Unlock();
@@ -549,7 +549,7 @@ namespace PDFPlusPlus.Helpers
             // The PDFDraw is created once and reused for every page. Dispose and Close release it.
             if (draw == null)
             {
-                if (draw == null) draw = new PDFDraw();
+                draw = new PDFDraw();
                 // 300 dpi gives an A4 page of 595x842 points a bitmap of about 2480x3508 pixels.
                 draw.SetDPI(300);
             }
