@@ -246,12 +246,10 @@ namespace PDFPlusPlus.Helpers
 
 				if (updatedAnnotations != null)
 				{
-					Tuple<int, Annot> pageAnnot = null;
 					lock (updatedAnnotations)
 					{
 						if (updatedAnnotations.Count > 0)
 						{
-							pageAnnot = updatedAnnotations[0];
 							updatedAnnotations.RemoveAt(0);
 						}
 					}

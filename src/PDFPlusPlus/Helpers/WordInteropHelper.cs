@@ -26,8 +26,7 @@ namespace PDFPlusPlus.Helpers
                     return _isWordInstalled.Value;
 
                 wrdApp = new Application();
-                var app = wrdApp;
-                app.Quit();
+                wrdApp.Quit();
                 Marshal.ReleaseComObject(wrdApp);
                 _isWordInstalled = true;
                 return true;
