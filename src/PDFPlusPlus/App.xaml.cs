@@ -233,11 +233,9 @@ namespace PDFPlusPlus
 
                 try
                 {
-                    bool wrote_it = true;
-
                     var manager = new NamedPipeManager("PDFPlusPlus" + Environment.UserName);
 
-                    wrote_it = manager.Write(message, 1000);
+                    bool wrote_it = manager.Write(message, 1000);
 
                     // Only a delivered message ends this copy. Otherwise the mutex, which this copy
                     // does not own and so cannot release, is closed and dropped, and this copy starts
@@ -323,7 +321,7 @@ namespace PDFPlusPlus
 
                     if (SentrySdk.IsEnabled)
                     {
-                        SentryId eventId = SentrySdk.CaptureException(EX);
+                        SentrySdk.CaptureException(EX);
                         SentrySdk.CaptureException(ex);
                         SentrySdk.ConfigureScope(scope =>
                         {

@@ -90,8 +90,7 @@ namespace PDFPlusPlus
         public static string ReplaceNotExpectedCharacters(this string text, string allowedPattern, string replacement)
         {
             allowedPattern = StripBrackets(allowedPattern, "[", "]");
-            string result = Regex.Replace(text, "[^" + allowedPattern + "]", replacement);
-            return result;
+            return Regex.Replace(text, "[^" + allowedPattern + "]", replacement);
         }
 
         public static string StripBrackets(this string str, string sStart, string sEnd)
@@ -106,8 +105,7 @@ namespace PDFPlusPlus
 
         public static bool CheckBrackets(string str, string sStart, string sEnd)
         {
-            bool hasBrackets = str != null && (str.StartsWith(sStart) && str.EndsWith(sEnd));
-            return hasBrackets;
+            return str != null && str.StartsWith(sStart) && str.EndsWith(sEnd);
         }
 
         public static bool IsValidRegex(this string pattern)
