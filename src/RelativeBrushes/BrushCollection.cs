@@ -49,7 +49,7 @@ namespace RelativeBrushes
             {
                 return;
             }
-            int index = Parents.FindIndex(wr => wr.Target == (object)visual);
+            int index = Parents.FindIndex(wr => wr.Target == visual);
             if (index >= 0)
             {
                 Parents.RemoveAt(index);

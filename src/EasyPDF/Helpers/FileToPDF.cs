@@ -213,10 +213,8 @@ namespace EasyPDF.Helpers
                 return null;
             }
 
-            string htmlFilePath = string.Empty;
-
             // An 800 px viewport shrinks layouts styled for desktop mail clients onto the page.
-            htmlFilePath = ConvertHtmlToPDF(result[0], false, offlineMode, 800);
+            string htmlFilePath = ConvertHtmlToPDF(result[0], false, offlineMode, 800);
 
             // The body PDF is added first, so it comes first in the merge. Attachments that cannot
             // be converted are embedded into this body PDF.
@@ -437,7 +435,7 @@ namespace EasyPDF.Helpers
                             PdfGraphics graphics = page.Graphics;
 
                             // Image pixels are used directly as page points when sizing.
-                            float ratio = (float)image.Width / (float)image.Height;
+                            float ratio = (float)image.Width / image.Height;
                             SizeF resizeSize = new SizeF(image.Width, image.Height);
 
                             //to small imput, would make final image too small to read, set minimum size - 150px
