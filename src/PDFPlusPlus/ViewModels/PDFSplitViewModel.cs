@@ -79,12 +79,12 @@ namespace PDFPlusPlus.ViewModels
 			// kept.
 			set
 			{
-				List<string> source = new List<string>
+				List<string> knownPatterns = new List<string>
 				{
 					"Bookmarks",
 					"PerNthPage"
 				};
-				if (source.Contains(value))
+				if (knownPatterns.Contains(value))
 				{
 					_splitPatternEnum = value;
 				}
@@ -569,65 +569,65 @@ namespace PDFPlusPlus.ViewModels
 							split.StatusString = "";
 						}
 						// Existing files at the destination are overwritten without asking.
-						List<string> list = Helpers.PDFtronFile.SplitPDF(pdfFile, SplitDestionationDirectory, overrideExisting: true, WorkerCancelPending);
+						List<string> parts = Helpers.PDFtronFile.SplitPDF(pdfFile, SplitDestionationDirectory, overrideExisting: true, WorkerCancelPending);
 						if (SaveToBritetro)
 						{
-							if (!InterProcessCommunication.BritetroCommunication.SaveToBritetro(list, null, sendersReference))
+							if (!InterProcessCommunication.BritetroCommunication.SaveToBritetro(parts, null, sendersReference))
 							{
 								e.Result = Resources.Resources.StatusError;
 							}
 							else
 							{
-								e.Result = list;
+								e.Result = parts;
 							}
 						}
 						else
 						{
 							// Only the first part's name is used to open Explorer, and .pdf is
 							// appended when ResultingFilename lacks that extension.
-							string text = Path.Combine(SplitDestionationDirectory, SplitList[0].ResultingFilename);
-							if (Path.GetExtension(text) != ".pdf")
+							string firstPart = Path.Combine(SplitDestionationDirectory, SplitList[0].ResultingFilename);
+							if (Path.GetExtension(firstPart) != ".pdf")
 							{
-								text += ".pdf";
+								firstPart += ".pdf";
 							}
-							Toolbox.OpenExplorer(text);
-							e.Result = list;
+							Toolbox.OpenExplorer(firstPart);
+							e.Result = parts;
 						}
 					}
 				}
 				else if (SplitBySize)
 				{
 					ProgressReporter(0.0, "");
-					string text3 = null;
+					string basePath = null;
 					if (SplitDestionationDirectory != null && pdfFile.OriginalFileName != null)
 					{
-						text3 = Path.Combine(SplitDestionationDirectory, pdfFile.OriginalFileName);
+						basePath = Path.Combine(SplitDestionationDirectory, pdfFile.OriginalFileName);
 					}
 					pdfFile.delegateCancelPending = WorkerCancelPending;
 					pdfFile.SplitProgressUpdate += ProgressReporter;
 					// SplitMaxSize is in megabytes and is converted to bytes here, so 60 becomes
 					// 62,914,560. The int product overflows above 2047 MB.
-					List<string> list2 = pdfFile.SplitByFilesize(SplitMaxSize * 1024 * 1024, text3);
+					List<string> parts = pdfFile.SplitByFilesize(SplitMaxSize * 1024 * 1024, basePath);
 					if (SaveToBritetro)
 					{
-						if (!InterProcessCommunication.BritetroCommunication.SaveToBritetro(list2, null, sendersReference))
+						if (!InterProcessCommunication.BritetroCommunication.SaveToBritetro(parts, null, sendersReference))
 						{
 							e.Result = Resources.Resources.StatusError;
 						}
 						else
 						{
-							e.Result = list2;
+							e.Result = parts;
 						}
 					}
-					else if (list2 != null && list2.Count > 0)
+					else if (parts != null && parts.Count > 0)
 					{
-						string text4 = list2[0];
-						if (Path.GetExtension(text4) != ".pdf")
+						string firstPart = parts[0];
+						if (Path.GetExtension(firstPart) != ".pdf")
 						{
-							text4 += ".pdf";
+							firstPart += ".pdf";
 						}
-						Toolbox.OpenExplorer(text4);
-						e.Result = list2;
+						Toolbox.OpenExplorer(firstPart);
+						e.Result = parts;
 					}
 				}
 			}
@@ -669,21 +669,20 @@ namespace PDFPlusPlus.ViewModels
 			else if (e.Error != null)
 			{
 				// Exception types other than these three add no detail text to the message.
-				string text = "";
-				if (e.Error is EasyPDFException)
+				string detail = "";
+				if (e.Error is EasyPDFException ex)
 				{
-					EasyPDFException ex = (EasyPDFException)e.Error;
-					text = ex.ErrorMsg;
+					detail = ex.ErrorMsg;
 				}
 				else if (e.Error is OutOfMemoryException)
 				{
-					text = Resources.Resources.ErrorOutOfMemory;
+					detail = Resources.Resources.ErrorOutOfMemory;
 				}
 				else if (e.Error is IOException)
 				{
-					text = Resources.Resources.ErrorFileInUse;
+					detail = Resources.Resources.ErrorFileInUse;
 				}
-				ProgressReporter(100.0, Resources.Resources.ErrorErrorOccured + " " + text);
+				ProgressReporter(100.0, Resources.Resources.ErrorErrorOccured + " " + detail);
 				MainWindow.AppWindow.TaskbarItemProgressState = TaskbarItemProgressState.Error;
 				// A failure while submitting the error report is swallowed, so the UI is still
 				// updated afterwards.
@@ -798,10 +797,10 @@ namespace PDFPlusPlus.ViewModels
 
 		private void ChoosePDFDialog()
 		{
-			string text = Toolbox.ChoosePDFDialog(null);
-			if (text != null)
+			string path = Toolbox.ChoosePDFDialog(null);
+			if (path != null)
 			{
-				OriginalFullPathName = text;
+				OriginalFullPathName = path;
 				sendersReference = null;
 			}
 		}
@@ -820,9 +819,9 @@ namespace PDFPlusPlus.ViewModels
 			// Entries are removed one at a time from the end rather than by replacing the
 			// collection, so the CollectionChanged handler stays attached and the process command
 			// is re-evaluated on every change.
-			for (int num = pdfFile.SplitCollection.Count - 1; num >= 0; num--)
+			for (int i = pdfFile.SplitCollection.Count - 1; i >= 0; i--)
 			{
-				pdfFile.SplitCollection.RemoveAt(num);
+				pdfFile.SplitCollection.RemoveAt(i);
 			}
 			switch (SplitPatternEnum)
 			{
@@ -832,9 +831,9 @@ namespace PDFPlusPlus.ViewModels
 				break;
 			case "PerNthPage":
 			{
-				int num2 = 1;
+				int firstPage = 1;
 				// Clamped to at least 1 before the loop, because a value of 0 or less would never
-				// advance num2 and the loop would not end.
+				// advance firstPage and the loop would not end.
 				SplitNthPage = Math.Max(1, SplitNthPage);
 				// The do-while always emits at least one entry, so a document with zero pages
 				// still yields the range "1-0". With 10 pages and SplitNthPage 4 the ranges are
@@ -842,19 +841,19 @@ namespace PDFPlusPlus.ViewModels
 				do
 				{
 					SplitData splitData = new SplitData();
-					if (num2 + SplitNthPage - 1 <= PageCount)
+					if (firstPage + SplitNthPage - 1 <= PageCount)
 					{
-						splitData.Pagelist = string.Format("{0}-{1}", num2, num2 + SplitNthPage - 1);
-						num2 += SplitNthPage;
+						splitData.Pagelist = string.Format("{0}-{1}", firstPage, firstPage + SplitNthPage - 1);
+						firstPage += SplitNthPage;
 					}
 					else
 					{
-						splitData.Pagelist = string.Format("{0}-{1}", num2, PageCount);
-						num2 = PageCount + 1;
+						splitData.Pagelist = string.Format("{0}-{1}", firstPage, PageCount);
+						firstPage = PageCount + 1;
 					}
 					pdfFile.SplitCollection.Add(splitData);
 				}
-				while (num2 <= PageCount);
+				while (firstPage <= PageCount);
 				break;
 			}
 			}
