@@ -449,8 +449,6 @@ namespace PDFPlusPlus.ViewModels
             CancelCommand = new DelegateCommand(o => worker.CancelAsync(), o => worker.IsBusy);
             ChoosePDFsCommand = new DelegateCommand(o => ChoosePDFsDialog(), o => !worker.IsBusy);
             AskBritetroForFilesCommand = new DelegateCommand(o => BritetroCommunication.AskBritetroForFiles(IPCFileAction.MergingCandidate, sendersReference), ce => BritetroEnabled);
-
-            var arguments = Environment.GetCommandLineArgs();
         }
 
         private void Configuration_PropertyChanged(object sender, PropertyChangedEventArgs e)

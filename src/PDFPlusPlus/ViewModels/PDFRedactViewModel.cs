@@ -427,7 +427,7 @@ namespace PDFPlusPlus.ViewModels
             Action oAction2 = delegate ()
             {
                 List<SearchRequest> sRequest = new List<SearchRequest>();
-                sRequest.Add(new SearchRequest { Needle = "\\b(((0[1-9]|[12][0-9]|30)\\s?(0[13-9]|1[012])|31\\s?(0[13578]|1[02])|(0[1-9]|1[0-9]|2[0-8])\\s?02)\\s?[0-9]{2}|29\\s?02\\s?((([2468][048]|[02468][48])|[13579][26])|([13579][26]|[02468][048]|0[0-9]|1[0-6])00))(\\s?-\\s*|\\s)?(\\d{4}|\\d{2}\\s?\\d{2})\\b", RegExSearch = true, DefaultResultGroup = SearchResultGroups.Cpr, ExcludeByDefault = true }); //cpr-nummer
+                sRequest.Add(new SearchRequest { Needle = SearchRequest.cprRegex, RegExSearch = true, DefaultResultGroup = SearchResultGroups.Cpr, ExcludeByDefault = true }); //cpr-nummer
                 sRequest.Add(new SearchRequest { Needle = "\\b([\\w\\.\\-]+)@([\\w\\-]+)((\\.(\\w){2,3})+)\\b", RegExSearch = true, DefaultResultGroup = SearchResultGroups.Email, ExcludeByDefault = true }); //Mails
 
                 // The progress handler is attached only for this search and removed afterwards, so
@@ -478,25 +478,24 @@ namespace PDFPlusPlus.ViewModels
 
         private void FindNeedleAndMark()
         {
-            // This local worker shadows the field; the field guards against starting a find while
-            // processing runs.
-            BackgroundWorker worker = new BackgroundWorker();
-            worker.DoWork += DoWork_FindNeedleAndMark;
-            worker.RunWorkerCompleted += RunFindNeedleAndMarkWorkerCompleted;
-            worker.WorkerReportsProgress = false;
-            worker.WorkerSupportsCancellation = false;
+            // The processing worker guards against starting a find while processing runs.
+            BackgroundWorker findWorker = new BackgroundWorker();
+            findWorker.DoWork += DoWork_FindNeedleAndMark;
+            findWorker.RunWorkerCompleted += RunFindNeedleAndMarkWorkerCompleted;
+            findWorker.WorkerReportsProgress = false;
+            findWorker.WorkerSupportsCancellation = false;
             try { if (!Directory.Exists(Configuration.appTempFolder)) { Directory.CreateDirectory(Configuration.appTempFolder); } }
             catch (Exception) { }
 
-            // When processing is running the find is silently skipped and the local worker is
+            // When processing is running the find is silently skipped and the find worker is
             // never started.
-            if (!this.worker.IsBusy)
+            if (!worker.IsBusy)
             {
                 ProgressReporter(0, Resources.Resources.AnalysingPDF);
                 WorkInProgress = true;
                 NotifyPropertyChanged("IsProgressIndeterminate");
                 RaiseCanExecuteChangedForAllCommands();
-                worker.RunWorkerAsync();
+                findWorker.RunWorkerAsync();
             }
         }
 
