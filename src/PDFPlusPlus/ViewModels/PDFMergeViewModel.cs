@@ -646,8 +646,8 @@ namespace PDFPlusPlus.ViewModels
                 // leave errormessage empty.
                 if (e.Error is EasyPDFException)
                 {
-                    var pdf = e.Error as EasyPDFException;
-                    errormessage = pdf.ErrorMsg;
+                    var easyPDFException = e.Error as EasyPDFException;
+                    errormessage = easyPDFException.ErrorMsg;
                 }
                 else if (e.Error is OutOfMemoryException)
                 {

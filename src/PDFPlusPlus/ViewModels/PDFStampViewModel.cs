@@ -1243,11 +1243,10 @@ namespace PDFPlusPlus.ViewModels
             else if (e.Error != null)
             {
                 string errorText = "";
-                // The cast is redundant after the type check; ErrorMsg carries the library's own
-                // message for display.
+                // ErrorMsg carries the library's own message for display.
                 if (e.Error is EasyPDFException)
                 {
-                    EasyPDFException ex = (EasyPDFException)e.Error as EasyPDFException;
+                    EasyPDFException ex = (EasyPDFException)e.Error;
                     errorText = ex.ErrorMsg;
                 }
                 else if (e.Error is OutOfMemoryException)
