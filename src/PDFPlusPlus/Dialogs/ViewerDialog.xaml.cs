@@ -205,11 +205,11 @@ namespace PDFPlusPlus.Dialogs
                 try
                 {
                     CopyDataMessage.CopyDataStruct cds = CopyDataMessage.LParamToCopyDataStruct(lParam);
-                    // Only messages whose DwData low 16 bits equal 7 are parsed. Any other
-                    // WM_COPYDATA is left unhandled.
-                    if ((short)(int)cds.DwData == 7)
+                    // Only messages of the main window's type, in the low 16 bits of DwData, are
+                    // parsed. Any other WM_COPYDATA is left unhandled.
+                    if ((short)cds.DwData == (short)InterProcessCommunicationType.Main)
                     {
-                        if (EasyPDF.InterProcessCommunication.InterProcessCommunicationObject.TryParse(cds, out InterProcessCommunicationObject ipcObject) && ipcObject != null)
+                        if (InterProcessCommunicationObject.TryParse(cds, out InterProcessCommunicationObject ipcObject) && ipcObject != null)
                         {
                             BritetroCommunication.LastReceiveHandle = ipcObject.SendersHandle;
                             BritetroCommunication.LastVersionNumber = ipcObject.VersionNumber;
