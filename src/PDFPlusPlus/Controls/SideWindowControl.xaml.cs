@@ -221,7 +221,6 @@ namespace PDFPlusPlus.Controls
         /// </summary>
         private static void BuildBookmarkTree(pdftron.PDF.Bookmark item, System.Windows.Controls.ItemCollection nodes)
         {
-            int i = 0;
             while (item.IsValid())
             {
                 TreeViewItem bookmarkTreeItem = new TreeViewItem
@@ -246,7 +245,6 @@ namespace PDFPlusPlus.Controls
                 }
 
                 item = item.GetNext();
-                ++i;
             }
         }
 
