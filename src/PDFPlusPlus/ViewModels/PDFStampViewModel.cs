@@ -1244,9 +1244,8 @@ namespace PDFPlusPlus.ViewModels
             {
                 string errorText = "";
                 // ErrorMsg carries the library's own message for display.
-                if (e.Error is EasyPDFException)
+                if (e.Error is EasyPDFException ex)
                 {
-                    EasyPDFException ex = (EasyPDFException)e.Error;
                     errorText = ex.ErrorMsg;
                 }
                 else if (e.Error is OutOfMemoryException)
