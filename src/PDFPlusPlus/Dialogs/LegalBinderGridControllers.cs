@@ -171,17 +171,17 @@ namespace PDFPlusPlus.Dialogs
 			// Raises the grid's DragOver event through a non-public base method looked up by name.
 			// If that name is absent, GetMethod returns null and the Invoke call throws.
 			var method = this.GetType().BaseType.GetMethod("RaiseTreeGridDragOver", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-			var tabelEventArgs = (TreeGridRowDragOverEventArgs)method.Invoke(this, new object[] { args, rowColumnIndex, dropPosition });
+			var dragOverEventArgs = (TreeGridRowDragOverEventArgs)method.Invoke(this, new object[] { args, rowColumnIndex, dropPosition });
 
 			// A DragOver handler that sets Handled takes over completely, so the indicators, popup
 			// and auto-scroll are left as they were.
-			if (tabelEventArgs != null)
+			if (dragOverEventArgs != null)
 			{
-				if (tabelEventArgs.Handled)
+				if (dragOverEventArgs.Handled)
 				{
 					return;
 				}
-				ShowDragUI = tabelEventArgs.ShowDragUI;
+				ShowDragUI = dragOverEventArgs.ShowDragUI;
 			}
 
 			if (dropPosition == DropPosition.None || dropPosition == DropPosition.Default)
